@@ -98,8 +98,14 @@ namespace UnityEngine
             _fixedClock = 0f;
         }
 
-        private static IEnumerable<MonoBehaviour> Ordered() =>
-            Behaviours.ToArray().OrderBy(b => b.GetType().GetCustomAttribute<DefaultExecutionOrder>()?.order ?? 0);
+        private static readonly Dictionary<Type, int> Order = new();
+
+        private static IEnumerable<MonoBehaviour> Ordered() => Behaviours.ToArray().OrderBy(b =>
+        {
+            Type t = b.GetType();
+            if (!Order.TryGetValue(t, out int order)) Order[t] = order = t.GetCustomAttribute<DefaultExecutionOrder>()?.order ?? 0;
+            return order;
+        });
 
         private static void ForEach(string message)
         {
