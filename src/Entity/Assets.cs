@@ -87,6 +87,50 @@ namespace Pridedex.Entity
         public static AudioClip Hit() => Sound("hit" + UnityEngine.Random.Range(1, 7));
     }
 
+    /// The picture each painting shows: the bundle picture on the creature's own (original) painting,
+    /// and on every other one a dim landscape drawn from the painting's seed, kept until ClearCache
+    internal static class PaintingArt
+    {
+        private static readonly Dictionary<int, Texture2D> Cache = new Dictionary<int, Texture2D>();
+
+        public static Texture2D Get(int seed, bool original)
+        {
+            if (original && EntityAssets.EnsureLoaded()) return EntityAssets.Painting;
+            if (Cache.TryGetValue(seed, out var tex) && tex != null) return tex;
+            return Cache[seed] = Landscape(seed);
+        }
+
+        public static void ClearCache()
+        {
+            foreach (var tex in Cache.Values) Object.Destroy(tex);
+            Cache.Clear();
+        }
+
+        /// <summary>
+        /// Perlin hills under a sky that darkens upward; the seed shifts the noise and picks both
+        /// colours, so the same seed always gives the same picture on every client.
+        /// </summary>
+        private static Texture2D Landscape(int seed)
+        {
+            var rng = new System.Random(seed);
+            float ox = rng.Next(10000), oy = rng.Next(10000);
+            var sky = new Color(0.2f + 0.3f * (float)rng.NextDouble(), 0.2f + 0.2f * (float)rng.NextDouble(), 0.25f + 0.3f * (float)rng.NextDouble());
+            var ground = new Color(0.1f + 0.15f * (float)rng.NextDouble(), 0.12f + 0.15f * (float)rng.NextDouble(), 0.06f);
+            var t = new Texture2D(128, 218, TextureFormat.RGBA32, false);
+            for (int y = 0; y < 218; y++)
+            for (int x = 0; x < 128; x++)
+            {
+                float v = y / 217f;
+                float hill = 0.3f + 0.25f * Mathf.PerlinNoise(ox + x * 0.02f, oy);
+                t.SetPixel(x, y, v > hill
+                    ? Color.Lerp(sky, Color.black, (v - hill) / (1f - hill) * 0.7f)
+                    : ground * (0.6f + 0.4f * Mathf.PerlinNoise(ox + x * 0.1f, oy + y * 0.1f)));
+            }
+            t.Apply();
+            return t;
+        }
+    }
+
     /// One spawned body: animator, renderers and Voice, its 3D emitter for screams and laughs
     internal class EntityBody : MonoBehaviour
     {

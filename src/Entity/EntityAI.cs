@@ -32,6 +32,8 @@ namespace Pridedex.Entity;
 ///
 /// When the agent can't use the NavMesh inside the dimension we drive the root ourselves.
 /// </summary>
+internal enum BState : byte { Lurk, ClimbOut, Stalk, Sprint, Grab, Carry, ClimbIn, Return, Guard, Throw, Punish, Slam, Stunned, GetUp, Dead }
+
 internal class EntityAI : MonoBehaviour
 {
     /// <summary>

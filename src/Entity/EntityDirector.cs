@@ -1001,7 +1001,7 @@ namespace Pridedex.Entity
                 }
                 float rate = (looking ? 2f : 1f) / 120f; // doubled rate fills in 60 s total
                 _progress = Mathf.Min(1f, _progress + rate * Time.deltaTime);
-                EntityOverlay.Get().Set(_progress);
+                EntityOverlay.Get().Set(_progress, null);
 
                 if (_progress >= 1f && Time.time >= _nextDoomSend)
                 {
@@ -1011,7 +1011,7 @@ namespace Pridedex.Entity
             }
             else if (_wasInside)
             {
-                EntityOverlay.Get().Set(0f);
+                EntityOverlay.Get().Set(0f, null);
                 _progress = 0f;
             }
             _wasInside = inside;
@@ -1033,7 +1033,7 @@ namespace Pridedex.Entity
 
         private void ClearAll()
         {
-            EntityOverlay.Get().Set(0f);
+            EntityOverlay.Get().Set(0f, null);
             _wasInside = false;
             _progress = 0f;
             _doomed.Clear();

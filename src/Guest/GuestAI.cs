@@ -15,6 +15,8 @@ using UnityEngine.AI;
 
 namespace Pridedex.Guest;
 
+internal enum GState : byte { Wander, Linger, Puff, Approach, Offer, Stunned, GetUp, Dead }
+
 internal class GuestAI : MonoBehaviour
 {
 	public const float PuffTime = 4.4f;

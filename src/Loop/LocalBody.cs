@@ -242,7 +242,7 @@ internal static class MovePatch
     /// Carries the original jump force, the value written over it, and the local velocity from
     /// before the game's FixedUpdate into the postfix.
     /// </summary>
-    internal struct Saved { public bool On, Jump; public float JumpSet; public Vector3 Before; }
+    internal struct Saved { public bool On; public float Jump, JumpSet; public Vector3 Before; }
 
     [HarmonyPrefix]
     static void Prefix(PlayerController __instance, out Saved __state)

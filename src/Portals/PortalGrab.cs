@@ -9,7 +9,6 @@
 using System.Collections.Generic;
 using HarmonyLib;
 using Photon.Pun;
-using Pridedex.Net;
 using UnityEngine;
 
 namespace Pridedex.Portals
@@ -50,7 +49,7 @@ namespace Pridedex.Portals
             // gets sent.
             if (offset.sqrMagnitude < 0.0001f) offset = Vector3.zero;
             Apply(id, offset);
-            Net.Net.SendGrabLink(id, offset);
+            Net.SendGrabLink(id, offset);
         }
 
         public static void Apply(string steamId, Vector3 offset)

@@ -6,7 +6,6 @@
  * row along a curve whose curl grows with distance below the top, and fills three submeshes:
  * front, back with edge, and teeth.
  */
-using Pridedex.Content;
 using UnityEngine;
 
 namespace Pridedex.Portals

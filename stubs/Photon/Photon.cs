@@ -4,6 +4,7 @@
 // event as if another client had sent it.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using ExitGames.Client.Photon;
 using Photon.Realtime;
 
@@ -63,5 +64,17 @@ namespace Photon.Pun
         /// <summary>An event arriving from another client of the room.</summary>
         public static void Deliver(byte code, object content) =>
             NetworkingClient.Dispatch(new EventData { Code = code, CustomData = content, Sender = LocalActor + 1 });
+    }
+
+    /// <summary>A networked object's view: each object (and each copy of one) gets its own ID.</summary>
+    public class PhotonView : UnityEngine.MonoBehaviour
+    {
+        private static int _last;
+        [NonSerialized] private int _id;
+        public List<UnityEngine.Component> ObservedComponents = new();
+        public int ViewID => _id != 0 ? _id : _id = ++_last;
+
+        public static PhotonView Find(int viewID) =>
+            UnityEngine.Object.FindObjectsOfType<PhotonView>(true).FirstOrDefault(v => v.ViewID == viewID);
     }
 }

@@ -3,8 +3,10 @@
 // MonoBehaviour. Lifecycle messages (Awake, OnEnable, Start, Update, ...) are found by name, as
 // the engine does, and run by Engine (Engine.cs).
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 
 namespace UnityEngine
 {
@@ -48,8 +50,82 @@ namespace UnityEngine
         }
 
         public static T[] FindObjectsByType<T>(FindObjectsSortMode mode) where T : Object => FindObjectsOfType<T>();
-        public static T[] FindObjectsOfType<T>() where T : Object =>
-            Engine.Live.Where(g => g.activeInHierarchy).SelectMany(g => g.Components).OfType<T>().ToArray();
+        public static T[] FindObjectsOfType<T>(bool includeInactive = false) where T : Object =>
+            Engine.Live.Where(g => includeInactive || g.activeInHierarchy).SelectMany(g => g.Components).OfType<T>().ToArray();
+
+        public static GameObject Instantiate(GameObject original, Vector3 position, Quaternion rotation)
+        {
+            GameObject o = Instantiate(original, (Transform)null);
+            o.transform.SetPositionAndRotation(position, rotation);
+            return o;
+        }
+
+        /// <summary>
+        /// Copies a whole hierarchy the way the engine does: every component's fields are copied,
+        /// references into the copied hierarchy point at the copies, lists and arrays are copied, [NonSerialized]
+        /// fields keep the copy's own value, and
+        /// the copies wake once the whole hierarchy stands (only if they are active).
+        /// </summary>
+        public static GameObject Instantiate(GameObject original, Transform parent)
+        {
+            var map = new Dictionary<Object, Object>();
+            GameObject root = Copy(original, parent, map);
+            root.name = original.name + "(Clone)";
+            foreach (var (from, to) in map)
+                if (to is Component c && c is not Transform)
+                    for (Type type = c.GetType(); type != typeof(Object); type = type.BaseType)
+                        foreach (FieldInfo f in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                            if ((f.Attributes & FieldAttributes.NotSerialized) == 0 && f.DeclaringType != typeof(Component) && f.DeclaringType != typeof(MonoBehaviour) &&
+                                !typeof(Delegate).IsAssignableFrom(f.FieldType) && Copied(f.GetValue(from), map, out object v))
+                                f.SetValue(c, v);
+            foreach (MonoBehaviour b in map.Values.OfType<MonoBehaviour>()) Engine.Added(b);
+            return root;
+        }
+
+        private static GameObject Copy(GameObject src, Transform parent, Dictionary<Object, Object> map)
+        {
+            GameObject o = new(src.name) { layer = src.layer, tag = src.tag, hideFlags = src.hideFlags };
+            o.SetActive(src.activeSelf);
+            if (src.transform is RectTransform) o.UseRect();
+            o.transform.SetParent(parent, false);
+            o.transform.localPosition = src.transform.localPosition;
+            o.transform.localRotation = src.transform.localRotation;
+            o.transform.localScale = src.transform.localScale;
+            map[src] = o;
+            map[src.transform] = o.transform;
+            foreach (Component c in src.Components)
+            {
+                if (c is Transform) continue;
+                var copy = (Component)Activator.CreateInstance(c.GetType(), true);
+                copy.gameObject = o;
+                o.Components.Add(copy);
+                map[c] = copy;
+            }
+            foreach (Transform child in src.transform.Children) Copy(child.gameObject, o.transform, map);
+            return o;
+        }
+
+        /// <summary>Gives the value for the copy; false leaves the copy's own (fresh) value.</summary>
+        private static bool Copied(object value, Dictionary<Object, Object> map, out object copy)
+        {
+            copy = value;
+            if (value is Object o) { if (map.TryGetValue(o, out Object to)) copy = to; return true; }
+            if (value is Array a)
+            {
+                var n = (Array)a.Clone();
+                for (int i = 0; i < n.Length; i++) if (n.GetValue(i) is Object e && map.TryGetValue(e, out Object to)) n.SetValue(to, i);
+                copy = n;
+                return true;
+            }
+            if (value is IList l && value.GetType().IsGenericType)
+            {
+                var n = (IList)Activator.CreateInstance(value.GetType());
+                foreach (object e in l) n.Add(e is Object eo && map.TryGetValue(eo, out Object to) ? to : e);
+                copy = n;
+                return true;
+            }
+            return value is not IEnumerable || value is string;
+        }
         public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
     }
 
@@ -76,6 +152,8 @@ namespace UnityEngine
             Engine.Live.Add(this);
         }
 
+        /// <summary>Objects in the running world are in the one scene; loaded assets are in none.</summary>
+        public SceneManagement.Scene scene => new() { handle = Engine.Live.Contains(this) ? 1 : 0 };
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy => !destroyed && _activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
@@ -118,8 +196,10 @@ namespace UnityEngine
 
         public T GetComponent<T>() => Components.OfType<T>().FirstOrDefault();
         public Component GetComponent(Type type) => Components.FirstOrDefault(type.IsInstanceOfType);
-        public T GetComponentInChildren<T>() => transform.GetComponentInChildren<T>();
+        public T[] GetComponents<T>() => Components.OfType<T>().ToArray();
+        public T GetComponentInChildren<T>(bool includeInactive = false) => transform.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => transform.GetComponentsInChildren<T>(includeInactive);
+        public T GetComponentInParent<T>(bool includeInactive = false) => transform.GetComponentInParent<T>(includeInactive);
 
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
@@ -157,13 +237,14 @@ namespace UnityEngine
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public Component GetComponent(Type type) => gameObject.GetComponent(type);
         public T[] GetComponents<T>() => gameObject.Components.OfType<T>().ToArray();
-        public T GetComponentInChildren<T>() => GetComponentsInChildren<T>().FirstOrDefault();
+        public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) =>
             transform.SelfAndBelow(includeInactive).SelectMany(t => t.gameObject.Components.OfType<T>()).ToArray();
-        public T GetComponentInParent<T>()
+        public T GetComponentInParent<T>(bool includeInactive = false)
         {
             for (Transform t = transform; t != null; t = t.parent)
             {
+                if (!includeInactive && !t.gameObject.activeInHierarchy) continue;
                 T c = t.gameObject.GetComponent<T>();
                 if (c != null) return c;
             }
@@ -200,6 +281,25 @@ namespace UnityEngine
         internal bool awoken, started;
         public Coroutine StartCoroutine(System.Collections.IEnumerator routine) => Engine.StartCoroutine(this, routine);
         public void StopAllCoroutines() => Engine.StopCoroutines(this);
+
+        /// <summary>Calls the named method (no arguments) once the delay in seconds has passed.</summary>
+        public void Invoke(string methodName, float time) => StartCoroutine(Later(methodName, time));
+
+        private System.Collections.IEnumerator Later(string methodName, float time)
+        {
+            yield return new WaitForSeconds(time);
+            Engine.Send(this, methodName);
+        }
+    }
+
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+    public sealed class RequireComponent : Attribute
+    {
+        public Type m_Type0, m_Type1, m_Type2;
+        public RequireComponent(Type requiredComponent) => m_Type0 = requiredComponent;
+        public RequireComponent(Type requiredComponent, Type requiredComponent2) : this(requiredComponent) => m_Type1 = requiredComponent2;
+        public RequireComponent(Type requiredComponent, Type requiredComponent2, Type requiredComponent3)
+            : this(requiredComponent, requiredComponent2) => m_Type2 = requiredComponent3;
     }
 
     [AttributeUsage(AttributeTargets.Class)]

@@ -1,11 +1,12 @@
 // Stand-in for the engine's Transform and RectTransform: a real hierarchy of local position,
 // rotation and scale, with world values worked out through the parents.
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 
 namespace UnityEngine
 {
-    public class Transform : Component
+    public class Transform : Component, IEnumerable
     {
         internal readonly List<Transform> Children = new();
         private Transform _parent;
@@ -17,6 +18,16 @@ namespace UnityEngine
         public Transform root => _parent == null ? this : _parent.root;
         public int childCount => Children.Count;
         public Transform GetChild(int index) => Children[index];
+        public IEnumerator GetEnumerator() => Children.ToArray().GetEnumerator();
+
+        /// <summary>Finds a child by name, or by a path of names separated by '/'.</summary>
+        public Transform Find(string path)
+        {
+            Transform t = this;
+            foreach (string part in path.Split('/'))
+                if ((t = t.Children.FirstOrDefault(c => c.name == part)) == null) return null;
+            return t;
+        }
 
         public void SetParent(Transform p, bool worldPositionStays = true)
         {
@@ -74,6 +85,13 @@ namespace UnityEngine
         }
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
+        public Vector3 InverseTransformVector(Vector3 v)
+        {
+            Vector3 s = lossyScale, l = Quaternion.Inverse(rotation) * v;
+            return new Vector3(Div(l.x, s.x), Div(l.y, s.y), Div(l.z, s.z));
+        }
+        public void Rotate(Vector3 eulers) => localRotation *= Quaternion.Euler(eulers);
+        public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z));
 
         public bool IsChildOf(Transform p)
         {
@@ -107,5 +125,7 @@ namespace UnityEngine
         public Vector2 anchorMin { get; set; } = new Vector2(0.5f, 0.5f);
         public Vector2 anchorMax { get; set; } = new Vector2(0.5f, 0.5f);
         public Vector2 sizeDelta { get; set; } = new Vector2(100f, 100f);
+        public Vector2 offsetMin { get; set; }
+        public Vector2 offsetMax { get; set; }
     }
 }

@@ -25,6 +25,7 @@ namespace UnityEngine.UI
     public class Graphic : Behaviour
     {
         public bool raycastTarget { get; set; } = true;
+        public Color color { get; set; } = Color.white;
         public RectTransform rectTransform => gameObject.UseRect();
     }
 
@@ -36,6 +37,11 @@ namespace UnityEngine.UI
         public TextAnchor alignment { get; set; }
         public HorizontalWrapMode horizontalOverflow { get; set; }
         public VerticalWrapMode verticalOverflow { get; set; }
+    }
+
+    public class Image : Graphic
+    {
+        public Sprite sprite { get; set; }
     }
 
     public class Outline : Behaviour
