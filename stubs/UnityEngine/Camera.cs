@@ -2,6 +2,7 @@
 // systems and frustum tests. Cameras keep their settings and do the real view/projection math;
 // rendering only raises the pre-cull/post-render callbacks, nothing is drawn and no pixels are kept.
 using System.Collections.Generic;
+using System.Reflection;
 using System.Linq;
 
 namespace UnityEngine
@@ -105,10 +106,23 @@ namespace UnityEngine
         }
 
         /// <summary>One render pass: the pre-cull callbacks, then the post-render ones; nothing is drawn.</summary>
+        /// <summary>
+        /// Draws nothing, but runs what a render runs: pre-cull, post-render, then each enabled
+        /// script's OnRenderImage on this camera's object, from a blank frame to the target.
+        /// </summary>
         public void Render()
         {
             onPreCull?.Invoke(this);
             onPostRender?.Invoke(this);
+            RenderTexture frame = RenderTexture.GetTemporary(pixelWidth, pixelHeight, 24, RenderTextureFormat.Default);
+            foreach (MonoBehaviour b in GetComponents<MonoBehaviour>())
+            {
+                MethodInfo m = b.GetType().GetMethod("OnRenderImage", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic,
+                    null, new[] { typeof(RenderTexture), typeof(RenderTexture) }, null);
+                try { if (m != null && b.isActiveAndEnabled) m.Invoke(b, new object[] { frame, targetTexture }); }
+                catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
+            }
+            RenderTexture.ReleaseTemporary(frame);
         }
 
         /// <summary>Renders every enabled camera on an active object, once per frame.</summary>

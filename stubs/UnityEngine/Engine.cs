@@ -1,5 +1,6 @@
 // Stand-in for the engine's player loop, which the host drives: Engine.Tick runs one frame
-// (FixedUpdate steps, Start, Update, coroutines, LateUpdate, then the destroys that are due);
+// (FixedUpdate and physics steps, Start, Update, coroutines, LateUpdate, camera renders, then the
+// destroys that are due);
 // Engine.LoadScene unloads what was not kept with DontDestroyOnLoad. Also Time and Debug.
 using System;
 using System.Collections;
@@ -68,6 +69,7 @@ namespace UnityEngine
                 float dtWas = Time.deltaTime;
                 Time.deltaTime = fdt;
                 ForEach("FixedUpdate");
+                Physics.Simulate(fdt);
                 Resume(c => c.fixedStep);
                 Time.deltaTime = dtWas;
             }
@@ -76,6 +78,7 @@ namespace UnityEngine
             ForEach("Update");
             Resume(c => !c.fixedStep && c.waitingOn == null && c.lastFrame < Time.frameCount && Time.time >= c.resumeAt);
             ForEach("LateUpdate");
+            Camera.RenderAll();
             foreach (var (o, at) in Doomed.ToArray())
                 if (at <= Time.time) { Doomed.Remove((o, at)); Object.DestroyImmediate(o); }
         }

@@ -253,14 +253,27 @@ namespace UnityEngine
         private static readonly HashSet<(Collider, Collider)> Ignored = new();
 
         /// <summary>One fixed step: gravity into velocity, then velocity into position and rotation,
-        /// for every non-kinematic body on an active object.</summary>
+        /// for every non-kinematic body on an active object. The only contact is the ground: a body
+        /// moving down stops on top of a solid collider that its own lowest point passes.</summary>
         public static void Simulate(float step)
         {
             foreach (Rigidbody rb in Object.FindObjectsOfType<Rigidbody>())
             {
                 if (rb.isKinematic) continue;
                 if (rb.useGravity) rb.linearVelocity += gravity * step;
+                float drop = Mathf.Max(0f, -rb.linearVelocity.y * step);
                 rb.position += rb.linearVelocity * step;
+                Collider[] own = rb.GetComponentsInChildren<Collider>().Where(c => c.enabled && !c.isTrigger).ToArray();
+                Vector3 low = rb.position;
+                if (own.Length > 0) low.y = own.Min(c => c.bounds.min.y);
+                if (drop > 0f)
+                    foreach (RaycastHit hit in RaycastAll(low + Vector3.up * (drop + 0.05f), Vector3.down, drop + 0.05f, DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
+                        if (hit.collider.attachedRigidbody != rb && hit.point.y > low.y)
+                        {
+                            rb.position += Vector3.up * (hit.point.y - low.y);
+                            rb.linearVelocity = new Vector3(rb.linearVelocity.x, 0f, rb.linearVelocity.z);
+                            break;
+                        }
                 Vector3 w = rb.angularVelocity;
                 float speed = w.magnitude;
                 if (speed > 1e-6f) rb.rotation = Quaternion.AngleAxis(speed * step * Mathf.Rad2Deg, w / speed) * rb.rotation;

@@ -1,21 +1,26 @@
-using HarmonyLib;
+using Pridedex;
 using UnityEngine;
 
 namespace Pridedex.Tests;
 
-/// <summary>Applies the plug-in's Harmony patches once, as the plug-in's start does, and clears the scene.</summary>
+/// <summary>
+/// Loads the plug-in once per test run, the way BepInEx does (its component on a manager object kept
+/// across scene loads; Awake registers the events, starts the runtime object and patches the game),
+/// and starts each test on a new scene, as the game does for each level.
+/// </summary>
 internal static class Patched
 {
-    private static bool _done;
+    public static Plugin Plugin { get; private set; }
 
     public static void Fresh()
     {
-        if (!_done)
+        Engine.LoadScene();
+        if (Plugin == null)
         {
-            _done = true;
-            new Harmony("pelraria").PatchAll(typeof(SpawnPatch).Assembly);
+            var manager = new GameObject("BepInEx_Manager");
+            Object.DontDestroyOnLoad(manager);
+            Plugin = manager.AddComponent<Plugin>();
         }
-        Engine.Reset();
         Photon.Pun.PhotonNetwork.OfflineMode = true;
     }
 }

@@ -1,0 +1,96 @@
+// The host's part, and no more: loads the plug-in the way BepInEx does (creates the Plugin component,
+// whose Awake starts it), starts a single-player run at a level the way the game does (World.cs), then
+// ticks frames, pressing the keys given on the command line. It prints what the plug-in does: the
+// objects it creates and removes, the network events it sends, and whatever it logs.
+//
+//   dotnet run --project examples/Host -- [--level N] [--frames N] [--seed N] [--key FRAME:KEY[:FRAMES]]...
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using HarmonyLib;
+using Photon.Pun;
+using Pridedex;
+using UnityEngine;
+
+internal static class Program
+{
+    private static int Main(string[] args)
+    {
+        int level = 1, frames = 1800, seed = 1;
+        var keys = new List<(int At, InputKey Key, int Hold)>();
+        for (int i = 0; i + 1 < args.Length; i += 2)
+        {
+            string value = args[i + 1];
+            switch (args[i])
+            {
+                case "--level": level = int.Parse(value); break;
+                case "--frames": frames = int.Parse(value); break;
+                case "--seed": seed = int.Parse(value); break;
+                case "--key":
+                    string[] p = value.Split(':');
+                    keys.Add((int.Parse(p[0]), Enum.Parse<InputKey>(p[1], true), p.Length > 2 ? int.Parse(p[2]) : 1));
+                    break;
+                default:
+                    Console.WriteLine("usage: Host [--level N] [--frames N] [--seed N] [--key FRAME:KEY[:FRAMES]]...  (keys: "
+                        + string.Join(", ", Enum.GetNames<InputKey>()) + ")");
+                    return 2;
+            }
+        }
+        UnityEngine.Random.InitState(seed);
+
+        // BepInEx creates the plug-in's component on its manager object, kept across scene loads;
+        // the plug-in's Awake does the rest.
+        var manager = new GameObject("BepInEx_Manager");
+        UnityEngine.Object.DontDestroyOnLoad(manager);
+        manager.AddComponent<Plugin>();
+        Console.WriteLine("loaded " + Plugin.Name + " " + Plugin.Version + "; patched: " +
+            string.Join(", ", Harmony.GetAllPatchedMethods().Select(m => m.DeclaringType.Name + "." + m.Name).OrderBy(n => n)));
+
+        World.StartRun(level);
+        Console.WriteLine($"run started at level {level} (seed {seed}); enemies picked: " +
+            string.Join(", ", EnemyDirector.instance.enemyListCurrent.Select(s => s.name)));
+
+        var shown = new HashSet<GameObject>();
+        for (int f = 0; f < frames; f++)
+        {
+            SemiFunc.Pressed.Clear();
+            SemiFunc.Held.Clear();
+            foreach (var (at, key, hold) in keys)
+            {
+                if (f == at) SemiFunc.Pressed.Add(key);
+                if (f >= at && f < at + hold) SemiFunc.Held.Add(key);
+            }
+            int sent = PhotonNetwork.Sent.Count;
+            Engine.Tick(1f / 60f);
+            Report(f, shown, sent);
+        }
+        PlayerAvatar me = SemiFunc.PlayerAvatarLocal();
+        Console.WriteLine($"after {frames} frames ({Time.time:0.0} s): local player at {me.transform.position}, health {me.playerHealth.health}");
+        return 0;
+    }
+
+    /// <summary>Prints the plug-in's objects (named sch_...) that came or went, and the events it sent this frame.</summary>
+    private static void Report(int frame, HashSet<GameObject> shown, int sent)
+    {
+        var now = UnityEngine.Object.FindObjectsOfType<Transform>(true).Select(t => t.gameObject)
+            .Where(g => g.name.StartsWith("sch") || g.name.StartsWith("Enemy - ") || g.name.StartsWith("Valuable Loop")).ToHashSet();
+        foreach (GameObject g in now.Except(shown)) Console.WriteLine($"[{frame}] + {Path(g)} at {g.transform.position}");
+        foreach (GameObject g in shown.Except(now)) Console.WriteLine($"[{frame}] - {g.name}");
+        shown.Clear();
+        shown.UnionWith(now);
+        foreach (var (code, content, receivers) in PhotonNetwork.Sent.Skip(sent))
+            Console.WriteLine($"[{frame}] event {code} to {receivers}: {Show(content)}");
+    }
+
+    private static string Path(GameObject g) => g.transform.parent == null ? g.name : Path(g.transform.parent.gameObject) + "/" + g.name;
+
+    private static string Show(object o) => o switch
+    {
+        null => "null",
+        string s => s,
+        object[] a => "[" + string.Join(", ", a.Select(Show)) + "]",
+        ICollection c => c.GetType().GetElementType()?.Name + "[" + c.Count + "]",
+        _ => o.ToString(),
+    };
+}
