@@ -204,7 +204,15 @@ namespace UnityEngine
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
             GameObject o = new(type.ToString());
-            o.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = type.ToString() };
+            // The mesh has no vertices, only the bounds of the engine's primitive of that shape.
+            Vector3 size = type switch
+            {
+                PrimitiveType.Capsule or PrimitiveType.Cylinder => new Vector3(1f, 2f, 1f),
+                PrimitiveType.Quad => new Vector3(1f, 1f, 0f),
+                PrimitiveType.Plane => new Vector3(10f, 0f, 10f),
+                _ => Vector3.one,
+            };
+            o.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = type.ToString(), bounds = new Bounds(Vector3.zero, size) };
             o.AddComponent<MeshRenderer>();
             switch (type)
             {
