@@ -13,21 +13,27 @@ internal static class World
     private const float Room = 12f, Height = 4f, Door = 2f;
     public const int Rooms = 3;
 
+    /// <summary>Starts the run (once; its managers are kept) and a new level of it after levelsCompleted levels.</summary>
     public static void StartRun(int levelsCompleted)
     {
-        var run = Keep<RunManager>("Run Manager");
-        run.levelsCompleted = levelsCompleted;
-        Keep<AudioManager>("Audio Manager");
-        var director = Keep<EnemyDirector>("Enemy Director");
-        for (int d = 0; d < 3; d++)
+        if (RunManager.instance == null)
         {
-            var setup = ScriptableObject.CreateInstance<EnemySetup>();
-            setup.name = "Enemy - Stock " + (d + 1);
-            setup.spawnObjects = new List<PrefabRef> { new PrefabRef { Prefab = StockEnemy(setup.name) } };
-            new[] { director.enemiesDifficulty1, director.enemiesDifficulty2, director.enemiesDifficulty3 }[d].Add(setup);
+            Keep<RunManager>("Run Manager");
+            Keep<AudioManager>("Audio Manager");
+            var enemyDirector = Keep<EnemyDirector>("Enemy Director");
+            for (int d = 0; d < 3; d++)
+            {
+                var setup = ScriptableObject.CreateInstance<EnemySetup>();
+                setup.name = "Enemy - Stock " + (d + 1);
+                setup.spawnObjects = new List<PrefabRef> { new PrefabRef { Prefab = StockEnemy(setup.name) } };
+                new[] { enemyDirector.enemiesDifficulty1, enemyDirector.enemiesDifficulty2, enemyDirector.enemiesDifficulty3 }[d].Add(setup);
+            }
+            Valuables.AllValuables.Add(new PrefabRef { Prefab = Vase() });
         }
-        var vase = new PrefabRef { Prefab = Vase() };
-        Valuables.AllValuables.Add(vase);
+        RunManager run = RunManager.instance;
+        run.levelsCompleted = levelsCompleted;
+        EnemyDirector director = EnemyDirector.instance;
+        PrefabRef vase = Valuables.AllValuables[0];
 
         // A new level: the game director, the level itself, then generation.
         var game = new GameObject("Game Director").AddComponent<GameDirector>();
@@ -43,6 +49,7 @@ internal static class World
         generator.Generated = true;
 
         director.AmountSetup();
+        director.enemiesSpawned.Clear();
         foreach (EnemySetup setup in director.enemyListCurrent)
             foreach (EnemyParent e in Enemies.SpawnEnemy(setup, new Vector3((Rooms - 1) * Room, 0f, 3f), Quaternion.identity))
                 director.enemiesSpawned.Add(e);
@@ -182,6 +189,13 @@ internal static class World
         var grabber = new GameObject("Grabber");
         grabber.transform.SetParent(avatarGo.transform, false);
         avatar.physGrabber = grabber.AddComponent<PhysGrabber>();
+        var tumble = new GameObject("Player Tumble");
+        tumble.SetActive(false);
+        tumble.AddComponent<SphereCollider>().radius = 0.3f;
+        tumble.AddComponent<Rigidbody>().isKinematic = true;
+        tumble.AddComponent<PhysGrabObject>().isPlayer = true;
+        avatar.tumble = tumble.AddComponent<PlayerTumble>();
+        avatar.tumble.playerAvatar = avatar;
 
         var body = new GameObject("Player Controller");
         body.SetActive(false);
@@ -214,6 +228,7 @@ internal static class World
         avatar.localCamera = eye.AddComponent<PlayerLocalCamera>();
 
         avatarGo.SetActive(true);
+        tumble.SetActive(true);
         body.SetActive(true);
         rig.SetActive(true);
         return camera;

@@ -768,6 +768,8 @@ internal class EntityAI : MonoBehaviour
     private void ClimbIn(EntityDirector.SiteInfo site)
     {
         HoldScripted();
+        // The hold ends 2.635 s in: the victim stops tumbling and drops inside, once.
+        if (Target != null && !_victimCaptured && StateTime >= 2.635f) { _victimCaptured = true; Dir.HostCapture(Target); }
         // t reaches 1 after 3.1 s. The path depends on _seqStart, which ApplyState set at entry.
         float t = Mathf.Clamp01(StateTime / ClimbInTime);
         // the path is built from where the climb STARTED

@@ -47,6 +47,9 @@ public class PlayerAvatar : MonoBehaviour
 
     private void Update()
     {
+        // The local avatar stands where the local controller is.
+        if (isLocal && PlayerController.instance != null)
+            transform.SetPositionAndRotation(PlayerController.instance.transform.position, PlayerController.instance.transform.rotation);
         if (fallDamageResetTimer <= 0f) return;
         fallDamageResetTimer -= Time.deltaTime;
         if (isLocal && PlayerController.instance != null && PlayerController.instance.CollisionController != null)
@@ -165,6 +168,19 @@ public class PlayerTumble : MonoBehaviour
         if (isTumbling && place && playerAvatar != null) transform.position = playerAvatar.transform.position;
         this.isTumbling = isTumbling;
         if (playerAvatar != null) playerAvatar.isTumbling = isTumbling;
+    }
+
+    /// <summary>
+    /// The body rides 0.3 above the player's feet until a tumble starts; while tumbling it moves on
+    /// its own and the local player's controller rides with it.
+    /// </summary>
+    private void FixedUpdate()
+    {
+        if (rb == null || playerAvatar == null) return;
+        rb.isKinematic = !isTumbling;
+        if (!isTumbling) rb.position = playerAvatar.transform.position + Vector3.up * 0.3f;
+        else if (playerAvatar.isLocal && PlayerController.instance != null)
+            PlayerController.instance.transform.position = PlayerController.instance.rb.position = rb.position + Vector3.down * 0.3f;
     }
 
     public void TumbleOverrideTime(float time) => tumbleOverrideTimer = Mathf.Max(tumbleOverrideTimer, time);

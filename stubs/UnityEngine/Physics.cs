@@ -254,7 +254,8 @@ namespace UnityEngine
 
         /// <summary>One fixed step: gravity into velocity, then velocity into position and rotation,
         /// for every non-kinematic body on an active object. The only contact is the ground: a body
-        /// moving down stops on top of a solid collider that its own lowest point passes.</summary>
+        /// moving down stops on top of a static solid collider (one without a rigidbody) that its own
+        /// lowest point passes, or is up to 1 m inside of (the push out of a contact).</summary>
         public static void Simulate(float step)
         {
             foreach (Rigidbody rb in Object.FindObjectsOfType<Rigidbody>())
@@ -267,8 +268,8 @@ namespace UnityEngine
                 Vector3 low = rb.position;
                 if (own.Length > 0) low.y = own.Min(c => c.bounds.min.y);
                 if (drop > 0f)
-                    foreach (RaycastHit hit in RaycastAll(low + Vector3.up * (drop + 0.05f), Vector3.down, drop + 0.05f, DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
-                        if (hit.collider.attachedRigidbody != rb && hit.point.y > low.y)
+                    foreach (RaycastHit hit in RaycastAll(low + Vector3.up * (drop + 1f), Vector3.down, drop + 1f, DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
+                        if (hit.collider.attachedRigidbody == null && hit.point.y > low.y)
                         {
                             rb.position += Vector3.up * (hit.point.y - low.y);
                             rb.linearVelocity = new Vector3(rb.linearVelocity.x, 0f, rb.linearVelocity.z);
