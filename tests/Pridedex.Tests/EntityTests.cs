@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
 using Photon.Pun;
 using Pridedex.Entity;
 using UnityEngine;
@@ -49,5 +51,41 @@ public class EntityTests
         Assert.Equal(new[] { BState.Lurk, BState.ClimbOut, BState.Stalk, BState.Grab, BState.Carry, BState.ClimbIn, BState.Guard }, states);
         Assert.True(director.InDimension(SemiFunc.PlayerAvatarLocal().transform.position));
         Assert.True(director.AnyPlayerInDimension);
+    }
+
+    private static EntityPainting Original() =>
+        Object.FindObjectsOfType<EntityPainting>().Single(p => p.CanvasMat.mainTexture == EntityAssets.Painting);
+
+    /// <summary>The engine's collision message: a grabbable object hits the painting's hitbox.</summary>
+    private static void Hit(EntityPainting painting, float speed)
+    {
+        Collider thing = Object.FindObjectsOfType<PhysGrabObject>().First(p => p.GetComponent<ValuableObject>() != null).GetComponent<Collider>();
+        PaintingHitRelay relay = painting.Hitbox.GetComponent<PaintingHitRelay>();
+        typeof(PaintingHitRelay).GetMethod("OnCollisionEnter", BindingFlags.Instance | BindingFlags.NonPublic)
+            .Invoke(relay, new object[] { new Collision(thing, Vector3.forward * speed) });
+    }
+
+    [Fact]
+    public void OnlyAHardHitOnTheClosedOriginalMovesItAndTheCreatureWithIt()
+    {
+        LevelWithCreature();
+        Run(4f);
+        EntityPainting original = Original();
+        EntityPainting other = Object.FindObjectsOfType<EntityPainting>().First(p => p != original);
+
+        Hit(other, 5f);
+        Hit(original, 2f);
+        Assert.Same(original, Original());
+
+        Hit(original, 3f);
+        EntityPainting moved = Original();
+        Assert.NotSame(original, moved);
+        Assert.Equal(moved.BaseCenter, EntityDirector.Instance.Site.A);
+        Run(0.5f);
+        Assert.True(EntityDirector.Instance.InDimension(EntityAI.Current.transform.position));
+
+        // A second hit within 3 s is ignored.
+        Hit(moved, 3f);
+        Assert.Same(moved, Original());
     }
 }
