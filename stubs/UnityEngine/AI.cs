@@ -113,13 +113,6 @@ namespace UnityEngine.AI
         public Vector3 velocity { get; set; }
 
         public bool isOnNavMesh => isActiveAndEnabled;
-        public float remainingDistance => _hasPath ? Vector3.Distance(transform.position, _destination) : 0f;
-
-        public Vector3 destination
-        {
-            get => _hasPath ? _destination : transform.position;
-            set => SetDestination(value);
-        }
 
         /// <summary>False, leaving the path as it was, when the agent is not on the navmesh.</summary>
         public bool SetDestination(Vector3 target)
@@ -130,16 +123,11 @@ namespace UnityEngine.AI
             return true;
         }
 
-        public void ResetPath()
-        {
-            _hasPath = false;
-            velocity = Vector3.zero;
-        }
-
         public bool Warp(Vector3 newPosition)
         {
             transform.position = newPosition;
-            ResetPath();
+            _hasPath = false;
+            velocity = Vector3.zero;
             return true;
         }
 

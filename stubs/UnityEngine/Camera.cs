@@ -2,7 +2,6 @@
 // systems and frustum tests. Cameras keep their settings and do the real view/projection math;
 // rendering only raises the pre-cull/post-render callbacks, nothing is drawn and no pixels are kept.
 using System.Collections.Generic;
-using System.Reflection;
 using System.Linq;
 
 namespace UnityEngine
@@ -116,12 +115,7 @@ namespace UnityEngine
             onPostRender?.Invoke(this);
             RenderTexture frame = RenderTexture.GetTemporary(pixelWidth, pixelHeight, 24, RenderTextureFormat.Default);
             foreach (MonoBehaviour b in GetComponents<MonoBehaviour>())
-            {
-                MethodInfo m = b.GetType().GetMethod("OnRenderImage", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic,
-                    null, new[] { typeof(RenderTexture), typeof(RenderTexture) }, null);
-                try { if (m != null && b.isActiveAndEnabled) m.Invoke(b, new object[] { frame, targetTexture }); }
-                catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
-            }
+                if (b.isActiveAndEnabled) Engine.Send(b, "OnRenderImage", frame, targetTexture);
             RenderTexture.ReleaseTemporary(frame);
         }
 

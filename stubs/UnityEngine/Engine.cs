@@ -115,19 +115,21 @@ namespace UnityEngine
             foreach (MonoBehaviour b in Ordered()) if (b.started && b.isActiveAndEnabled) Send(b, message);
         }
 
-        internal static void Send(MonoBehaviour b, string message)
+        /// <summary>Calls the named message (taking as many parameters as args holds), if the behaviour has one.</summary>
+        internal static void Send(MonoBehaviour b, string message, params object[] args)
         {
             Type type = b.GetType();
             if (!Messages.TryGetValue((type, message), out MethodInfo m))
             {
                 for (Type t = type; m == null && t != null && t != typeof(MonoBehaviour); t = t.BaseType)
-                    m = t.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
+                    m = t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
+                        .FirstOrDefault(x => x.Name == message && x.GetParameters().Length == args.Length);
                 Messages[(type, message)] = m;
             }
             if (m == null || b.destroyed) return;
             try
             {
-                object r = m.Invoke(b, null);
+                object r = m.Invoke(b, args);
                 if (r is IEnumerator e) StartCoroutine(b, e);
             }
             catch (TargetInvocationException ex) { Debug.LogException(ex.InnerException); }

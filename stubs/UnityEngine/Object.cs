@@ -62,9 +62,9 @@ namespace UnityEngine
 
         /// <summary>
         /// Copies a whole hierarchy the way the engine does: every component's fields are copied,
-        /// references into the copied hierarchy point at the copies, lists and arrays are copied, [NonSerialized]
-        /// fields keep the copy's own value, and
-        /// the copies wake once the whole hierarchy stands (only if they are active).
+        /// references into the copied hierarchy point at the copies, lists and arrays are copied,
+        /// [NonSerialized] fields keep the copy's own value, and the copies wake once the whole
+        /// hierarchy stands (only if they are active).
         /// </summary>
         public static GameObject Instantiate(GameObject original, Transform parent)
         {
@@ -97,8 +97,7 @@ namespace UnityEngine
             {
                 if (c is Transform) continue;
                 var copy = (Component)Activator.CreateInstance(c.GetType(), true);
-                copy.gameObject = o;
-                o.Components.Add(copy);
+                o.Attach(copy);
                 map[c] = copy;
             }
             foreach (Transform child in src.transform.Children) Copy(child.gameObject, o.transform, map);
@@ -165,7 +164,7 @@ namespace UnityEngine
             if (was != activeInHierarchy) Engine.ActiveChanged(this, !was);
         }
 
-        private void Attach(Component c)
+        internal void Attach(Component c)
         {
             c.gameObject = this;
             Components.Add(c);

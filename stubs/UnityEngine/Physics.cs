@@ -264,20 +264,20 @@ namespace UnityEngine
                 if (rb.useGravity) rb.linearVelocity += gravity * step;
                 float drop = Mathf.Max(0f, -rb.linearVelocity.y * step);
                 rb.position += rb.linearVelocity * step;
-                Collider[] own = rb.GetComponentsInChildren<Collider>().Where(c => c.enabled && !c.isTrigger).ToArray();
-                Vector3 low = rb.position;
-                if (own.Length > 0) low.y = own.Min(c => c.bounds.min.y);
-                if (drop > 0f)
-                    foreach (RaycastHit hit in RaycastAll(low + Vector3.up * (drop + 1f), Vector3.down, drop + 1f, DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
-                        if (hit.collider.attachedRigidbody == null && hit.point.y > low.y)
-                        {
-                            rb.position += Vector3.up * (hit.point.y - low.y);
-                            rb.linearVelocity = new Vector3(rb.linearVelocity.x, 0f, rb.linearVelocity.z);
-                            break;
-                        }
                 Vector3 w = rb.angularVelocity;
                 float speed = w.magnitude;
                 if (speed > 1e-6f) rb.rotation = Quaternion.AngleAxis(speed * step * Mathf.Rad2Deg, w / speed) * rb.rotation;
+                if (drop <= 0f) continue;
+                Collider[] own = rb.GetComponentsInChildren<Collider>().Where(c => c.enabled && !c.isTrigger).ToArray();
+                Vector3 low = rb.position;
+                if (own.Length > 0) low.y = own.Min(c => c.bounds.min.y);
+                foreach (RaycastHit hit in RaycastAll(low + Vector3.up * (drop + 1f), Vector3.down, drop + 1f, DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
+                    if (hit.collider.attachedRigidbody == null && hit.point.y > low.y)
+                    {
+                        rb.position += Vector3.up * (hit.point.y - low.y);
+                        rb.linearVelocity = new Vector3(rb.linearVelocity.x, 0f, rb.linearVelocity.z);
+                        break;
+                    }
             }
         }
 
