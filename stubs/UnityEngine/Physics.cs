@@ -123,7 +123,22 @@ namespace UnityEngine
         private Vector3 _com;
         private bool _customCom;
 
-        public Vector3 position { get => transform.position; set => transform.position = value; }
+        private Vector3 _position, _seen;
+        private bool _placed;
+
+        /// <summary>The body's own position, as in the engine: writing it moves the transform too, while a
+        /// move of the transform reaches the body at the next physics step, so moving both moves once.</summary>
+        public Vector3 position
+        {
+            get => _placed ? _position : transform.position;
+            set { _placed = true; _position = value; transform.position = _seen = value; }
+        }
+
+        /// <summary>The step's first act: a transform moved since the body last saw it carries the body along.</summary>
+        internal void SyncTransform()
+        {
+            if (_placed && transform.position != _seen) position = transform.position;
+        }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
         public Vector3 linearVelocity { get; set; }
         /// <summary>Radians per second about the vector's axis.</summary>
@@ -252,33 +267,57 @@ namespace UnityEngine
         /// <summary>Collider pairs that are not to collide with each other (both orders).</summary>
         private static readonly HashSet<(Collider, Collider)> Ignored = new();
 
-        /// <summary>One fixed step: gravity into velocity, then velocity into position and rotation,
-        /// for every non-kinematic body on an active object. The only contact is the ground: a body
-        /// moving down stops on top of a static solid collider (one without a rigidbody) that its own
-        /// lowest point passes, or is up to 1 m inside of (the push out of a contact).</summary>
+        /// <summary>One fixed step: moved transforms reach their bodies, then gravity into velocity, then velocity into position and rotation,
+        /// for every non-kinematic body on an active object. Contacts are with static solid colliders
+        /// (ones without a rigidbody) that the body's own colliders are not told to ignore: a wall
+        /// stops the sideways move at its face, and a body moving down stops on top of ground that its
+        /// own lowest point passes, or is up to 1 m inside of (the push out of a contact).</summary>
         public static void Simulate(float step)
         {
-            foreach (Rigidbody rb in Object.FindObjectsOfType<Rigidbody>())
+            Rigidbody[] bodies = Object.FindObjectsOfType<Rigidbody>();
+            foreach (Rigidbody rb in bodies) rb.SyncTransform();
+            foreach (Rigidbody rb in bodies)
             {
                 if (rb.isKinematic) continue;
                 if (rb.useGravity) rb.linearVelocity += gravity * step;
+                Collider[] own = rb.GetComponentsInChildren<Collider>().Where(c => c.enabled && !c.isTrigger).ToArray();
                 float drop = Mathf.Max(0f, -rb.linearVelocity.y * step);
-                rb.position += rb.linearVelocity * step;
+                Vector3 move = rb.linearVelocity * step, flat = new(move.x, 0f, move.z);
+                if (own.Length > 0 && flat.sqrMagnitude > 1e-10f && WallAhead(own, flat, out RaycastHit wall))
+                {
+                    move -= flat - flat.normalized * Mathf.Max(0f, wall.distance - 0.01f);
+                    rb.linearVelocity -= wall.normal * Vector3.Dot(rb.linearVelocity, wall.normal);
+                }
+                rb.position += move;
                 Vector3 w = rb.angularVelocity;
                 float speed = w.magnitude;
                 if (speed > 1e-6f) rb.rotation = Quaternion.AngleAxis(speed * step * Mathf.Rad2Deg, w / speed) * rb.rotation;
                 if (drop <= 0f) continue;
-                Collider[] own = rb.GetComponentsInChildren<Collider>().Where(c => c.enabled && !c.isTrigger).ToArray();
                 Vector3 low = rb.position;
                 if (own.Length > 0) low.y = own.Min(c => c.bounds.min.y);
                 foreach (RaycastHit hit in RaycastAll(low + Vector3.up * (drop + 1f), Vector3.down, drop + 1f, DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
-                    if (hit.collider.attachedRigidbody == null && hit.point.y > low.y)
+                    if (Solid(own, hit.collider) && hit.point.y > low.y)
                     {
                         rb.position += Vector3.up * (hit.point.y - low.y);
                         rb.linearVelocity = new Vector3(rb.linearVelocity.x, 0f, rb.linearVelocity.z);
                         break;
                     }
             }
+        }
+
+        /// <summary>A static collider that none of the body's own colliders ignores.</summary>
+        private static bool Solid(Collider[] own, Collider c) => c.attachedRigidbody == null && !own.Any(o => Ignored.Contains((o, c)));
+
+        /// <summary>The nearest wall (a face that is not ground) that the body's box, swept as a sphere as
+        /// wide as its narrower side, meets along the sideways move.</summary>
+        private static bool WallAhead(Collider[] own, Vector3 flat, out RaycastHit wall)
+        {
+            Bounds b = own[0].bounds;
+            foreach (Collider c in own) b.Encapsulate(c.bounds);
+            foreach (RaycastHit hit in Cast(b.center, Mathf.Min(b.extents.x, b.extents.z), flat, flat.magnitude, DefaultRaycastLayers, QueryTriggerInteraction.Ignore, false))
+                if (Mathf.Abs(hit.normal.y) < 0.5f && Solid(own, hit.collider)) { wall = hit; return true; }
+            wall = default;
+            return false;
         }
 
         public static void IgnoreCollision(Collider a, Collider b, bool ignore = true)

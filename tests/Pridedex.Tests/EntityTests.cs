@@ -30,8 +30,20 @@ public class EntityTests
         }
     }
 
+    /// <summary>Runs until the creature reaches the state, and gives the states it went through.</summary>
+    private static List<BState> RunUntil(BState state, float seconds = 30f)
+    {
+        var states = new List<BState> { EntityAI.Current.State };
+        for (int f = 0; f < seconds * 60f && states[^1] != state; f++)
+        {
+            Engine.Tick(1f / 60f);
+            if (states[^1] != EntityAI.Current.State) states.Add(EntityAI.Current.State);
+        }
+        return states;
+    }
+
     [Fact]
-    public void CreatureLuresAPlayerAtItsPaintingAndCarriesThemIntoItsDimension()
+    public void CreatureCarriesAPlayerAtItsPaintingIntoItsDimensionAndThePlayerWalksBackOut()
     {
         EntityDirector director = LevelWithCreature();
         int sent = PhotonNetwork.Sent.Count;
@@ -45,12 +57,24 @@ public class EntityTests
         EntityDirector.SiteInfo site = director.Site;
         PlayerController pc = PlayerController.instance;
         pc.transform.position = pc.rb.position = new Vector3(site.A.x, 0f, site.A.z) - site.Dir * 1.5f;
-        var states = new List<BState>();
-        Run(30f, _ => { if (states.Count == 0 || states[^1] != EntityAI.Current.State) states.Add(EntityAI.Current.State); });
+        Assert.Equal(new[] { BState.Lurk, BState.ClimbOut, BState.Stalk, BState.Grab, BState.Carry, BState.ClimbIn, BState.Guard, BState.Throw }, RunUntil(BState.Throw));
+        PlayerAvatar me = SemiFunc.PlayerAvatarLocal();
+        Assert.True(director.InDimension(me.transform.position));
 
-        Assert.Equal(new[] { BState.Lurk, BState.ClimbOut, BState.Stalk, BState.Grab, BState.Carry, BState.ClimbIn, BState.Guard }, states);
-        Assert.True(director.InDimension(SemiFunc.PlayerAvatarLocal().transform.position));
-        Assert.True(director.AnyPlayerInDimension);
+        // The player steps away during the throw's wind-up, so it misses, and walks out through the open frame.
+        pc.transform.position += site.Dir * 1.5f;
+        Run(0.5f);
+        Assert.False(me.isTumbling);
+        pc.transform.position = site.ExitInside + site.Dir * 0.5f;
+        sent = PhotonNetwork.Sent.Count;
+        SemiFunc.Held.Add(InputKey.Forward);
+        Run(1f);
+        SemiFunc.Held.Clear();
+        Assert.False(director.InDimension(me.transform.position));
+        Assert.True(Vector3.Distance(me.transform.position, site.A) < 2f);
+        Assert.Contains(PhotonNetwork.Sent.GetRange(sent, PhotonNetwork.Sent.Count - sent), e => e.Content is object[] d && d[0] is "sch_p");
+        Run(3f);
+        Assert.Equal(BState.Lurk, EntityAI.Current.State);
     }
 
     private static EntityPainting Original() =>
