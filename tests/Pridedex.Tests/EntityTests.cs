@@ -42,6 +42,16 @@ public class EntityTests
         return states;
     }
 
+    /// <summary>Stands the local player in front of the original painting, 1.5 m out.</summary>
+    private static void StandAtPainting(EntityDirector director)
+    {
+        PlayerController pc = PlayerController.instance;
+        pc.transform.position = pc.rb.position = new Vector3(director.Site.A.x, 0f, director.Site.A.z) - director.Site.Dir * 1.5f;
+    }
+
+    private static List<object[]> SentSince(int sent) =>
+        PhotonNetwork.Sent.Skip(sent).Select(e => e.Content as object[]).Where(d => d != null).ToList();
+
     [Fact]
     public void CreatureCarriesAPlayerAtItsPaintingIntoItsDimensionAndThePlayerWalksBackOut()
     {
@@ -56,7 +66,7 @@ public class EntityTests
         // The local player stands in front of the original painting; after the level's cooldown it climbs out.
         EntityDirector.SiteInfo site = director.Site;
         PlayerController pc = PlayerController.instance;
-        pc.transform.position = pc.rb.position = new Vector3(site.A.x, 0f, site.A.z) - site.Dir * 1.5f;
+        StandAtPainting(director);
         Assert.Equal(new[] { BState.Lurk, BState.ClimbOut, BState.Stalk, BState.Grab, BState.Carry, BState.ClimbIn, BState.Guard, BState.Throw }, RunUntil(BState.Throw));
         PlayerAvatar me = SemiFunc.PlayerAvatarLocal();
         Assert.True(director.InDimension(me.transform.position));
@@ -111,5 +121,74 @@ public class EntityTests
         // A second hit within 3 s is ignored.
         Hit(moved, 3f);
         Assert.Same(moved, Original());
+    }
+
+    [Fact]
+    public void ADoomedPlayerIsPunishedAndSlammedWhileTheFrameStaysShut()
+    {
+        EntityDirector director = LevelWithCreature();
+        Run(4f);
+        PlayerAvatar me = SemiFunc.PlayerAvatarLocal();
+        director.HostCapture(me);
+        Run(0.1f);
+        Assert.True(director.InDimension(me.transform.position));
+        // Deep inside, out of the guard's reach; looking at the creature fills the doom bar in 60 s.
+        PlayerController.instance.transform.position += director.Site.Dir * 6f;
+        Assert.Equal(BState.Guard, RunUntil(BState.Guard, 1f)[^1]);
+        int sent = PhotonNetwork.Sent.Count;
+        Assert.Equal(BState.Punish, RunUntil(BState.Punish, 62f)[^1]);
+        Assert.Equal(new[] { BState.Punish, BState.Slam }, RunUntil(BState.Slam, 10f));
+        Run(1.6f);
+        Assert.Equal(65, me.playerHealth.health);
+        Assert.True(me.isTumbling);
+        List<object[]> events = SentSince(sent);
+        Assert.Contains(events, d => d.Length == 2 && (byte)d[0] == 6);
+        Assert.Contains(events, d => d.Length == 2 && (byte)d[0] == 2 && (float)d[1] == 0f);
+    }
+
+    [Fact]
+    public void AStunnedCreatureDropsItsVictimGetsUpAndWalksBackIntoItsPainting()
+    {
+        EntityDirector director = LevelWithCreature();
+        Run(4f);
+        StandAtPainting(director);
+        RunUntil(BState.Carry);
+        EntityAI.Current.Enemy.StateStunned.stunTimer = 1f;
+        Assert.Equal(new[] { BState.Carry, BState.Stunned, BState.GetUp, BState.Return, BState.ClimbIn, BState.Lurk }, RunUntil(BState.Lurk));
+        Assert.Null(EntityAI.Current.Target);
+        Assert.False(director.AnyPlayerInDimension);
+    }
+
+    [Fact]
+    public void TheCreatureSprintsAtAVictimWhoWatchesItAndGoesHomeWhenTheyAreGone()
+    {
+        EntityDirector director = LevelWithCreature();
+        Run(4f);
+        StandAtPainting(director);
+        RunUntil(BState.Stalk);
+        // Backing off to 9 m and turning to watch it: the creature sprints while still far off.
+        PlayerController.instance.transform.position -= director.Site.Dir * 7.5f;
+        CameraAim.Instance.SetPlayerAim(Quaternion.LookRotation(director.Site.Dir), true);
+        Assert.Equal(BState.Sprint, RunUntil(BState.Sprint, 1.5f)[^1]);
+        Assert.True(Vector3.Distance(EntityAI.Current.transform.position, SemiFunc.PlayerAvatarLocal().transform.position) > 4f);
+        SemiFunc.PlayerAvatarLocal().isDisabled = true;
+        Assert.Equal(new[] { BState.Sprint, BState.Return, BState.ClimbIn, BState.Lurk }, RunUntil(BState.Lurk));
+    }
+
+    [Fact]
+    public void AKilledCreatureDespawnsAndRespawnsBehindANewOriginal()
+    {
+        EntityDirector director = LevelWithCreature();
+        Run(4f);
+        EntityPainting original = Original();
+        EntityAI.Current.Enemy.Health.Hurt(1000, Vector3.forward);
+        Assert.Equal(BState.Dead, EntityAI.Current.State);
+        Run(3.5f);
+        Assert.False(EntityAI.Current.Parent.Spawned);
+        Assert.Equal(BState.Lurk, EntityAI.Current.State);
+        Run(61f);
+        Assert.True(EntityAI.Current.Parent.Spawned);
+        Assert.NotSame(original, Original());
+        Assert.True(director.InDimension(EntityAI.Current.transform.position));
     }
 }
