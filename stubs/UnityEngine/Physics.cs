@@ -267,8 +267,8 @@ namespace UnityEngine
         /// <summary>Collider pairs that are not to collide with each other (both orders).</summary>
         private static readonly HashSet<(Collider, Collider)> Ignored = new();
 
-        /// <summary>One fixed step: moved transforms reach their bodies, then gravity into velocity, then velocity into position and rotation,
-        /// for every non-kinematic body on an active object. Contacts are with static solid colliders
+        /// <summary>One fixed step: moved transforms reach their bodies, then gravity into velocity, then
+        /// velocity into position and rotation, for every non-kinematic body on an active object. Contacts are with static solid colliders
         /// (ones without a rigidbody) that the body's own colliders are not told to ignore: a wall
         /// stops the sideways move at its face, and a body moving down stops on top of ground that its
         /// own lowest point passes, or is up to 1 m inside of (the push out of a contact).</summary>

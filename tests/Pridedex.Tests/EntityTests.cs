@@ -61,7 +61,7 @@ public class EntityTests
         Assert.True(Object.FindObjectsOfType<EntityPainting>().Length >= 2);
         Assert.NotNull(EntityDimension.Instance);
         Assert.Equal(BState.Lurk, EntityAI.Current.State);
-        Assert.Contains(PhotonNetwork.Sent.GetRange(sent, PhotonNetwork.Sent.Count - sent), e => e.Content is object[] d && d.Length == 7 && (byte)d[0] == 0);
+        Assert.Contains(SentSince(sent), d => d.Length == 7 && (byte)d[0] == 0);
 
         // The local player stands in front of the original painting; after the level's cooldown it climbs out.
         EntityDirector.SiteInfo site = director.Site;
@@ -82,7 +82,7 @@ public class EntityTests
         SemiFunc.Held.Clear();
         Assert.False(director.InDimension(me.transform.position));
         Assert.True(Vector3.Distance(me.transform.position, site.A) < 2f);
-        Assert.Contains(PhotonNetwork.Sent.GetRange(sent, PhotonNetwork.Sent.Count - sent), e => e.Content is object[] d && d[0] is "sch_p");
+        Assert.Contains(SentSince(sent), d => d[0] is "sch_p");
         Run(3f);
         Assert.Equal(BState.Lurk, EntityAI.Current.State);
     }
