@@ -50,9 +50,9 @@ internal static class World
 
         director.AmountSetup();
         director.enemiesSpawned.Clear();
+        // Each spawned enemy parent lists itself in enemiesSpawned.
         foreach (EnemySetup setup in director.enemyListCurrent)
-            foreach (EnemyParent e in Enemies.SpawnEnemy(setup, new Vector3((Rooms - 1) * Room, 0f, 3f), Quaternion.identity))
-                director.enemiesSpawned.Add(e);
+            Enemies.SpawnEnemy(setup, new Vector3((Rooms - 1) * Room, 0f, 3f), Quaternion.identity);
 
         game.MainCamera = LocalPlayer(new Vector3(0f, 0f, -2f));
         game.currentState = GameDirector.gameState.Main;

@@ -1038,7 +1038,7 @@ namespace Pridedex.Entity
             _progress = 0f;
             _doomed.Clear();
             _lockedSent = false;
-            PortalGate.Remove(PortalOwner);
+            PortalGate.RemoveAll();
             _portal = null;
             Site = default;
             foreach (EntityPainting p in _paintings)

@@ -447,6 +447,7 @@ class PortalGate : MonoBehaviour
             {
                 PortalSystem.TeleportLocalPlayer(main, d);
                 PortalGrab.OnLocalPlayerCrossed(d);
+                PortalChase.OnPlayerCrossed(this, la, d == Offset);
                 _lastPlayerCross = Time.time;
                 Net.SendCross(Owner, SemiFunc.PlayerGetSteamID(la), d);
                 pos = main.transform.position;
@@ -463,9 +464,9 @@ class PortalGate : MonoBehaviour
     {
         _near.Clear();
         float radius = Mathf.Max(Width, Height) + 1.5f;
-        // A pocket gate searches around A only. Otherwise one sphere is drawn around the midpoint
-        // between both ends' centres.
-        var centres = IsPocket ? new[] { Center(true) } : new[] { (Center(true) + Center(false)) * 0.5f };
+        // A pocket gate searches around A only. Otherwise one sphere is drawn around each end's
+        // centre.
+        var centres = IsPocket ? new[] { Center(true) } : new[] { Center(true), Center(false) };
         foreach (var centre in centres)
             foreach (var col in Physics.OverlapSphere(centre, radius, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
             {
@@ -538,8 +539,8 @@ class PortalGate : MonoBehaviour
         var pl = SemiFunc.PlayerAvatarGetFromSteamID(playerId);
         if (pl == null) return;
         AvatarSnap.Mark(pl, delta);
-        // The flag is true when the move points along Dir.
-        PortalChase.OnPlayerCrossed(gate, pl, Vector3.Dot(delta, gate.Dir) > 0f);
+        // The flag is true when the move goes from A to B.
+        PortalChase.OnPlayerCrossed(gate, pl, Vector3.Dot(delta, gate.Offset) > 0f);
     }
 
     void UpdateEnemies()
