@@ -5,6 +5,7 @@ using Photon.Pun;
 using Pridedex.Entity;
 using UnityEngine;
 using Xunit;
+using static Pridedex.Tests.Patched;
 
 namespace Pridedex.Tests;
 
@@ -19,15 +20,6 @@ public class EntityTests
         World.StartRun(1);
         Assert.True(SpawnPatch.Selected);
         return EntityDirector.Instance;
-    }
-
-    private static void Run(float seconds, System.Action<int> each = null)
-    {
-        for (int f = 0; f < seconds * 60f; f++)
-        {
-            Engine.Tick(1f / 60f);
-            each?.Invoke(f);
-        }
     }
 
     /// <summary>Runs until the creature reaches the state, and gives the states it went through.</summary>
@@ -48,9 +40,6 @@ public class EntityTests
         PlayerController pc = PlayerController.instance;
         pc.transform.position = pc.rb.position = new Vector3(director.Site.A.x, 0f, director.Site.A.z) - director.Site.Dir * 1.5f;
     }
-
-    private static List<object[]> SentSince(int sent) =>
-        PhotonNetwork.Sent.Skip(sent).Select(e => e.Content as object[]).Where(d => d != null).ToList();
 
     [Fact]
     public void CreatureCarriesAPlayerAtItsPaintingIntoItsDimensionAndThePlayerWalksBackOut()

@@ -1,3 +1,4 @@
+using System.Linq;
 using Pridedex;
 using UnityEngine;
 
@@ -23,6 +24,20 @@ internal static class Patched
         }
         Photon.Pun.PhotonNetwork.OfflineMode = true;
     }
+
+    /// <summary>Runs the engine for that many seconds at 60 frames a second, calling each with the frame number.</summary>
+    public static void Run(float seconds, System.Action<int> each = null)
+    {
+        for (int f = 0; f < seconds * 60f; f++)
+        {
+            Engine.Tick(1f / 60f);
+            each?.Invoke(f);
+        }
+    }
+
+    /// <summary>The contents of the events sent since that count, those that are arrays.</summary>
+    public static System.Collections.Generic.List<object[]> SentSince(int sent) =>
+        Photon.Pun.PhotonNetwork.Sent.Skip(sent).Select(e => e.Content as object[]).Where(d => d != null).ToList();
 }
 
 /// <summary>The engine stand-in is one world: tests that use it run one at a time.</summary>

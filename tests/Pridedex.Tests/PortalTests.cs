@@ -3,6 +3,7 @@ using Photon.Pun;
 using Pridedex.Portals;
 using UnityEngine;
 using Xunit;
+using static Pridedex.Tests.Patched;
 
 namespace Pridedex.Tests;
 
@@ -10,11 +11,6 @@ namespace Pridedex.Tests;
 public class PortalTests
 {
     private static readonly Vector3 Offset = new Vector3(35.8f, 0f, 0f);
-
-    private static void Run(float seconds)
-    {
-        for (int f = 0; f < seconds * 60f; f++) Engine.Tick(1f / 60f);
-    }
 
     /// <summary>The host's level with an open gate from room 0's west wall to room 2's east wall, both facing west.</summary>
     private static PortalGate LevelWithGate(int seed = 1)
@@ -53,8 +49,7 @@ public class PortalTests
 
     /// <summary>The grab links (steam id, offset) or crossings (owner, steam id, delta) sent since then.</summary>
     private static object[][] SentSince(int sent, int length) =>
-        PhotonNetwork.Sent.Skip(sent).Select(e => e.Content as object[])
-            .Where(d => d != null && d.Length == length && d[^1] is Vector3).ToArray();
+        Patched.SentSince(sent).Where(d => d.Length == length && d[^1] is Vector3).ToArray();
 
     [Fact]
     public void PlayerWalksThroughAnOpenGateWithTheVaseHeldAndBothComeOutAtTheFarEnd()
