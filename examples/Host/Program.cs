@@ -1,9 +1,10 @@
 // The host's part, and no more: loads the plug-in the way BepInEx does (creates the Plugin component,
 // whose Awake starts it), starts a single-player run at a level the way the game does (World.cs), then
-// ticks frames, pressing the keys given on the command line. It prints what the plug-in does: the
+// ticks frames, pressing the keys and turning the view as the command line says. It prints what the plug-in does: the
 // objects it creates and removes, the network events it sends, and whatever it logs.
 //
 //   dotnet run --project examples/Host -- [--level N] [--frames N] [--seed N] [--key FRAME:KEY[:FRAMES]]...
+//       [--aim FRAME:YAW:PITCH]...
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -19,6 +20,7 @@ internal static class Program
     {
         int level = 1, frames = 1800, seed = 1;
         var keys = new List<(int At, InputKey Key, int Hold)>();
+        var aims = new List<(int At, Quaternion Aim)>();
         for (int i = 0; i + 1 < args.Length; i += 2)
         {
             string value = args[i + 1];
@@ -31,8 +33,12 @@ internal static class Program
                     string[] p = value.Split(':');
                     keys.Add((int.Parse(p[0]), Enum.Parse<InputKey>(p[1], true), p.Length > 2 ? int.Parse(p[2]) : 1));
                     break;
+                case "--aim":
+                    float[] a = value.Split(':').Select(float.Parse).ToArray();
+                    aims.Add(((int)a[0], Quaternion.Euler(a[2], a[1], 0f)));
+                    break;
                 default:
-                    Console.WriteLine("usage: Host [--level N] [--frames N] [--seed N] [--key FRAME:KEY[:FRAMES]]...  (keys: "
+                    Console.WriteLine("usage: Host [--level N] [--frames N] [--seed N] [--key FRAME:KEY[:FRAMES]]... [--aim FRAME:YAW:PITCH]...  (keys: "
                         + string.Join(", ", Enum.GetNames<InputKey>()) + ")");
                     return 2;
             }
@@ -61,6 +67,8 @@ internal static class Program
                 if (f == at) SemiFunc.Pressed.Add(key);
                 if (f >= at && f < at + hold) SemiFunc.Held.Add(key);
             }
+            foreach (var (at, aim) in aims)
+                if (f == at) CameraAim.Instance.SetPlayerAim(aim, false);
             int sent = PhotonNetwork.Sent.Count;
             Engine.Tick(1f / 60f);
             Report(f, shown, sent);
@@ -70,7 +78,12 @@ internal static class Program
         return 0;
     }
 
-    /// <summary>Prints the plug-in's objects (named sch_...) that came or went, and the events it sent this frame.</summary>
+    private static readonly Dictionary<Transform, Vector3> Was = new();
+
+    /// <summary>
+    /// Prints the plug-in's objects (named sch_...) that came or went, the local player, enemies and
+    /// valuables that jumped more than 5 m (through a portal or teleported), and the events sent this frame.
+    /// </summary>
     private static void Report(int frame, HashSet<GameObject> shown, int sent)
     {
         var now = UnityEngine.Object.FindObjectsOfType<Transform>(true).Select(t => t.gameObject)
@@ -79,6 +92,13 @@ internal static class Program
         foreach (GameObject g in shown.Except(now)) Console.WriteLine($"[{frame}] - {g.name}");
         shown.Clear();
         shown.UnionWith(now);
+        foreach (Transform t in EnemyDirector.instance.enemiesSpawned.Select(p => p.Enemy.transform).Append(PlayerController.instance.transform)
+                     .Concat(UnityEngine.Object.FindObjectsOfType<ValuableObject>().Select(v => v.transform)))
+        {
+            if (Was.TryGetValue(t, out Vector3 was) && Vector3.Distance(was, t.position) > 5f)
+                Console.WriteLine($"[{frame}] {t.root.name} jumps to {t.position}");
+            Was[t] = t.position;
+        }
         foreach (var (code, content, receivers) in PhotonNetwork.Sent.Skip(sent))
             Console.WriteLine($"[{frame}] event {code} to {receivers}: {Show(content)}");
     }
