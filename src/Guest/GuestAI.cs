@@ -556,12 +556,11 @@ internal class GuestAI : MonoBehaviour
 	}
 
 	/// <summary>
-	/// Visuals react on every call. Only the host records the death, does so once, and schedules
-	/// the despawn 3.4 s later by method name.
+	/// Only the host records the death, does so once, and schedules the despawn 3.4 s later by
+	/// method name; the visuals react to the Dead state it sets and sends.
 	/// </summary>
 	private void OnDeath()
 	{
-		Visual?.OnState(GState.Dead);
 		if (Host && !_deathHandled)
 		{
 			_deathHandled = true;

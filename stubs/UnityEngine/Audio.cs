@@ -179,10 +179,14 @@ namespace UnityEngine
             return bundle;
         }
 
-        /// <summary>An empty object kept out of the scene, as a prefab asset is: no query finds it and no scene load removes it.</summary>
+        /// <summary>
+        /// A blank rigged model: an empty object with an animator, kept out of the scene, as a prefab asset
+        /// is: no query finds it and no scene load removes it.
+        /// </summary>
         private static GameObject Prefab(string assetName)
         {
             GameObject go = new(assetName);
+            go.AddComponent<Animator>();
             Engine.Live.Remove(go);
             return go;
         }

@@ -63,7 +63,7 @@ namespace UnityEngine
         /// <summary>
         /// Copies a whole hierarchy the way the engine does: every component's fields are copied,
         /// references into the copied hierarchy point at the copies, lists and arrays are copied,
-        /// [NonSerialized] fields keep the copy's own value, and the copies wake once the whole
+        /// [NonSerialized] fields and events keep the copy's own value, and the copies wake once the whole
         /// hierarchy stands (only if they are active).
         /// </summary>
         public static GameObject Instantiate(GameObject original, Transform parent)
@@ -108,6 +108,8 @@ namespace UnityEngine
         private static bool Copied(object value, Dictionary<Object, Object> map, out object copy)
         {
             copy = value;
+            // Listeners added while running belong to the object they were added to.
+            if (value is Events.UnityEvent) return false;
             if (value is Object o) { if (map.TryGetValue(o, out Object to)) copy = to; return true; }
             if (value is Array a)
             {

@@ -15,6 +15,12 @@ internal static class Patched
 
     public static void Fresh()
     {
+        // Between levels the game goes through the shop, where the plug-in lets go of the last level.
+        if (RunManager.instance != null && RunManager.instance.levelCurrent != null)
+        {
+            RunManager.instance.levelCurrent.kind = Level.Kind.Shop;
+            Engine.Tick(1f / 60f);
+        }
         Engine.LoadScene();
         if (Plugin == null)
         {
