@@ -50,13 +50,10 @@ internal static class World
 
         director.AmountSetup();
         director.enemiesSpawned.Clear();
-        // Each spawned enemy parent lists itself in enemiesSpawned; set up, it wakes a few seconds in.
+        // Each spawned enemy parent lists itself in enemiesSpawned, and wakes a few seconds in.
         foreach (EnemySetup setup in director.enemyListCurrent)
             foreach (EnemyParent parent in Enemies.SpawnEnemy(setup, new Vector3(Rooms / 2 * Room, 0f, 3f), Quaternion.identity))
-            {
                 parent.DespawnedTimer = 5f;
-                parent.SetupDone = true;
-            }
 
         game.MainCamera = LocalPlayer(new Vector3(0f, 0f, -2f));
         game.currentState = GameDirector.gameState.Main;
@@ -133,7 +130,7 @@ internal static class World
         Valuables.SpawnValuable(vase, room.position + new Vector3(0f, 0.3f, 3f), Quaternion.identity);
     }
 
-    /// <summary>The stock enemy kind: parent, enable object, enemy with its agent, health and stun, and a body.</summary>
+    /// <summary>The stock enemy kind, a runner: parent, enable object, enemy with its agent, health and stun, a bite and a body.</summary>
     private static GameObject StockEnemy(string name)
     {
         var root = new GameObject(name);
@@ -148,7 +145,11 @@ internal static class World
         enemy.AddComponent<EnemyStateStunned>();
         enemy.AddComponent<EnemyVision>();
         enemy.AddComponent<Enemy>();
-        enemy.AddComponent<StockBrain>();
+        enemy.AddComponent<EnemyRunner>();
+        var bite = new GameObject("Bite").AddComponent<HurtCollider>();
+        bite.transform.SetParent(enable.transform, false);
+        bite.playerDamage = 10;
+        bite.enemyHost = enemy.GetComponent<Enemy>();
         GameObject body = Part("Rigidbody", enable.transform, PrimitiveType.Capsule, Vector3.up, Vector3.one * 0.8f);
         body.AddComponent<Rigidbody>();
         body.AddComponent<PhysGrabObject>();
@@ -237,20 +238,5 @@ internal static class World
         body.SetActive(true);
         rig.SetActive(true);
         return camera;
-    }
-}
-
-/// <summary>The stock kind's own logic, in small: out of its spawn it roams, and while it chases it walks to its target.</summary>
-internal class StockBrain : MonoBehaviour
-{
-    private Enemy _enemy;
-
-    private void Awake() => _enemy = GetComponent<Enemy>();
-
-    private void Update()
-    {
-        if (_enemy.CurrentState == EnemyState.Spawn) _enemy.CurrentState = EnemyState.Roaming;
-        else if (_enemy.CurrentState == EnemyState.Chase && _enemy.TargetPlayerAvatar != null)
-            _enemy.NavMeshAgent.SetDestination(_enemy.TargetPlayerAvatar.transform.position);
     }
 }

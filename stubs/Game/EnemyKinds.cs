@@ -1,10 +1,42 @@
-// Stand-in for the specific enemies the plug-in patches or looks for: each method does the plain
+// Stand-in for the specific enemies the plug-in patches or looks for (and a walking kind for the
+// host's level): each method does the plain
 // work its name says (spawning balloons, jaws, gas, money bags, effects), and effects are
 // short-lived objects at the spot that draw nothing.
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
+
+/// <summary>
+/// A walking kind: out of its spawn it roams; while it chases it runs at its target and, when close,
+/// bites it through its hurt collider once a second; told to despawn, it goes.
+/// </summary>
+public class EnemyRunner : MonoBehaviour
+{
+    private Enemy _enemy;
+    private HurtCollider _bite;
+    private float _nextBite;
+
+    private void Awake()
+    {
+        _enemy = GetComponent<Enemy>();
+        _bite = GetComponentInParent<EnemyParent>().GetComponentInChildren<HurtCollider>(true);
+    }
+
+    private void Update()
+    {
+        PlayerAvatar target = _enemy.TargetPlayerAvatar;
+        if (_enemy.CurrentState == EnemyState.Spawn) _enemy.CurrentState = EnemyState.Roaming;
+        else if (_enemy.CurrentState == EnemyState.Despawn) GetComponentInParent<EnemyParent>().Despawn();
+        else if (_enemy.CurrentState == EnemyState.Chase && target != null)
+        {
+            _enemy.NavMeshAgent.SetDestination(target.transform.position);
+            if (_bite == null || Time.time < _nextBite || Vector3.Distance(transform.position, target.transform.position) > 1.5f) return;
+            _nextBite = Time.time + 1f;
+            _bite.PlayerHurt(target);
+        }
+    }
+}
 
 public class EnemyBang : MonoBehaviour { }
 public class EnemyGnome : MonoBehaviour { }

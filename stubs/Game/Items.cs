@@ -152,7 +152,10 @@ public class HurtCollider : MonoBehaviour
     public void PlayerHurt(PlayerAvatar _player)
     {
         if (_player == null || playerDamage <= 0 || _player.playerHealth == null) return;
-        _player.playerHealth.Hurt(damage: playerDamage, savingGrace: false, enemyIndex: -1);
+        // The enemy that deals it, by its place among the spawned enemies.
+        EnemyParent host = enemyHost != null ? enemyHost.GetComponentInParent<EnemyParent>() : null;
+        int index = host != null && EnemyDirector.instance != null ? EnemyDirector.instance.enemiesSpawned.IndexOf(host) : -1;
+        _player.playerHealth.Hurt(damage: playerDamage, savingGrace: false, enemyIndex: index);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

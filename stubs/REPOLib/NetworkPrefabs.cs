@@ -22,11 +22,22 @@ namespace REPOLib.Modules
 
     public static class Enemies
     {
-        /// <summary>Spawns every object of the setup and returns their enemy parents.</summary>
-        public static List<EnemyParent> SpawnEnemy(EnemySetup enemySetup, Vector3 position, Quaternion rotation, bool spawnDespawned = true) =>
-            enemySetup.spawnObjects.Where(r => r?.Prefab != null)
+        /// <summary>
+        /// Spawns every object of the setup and returns their enemy parents, set up: they wait out their
+        /// despawned timer, or with spawnDespawned false come out at once.
+        /// </summary>
+        public static List<EnemyParent> SpawnEnemy(EnemySetup enemySetup, Vector3 position, Quaternion rotation, bool spawnDespawned = true)
+        {
+            List<EnemyParent> parents = enemySetup.spawnObjects.Where(r => r?.Prefab != null)
                 .Select(r => Object.Instantiate(r.Prefab, position, rotation).GetComponent<EnemyParent>())
                 .Where(p => p != null).ToList();
+            foreach (EnemyParent parent in parents)
+            {
+                parent.SetupDone = true;
+                if (!spawnDespawned) parent.Spawn();
+            }
+            return parents;
+        }
     }
 
     public static class Valuables

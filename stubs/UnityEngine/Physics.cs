@@ -285,7 +285,11 @@ namespace UnityEngine
                 Vector3 move = rb.linearVelocity * step, flat = new(move.x, 0f, move.z);
                 if (own.Length > 0 && flat.sqrMagnitude > 1e-10f && WallAhead(own, flat, out RaycastHit wall))
                 {
-                    move -= flat - flat.normalized * Mathf.Max(0f, wall.distance - 0.01f);
+                    // Up to the wall, then the rest slides along it unless that meets a wall too.
+                    Vector3 rest = flat - flat.normalized * Mathf.Max(0f, wall.distance - 0.01f);
+                    Vector3 slide = rest - wall.normal * Vector3.Dot(rest, wall.normal);
+                    move -= rest;
+                    if (slide.sqrMagnitude > 1e-10f && !WallAhead(own, slide, out _)) move += slide;
                     rb.linearVelocity -= wall.normal * Vector3.Dot(rb.linearVelocity, wall.normal);
                 }
                 rb.position += move;

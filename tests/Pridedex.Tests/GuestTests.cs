@@ -19,6 +19,9 @@ public class GuestTests
         Random.InitState(4);
         World.StartRun(1);
         Run(6.5f);
+        // The stock enemies look elsewhere: none comes after the player or between it and the guest.
+        foreach (EnemyParent stock in EnemyDirector.instance.enemiesSpawned.Where(p => p.enemyName.StartsWith("Enemy - Stock")))
+            stock.Enemy.Vision.DisableVision(300f);
         Assert.NotNull(GuestAI.Current);
         Assert.True(GuestAI.Current.Parent.Spawned);
         return GuestAI.Current;
@@ -52,9 +55,6 @@ public class GuestTests
     {
         GuestAI ai = LevelWithGuest();
         PlayerAvatar me = SemiFunc.PlayerAvatarLocal();
-        // The stock enemies look elsewhere, so none comes between the guest and the player.
-        foreach (EnemyParent stock in EnemyDirector.instance.enemiesSpawned.Where(p => p.enemyName.StartsWith("Enemy - Stock")))
-            stock.Enemy.Vision.DisableVision(200f);
         int sent = PhotonNetwork.Sent.Count;
         List<GState> states = FollowUntil(ai, GState.Offer, 90f);
         Assert.Equal(new[] { GState.Approach, GState.Offer }, states.TakeLast(2));
