@@ -43,6 +43,7 @@ internal static class World
         preset.small.Add(vase);
         run.levelCurrent.ValuablePresets.Add(preset);
         new GameObject("Environment Director").AddComponent<EnvironmentDirector>();
+        new GameObject("Post Processing").AddComponent<PostProcessing>();
         var generator = new GameObject("Level Generator").AddComponent<LevelGenerator>();
         generator.LevelParent = new GameObject("Level");
         for (int i = 0; i < Rooms; i++) BuildRoom(generator.LevelParent.transform, i, vase);

@@ -202,4 +202,173 @@ public class GuestTests
         }
         finally { harmony.UnpatchAll("pridedex.tests.guest"); }
     }
+
+    /// <summary>Runs up to that long, the host keeping the first room full of smoke, until the test holds.</summary>
+    private static void SmokeUntil(System.Func<bool> done, float seconds)
+    {
+        for (int f = 0; f < seconds * 60f && !done(); f++)
+        {
+            Engine.Tick(1f / 60f);
+            Fog.Set(new[] { Vector3.zero }, new[] { 1f });
+        }
+    }
+
+    [Fact]
+    public void SmokeGetsThePlayerHighTheViewSwimsAndTheirOwnPhantomBitesButTheRewindPutsThemBackHealed()
+    {
+        LevelWithGuest();
+        PlayerAvatar me = SemiFunc.PlayerAvatarLocal();
+        int sent = PhotonNetwork.Sent.Count;
+        SmokeUntil(() => Phantom.All.Any(p => p != null && p.Mine && p.IsMonster && p.Active), 120f);
+        Assert.True(Trip.Instance.Level > 0.12f);
+        DoubleVision twice = Camera.main.GetComponent<DoubleVision>();
+        Assert.True(twice.enabled && twice.Alpha > 0f && twice.Offset.sqrMagnitude > 0f);
+        Assert.True(PostProcessing.Instance.Vignette.value > 0f);
+        Assert.Contains(SentSince(sent), d => d.Length == 4 && (byte)d[0] == 4 && (string)d[1] == me.steamID && (bool)d[2]);
+
+        // It comes for the player and bites; they run, it follows, and it never kills.
+        SmokeUntil(() => me.playerHealth.health < 100, 20f);
+        Vector3 bitten = me.transform.position;
+        int least = 100;
+        sent = PhotonNetwork.Sent.Count;
+        SemiFunc.Held.Add(InputKey.Left);
+        Run(1.5f);
+        SemiFunc.Held.Clear();
+        Assert.True(Vector3.Distance(me.transform.position, bitten) > 3f);
+        SmokeUntil(() =>
+        {
+            least = Mathf.Min(least, me.playerHealth.health);
+            return SentSince(sent).Any(d => d.Length == 2 && (byte)d[0] == 6);
+        }, 40f);
+        Assert.InRange(least, 1, 15);
+        Run(1f);
+        Assert.True(Vector3.Distance(me.transform.position, bitten) < 1f, "back where it first bit");
+        Assert.Equal(100, me.playerHealth.health);
+    }
+
+    /// <summary>Another player in the room: an avatar with visuals and a voice that keeps talking (a rising tone).</summary>
+    private static PlayerAvatar RemotePlayer(string id, Vector3 at)
+    {
+        var go = new GameObject("Remote Avatar");
+        go.SetActive(false);
+        go.transform.position = at;
+        var avatar = go.AddComponent<PlayerAvatar>();
+        avatar.steamID = id;
+        avatar.playerHealth = go.AddComponent<PlayerHealth>();
+        var visuals = new GameObject("Player Visuals");
+        visuals.transform.SetParent(go.transform, false);
+        avatar.playerAvatarVisuals = visuals.AddComponent<PlayerAvatarVisuals>();
+        avatar.playerAvatarVisuals.playerAvatar = avatar;
+        GameObject.CreatePrimitive(PrimitiveType.Capsule).transform.SetParent(visuals.transform, false);
+        var voice = new GameObject("Voice");
+        voice.transform.SetParent(go.transform, false);
+        avatar.voiceChat = voice.AddComponent<PlayerVoiceChat>();
+        AudioClip line = AudioClip.Create("line", 16000, 1, 16000, false);
+        line.SetData(Enumerable.Range(0, 16000).Select(i => i / 16000f - 0.5f).ToArray(), 0);
+        avatar.voiceChat.audioSource = voice.AddComponent<AudioSource>();
+        avatar.voiceChat.audioSource.clip = line;
+        avatar.voiceChat.audioSource.loop = true;
+        avatar.voiceChatFetched = true;
+        go.SetActive(true);
+        avatar.voiceChat.audioSource.Play();
+        return avatar;
+    }
+
+    [Fact]
+    public void MemoryKeepsAnotherPlayersWalkAndVoiceForReplaysAndGivesTheirLastWordsBackReversed()
+    {
+        LevelWithGuest();
+        PhotonNetwork.OfflineMode = false;
+        PlayerAvatar other = RemotePlayer("76561190000000002", new Vector3(3f, 0f, -4f));
+        Run(20f, f => other.clientPositionCurrent = new Vector3(3f, 0f, -4f + f / 200f));
+        Assert.True(Memory.Instance.Recall(5f, out Memory.Track track, out List<Memory.Frame> frames, out AudioClip voice));
+        Assert.Same(other, track.Player);
+        Assert.Equal(50, frames.Count);
+        Assert.True(frames[^1].Pos.z > frames[0].Pos.z);
+        Assert.NotNull(voice);
+
+        // The tone rises; its last 1.5 s given back reversed fall.
+        AudioClip back = Memory.Instance.Reversed(other, 1.5f);
+        float[] data = new float[back.samples];
+        back.GetData(data, 0);
+        Assert.Equal(24000, data.Length);
+        Assert.True(Enumerable.Range(1, data.Length - 1).Count(i => data[i] < data[i - 1]) > data.Length * 0.9f);
+    }
+
+    /// <summary>The level's stock enemy, spawned, and its place among the spawned enemies.</summary>
+    private static EnemyParent Stock(out int index)
+    {
+        EnemyParent stock = EnemyDirector.instance.enemiesSpawned.First(p => p.enemyName.StartsWith("Enemy - Stock"));
+        if (!stock.Spawned) stock.Spawn();
+        index = EnemyDirector.instance.enemiesSpawned.IndexOf(stock);
+        return stock;
+    }
+
+    [Fact]
+    public void RewindCountsOnlyPhantomHitsAndThoseRightAfterNeverLetsThemKillAndGivesBackWhatTheyTook()
+    {
+        LevelWithGuest();
+        PlayerAvatar me = SemiFunc.PlayerAvatarLocal();
+        PlayerHealth health = me.playerHealth;
+        int real = EnemyDirector.instance.enemiesSpawned.FindIndex(p => p.enemyName.Contains("Visitor"));
+        Phantom.Mark(Stock(out int phantom).gameObject, me.steamID, true);
+        health.Hurt(10, false, phantom);
+        Assert.Equal(90, health.health);
+
+        Rewind.Begin();
+        health.Hurt(10, false, real);
+        Assert.Equal(80, health.health);
+        health.Hurt(200, false, phantom);
+        Assert.Equal(1, health.health);
+        health.Hurt(5, false, -1);
+        me.PlayerDeath(phantom);
+        Assert.Equal(1, health.health);
+        Assert.False(me.isDisabled);
+        Rewind.End();
+        Run(1f);
+        Assert.Equal(80, health.health);
+
+        // Four seconds after the last phantom hit, a hit from nowhere counts again as it is.
+        Rewind.Begin();
+        health.Hurt(10, false, phantom);
+        Run(4.5f);
+        health.Hurt(10, false, -1);
+        Assert.Equal(60, health.health);
+        Rewind.End();
+        Run(1f);
+        Assert.Equal(70, health.health);
+    }
+
+    [Fact]
+    public void APhantomIsThereOnlyForItsOwner()
+    {
+        LevelWithGuest();
+        PlayerAvatar me = SemiFunc.PlayerAvatarLocal();
+        PlayerAvatar other = RemotePlayer("76561190000000002", new Vector3(3f, 0f, -4f));
+        EnemyParent stock = Stock(out _);
+        Enemy enemy = stock.Enemy;
+        Phantom.Mark(stock.gameObject, other.steamID, true);
+        Run(0.5f);
+        Assert.All(stock.GetComponentsInChildren<Renderer>(true), r => Assert.True(r.forceRenderingOff));
+        enemy.SetChaseTarget(me);
+        enemy.Vision.VisionTrigger(me);
+        Assert.Null(enemy.TargetPlayerAvatar);
+        enemy.SetChaseTarget(other);
+        Assert.Same(other, enemy.TargetPlayerAvatar);
+
+        HurtCollider bite = stock.GetComponentInChildren<HurtCollider>(true);
+        bite.PlayerHurt(me);
+        bite.PlayerHurt(other);
+        Assert.Equal(100, me.playerHealth.health);
+        Assert.Equal(90, other.playerHealth.health);
+        bite.enemyDamage = 10;
+        Enemy guest = GuestAI.Current.Enemy;
+        Assert.False(bite.EnemyHurt(guest));
+        Assert.Equal(guest.Health.health, guest.Health.healthCurrent);
+        Assert.False(bite.PhysObjectHurt(Object.FindObjectsOfType<ValuableObject>().First().GetComponent<PhysGrabObject>()));
+
+        Phantom.Mark(stock.gameObject, me.steamID, true);
+        Run(0.5f);
+        Assert.All(stock.GetComponentsInChildren<Renderer>(true), r => Assert.False(r.forceRenderingOff));
+    }
 }
