@@ -1,7 +1,7 @@
 // The host's part, and no more: loads the plug-in the way BepInEx does (creates the Plugin component,
 // whose Awake starts it), starts a single-player run at a level the way the game does (World.cs), then
-// ticks frames, pressing the keys and turning the view as the command line says. It prints what the plug-in does: the
-// objects it creates and removes, the network events it sends, and whatever it logs.
+// ticks frames, pressing the keys and turning the view as the command line says. It prints what the
+// plug-in does: the objects it creates and removes, the network events it sends, and whatever it logs.
 //
 //   dotnet run --project examples/Host -- [--level N] [--frames N] [--seed N] [--key FRAME:KEY[:FRAMES]]...
 //       [--aim FRAME:YAW:PITCH]...

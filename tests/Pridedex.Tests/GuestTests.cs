@@ -46,10 +46,6 @@ public class GuestTests
         return states;
     }
 
-    /// <summary>Turns the local player's view onto the point at once.</summary>
-    private static void LookAt(Vector3 point) =>
-        CameraAim.Instance.SetPlayerAim(Quaternion.LookRotation(point - Camera.main.transform.position), true);
-
     [Fact]
     public void GuestWatchesThePlayerComesOverWithTheVapeAndTheGrabKeyTakesItAndDisguisesThePlayer()
     {
@@ -144,7 +140,7 @@ public class GuestTests
     {
         LevelWithGuest();
         PlayerAvatar me = SemiFunc.PlayerAvatarLocal();
-        Enemy stock = EnemyDirector.instance.enemiesSpawned.First(p => p.enemyName.StartsWith("Enemy - Stock")).Enemy;
+        Enemy stock = Stock(out _).Enemy;
         stock.SetChaseTarget(me);
         Assert.Equal(EnemyState.Chase, stock.CurrentState);
         Disguise.Apply(me.steamID, "", new Vector3(24f, 0f, 0f));

@@ -41,6 +41,10 @@ internal static class Patched
         }
     }
 
+    /// <summary>Turns the local player's view onto the point at once.</summary>
+    public static void LookAt(Vector3 point) =>
+        CameraAim.Instance.SetPlayerAim(Quaternion.LookRotation(point - Camera.main.transform.position), true);
+
     /// <summary>The contents of the events sent since that count, those that are arrays.</summary>
     public static System.Collections.Generic.List<object[]> SentSince(int sent) =>
         Photon.Pun.PhotonNetwork.Sent.Skip(sent).Select(e => e.Content as object[]).Where(d => d != null).ToList();

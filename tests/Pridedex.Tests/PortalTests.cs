@@ -35,7 +35,7 @@ public class PortalTests
         PlayerController pc = PlayerController.instance;
         pc.transform.position = pc.rb.position = feet;
         Run(0.5f);
-        CameraAim.Instance.SetPlayerAim(Quaternion.LookRotation(lookAt - Camera.main.transform.position), true);
+        LookAt(lookAt);
         return pc;
     }
 
