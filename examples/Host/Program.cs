@@ -1,10 +1,11 @@
 // The host's part, and no more: loads the plug-in the way BepInEx does (creates the Plugin component,
-// whose Awake starts it), starts a single-player run at a level the way the game does (World.cs), then
-// ticks frames, pressing the keys and turning the view as the command line says. It prints what the
-// plug-in does: the objects it creates and removes, the network events it sends, and whatever it logs.
+// whose Awake starts it), starts a run at a level the way the game does (World.cs), alone or hosting others,
+// then ticks frames, pressing the keys, turning the view and passing on the others' takes as the command
+// line says. It prints what the plug-in does: the objects it creates and removes, the network events it
+// sends, and whatever it logs.
 //
-//   dotnet run --project examples/Host -- [--level N] [--frames N] [--seed N] [--key FRAME:KEY[:FRAMES]]...
-//       [--aim FRAME:YAW:PITCH]...
+//   dotnet run --project examples/Host -- [--level N] [--frames N] [--seed N] [--players N]
+//       [--key FRAME:KEY[:FRAMES]]... [--aim FRAME:YAW:PITCH]... [--take FRAME:PLAYER]...
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -18,9 +19,10 @@ internal static class Program
 {
     private static int Main(string[] args)
     {
-        int level = 1, frames = 1800, seed = 1;
+        int level = 1, frames = 1800, seed = 1, players = 1;
         var keys = new List<(int At, InputKey Key, int Hold)>();
         var aims = new List<(int At, Quaternion Aim)>();
+        var takes = new List<(int At, string Id)>();
         for (int i = 0; i + 1 < args.Length; i += 2)
         {
             string value = args[i + 1];
@@ -29,6 +31,7 @@ internal static class Program
                 case "--level": level = int.Parse(value); break;
                 case "--frames": frames = int.Parse(value); break;
                 case "--seed": seed = int.Parse(value); break;
+                case "--players": players = int.Parse(value); break;
                 case "--key":
                     string[] p = value.Split(':');
                     keys.Add((int.Parse(p[0]), Enum.Parse<InputKey>(p[1], true), p.Length > 2 ? int.Parse(p[2]) : 1));
@@ -37,8 +40,12 @@ internal static class Program
                     float[] a = value.Split(':').Select(float.Parse).ToArray();
                     aims.Add(((int)a[0], Quaternion.Euler(a[2], a[1], 0f)));
                     break;
+                case "--take":
+                    string[] t = value.Split(':');
+                    takes.Add((int.Parse(t[0]), "7656119000000000" + t[1]));
+                    break;
                 default:
-                    Console.WriteLine("usage: Host [--level N] [--frames N] [--seed N] [--key FRAME:KEY[:FRAMES]]... [--aim FRAME:YAW:PITCH]...  (keys: "
+                    Console.WriteLine("usage: Host [--level N] [--frames N] [--seed N] [--players N] [--key FRAME:KEY[:FRAMES]]... [--aim FRAME:YAW:PITCH]... [--take FRAME:PLAYER]...  (keys: "
                         + string.Join(", ", Enum.GetNames<InputKey>()) + ")");
                     return 2;
             }
@@ -54,6 +61,9 @@ internal static class Program
             string.Join(", ", Harmony.GetAllPatchedMethods().Select(m => m.DeclaringType.Name + "." + m.Name).OrderBy(n => n)));
 
         World.StartRun(level);
+        // With others the room is online, this machine its host; the others stand in the first room.
+        PhotonNetwork.OfflineMode = players < 2;
+        for (int p = 2; p <= players; p++) World.OtherPlayer("7656119000000000" + p, new Vector3(p - 5f, 0f, 3f));
         Console.WriteLine($"run started at level {level} (seed {seed}); enemies picked: " +
             string.Join(", ", EnemyDirector.instance.enemyListCurrent.Select(s => s.name)));
 
@@ -70,6 +80,9 @@ internal static class Program
             foreach (var (at, aim) in aims)
                 if (f == at) CameraAim.Instance.SetPlayerAim(aim, false);
             int sent = PhotonNetwork.Sent.Count;
+            // Another player's grab key: their client asks the host for the vape (the guest's event, Take).
+            foreach (var (at, id) in takes)
+                if (f == at) PhotonNetwork.Deliver(5, new object[] { (byte)2, id });
             Engine.Tick(1f / 60f);
             Report(f, shown, sent);
         }

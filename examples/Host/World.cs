@@ -146,7 +146,7 @@ internal static class World
         enemy.AddComponent<EnemyStateStunned>();
         enemy.AddComponent<EnemyVision>();
         enemy.AddComponent<Enemy>();
-        enemy.AddComponent<EnemyRunner>();
+        enemy.AddComponent<EnemyRunner>().callSound.Sounds = new[] { AudioClip.Create("call", 44100, 1, 44100, false) };
         var bite = new GameObject("Bite").AddComponent<HurtCollider>();
         bite.transform.SetParent(enable.transform, false);
         bite.playerDamage = 10;
@@ -239,5 +239,38 @@ internal static class World
         body.SetActive(true);
         rig.SetActive(true);
         return camera;
+    }
+
+    /// <summary>
+    /// Another player in the room as this machine sees it: an avatar drawn where its owner last sent it,
+    /// and a voice that keeps talking (a rising tone, a line a second).
+    /// </summary>
+    public static PlayerAvatar OtherPlayer(string id, Vector3 at)
+    {
+        var go = new GameObject("Remote Avatar");
+        go.SetActive(false);
+        go.transform.position = at;
+        var avatar = go.AddComponent<PlayerAvatar>();
+        avatar.steamID = id;
+        avatar.clientPositionCurrent = at;
+        avatar.playerHealth = go.AddComponent<PlayerHealth>();
+        var visuals = new GameObject("Player Visuals");
+        visuals.transform.SetParent(go.transform, false);
+        avatar.playerAvatarVisuals = visuals.AddComponent<PlayerAvatarVisuals>();
+        avatar.playerAvatarVisuals.playerAvatar = avatar;
+        Part("Body", visuals.transform, PrimitiveType.Capsule, Vector3.up, Vector3.one * 0.7f);
+        var voice = new GameObject("Voice");
+        voice.transform.SetParent(go.transform, false);
+        avatar.voiceChat = voice.AddComponent<PlayerVoiceChat>();
+        AudioClip line = AudioClip.Create("line", 16000, 1, 16000, false);
+        line.SetData(Enumerable.Range(0, 16000).Select(i => i / 16000f - 0.5f).ToArray(), 0);
+        avatar.voiceChat.audioSource = voice.AddComponent<AudioSource>();
+        avatar.voiceChat.audioSource.clip = line;
+        avatar.voiceChat.audioSource.loop = true;
+        avatar.voiceChatFetched = true;
+        avatar.voiceChat.isTalking = true;
+        go.SetActive(true);
+        avatar.voiceChat.audioSource.Play();
+        return avatar;
     }
 }

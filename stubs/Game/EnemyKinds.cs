@@ -13,6 +13,8 @@ using UnityEngine;
 /// </summary>
 public class EnemyRunner : MonoBehaviour
 {
+    /// <summary>Its call, a Sound field as the game's enemies carry theirs.</summary>
+    public Sound callSound = new();
     private Enemy _enemy;
     private HurtCollider _bite;
     private float _nextBite;

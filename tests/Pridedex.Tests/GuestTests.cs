@@ -136,6 +136,29 @@ public class GuestTests
     }
 
     [Fact]
+    public void AnotherPlayerWhoTakesTheVapeIsDrawnAsAMonsterPuppetThatFollowsAndSpeaksForThem()
+    {
+        GuestAI ai = LevelWithGuest();
+        PhotonNetwork.OfflineMode = false;
+        PlayerAvatar other = World.OtherPlayer("76561190000000002", ai.transform.position + Vector3.back * 2f);
+        ai.ApplyState(GState.Offer, other.steamID);
+        // Their client asks the host for the vape.
+        PhotonNetwork.Deliver(5, new object[] { (byte)2, other.steamID });
+        Run(0.5f);
+        Assert.True(Disguise.Is(other));
+        Puppet puppet = Assert.Single(Object.FindObjectsOfType<Puppet>());
+        Assert.All(other.playerAvatarVisuals.GetComponentsInChildren<Renderer>(), r => Assert.True(r.forceRenderingOff));
+        Assert.True(other.voiceChat.audioSource.mute);
+        Assert.True(puppet.Voice.isPlaying, "it answers their talk in the monster's call");
+
+        other.clientPositionCurrent += Vector3.right * 2f;
+        Run(0.5f);
+        Assert.True(Vector3.Distance(puppet.transform.position, other.playerAvatarVisuals.transform.position) < 0.1f);
+        Disguise.ClearAll();
+        Assert.False(other.voiceChat.audioSource.mute);
+    }
+
+    [Fact]
     public void DisguisedPlayerIsNeitherChasedNorHurtNorTouchedNorNamedByEnemies()
     {
         LevelWithGuest();
@@ -242,40 +265,12 @@ public class GuestTests
         Assert.Equal(100, me.playerHealth.health);
     }
 
-    /// <summary>Another player in the room: an avatar with visuals and a voice that keeps talking (a rising tone).</summary>
-    private static PlayerAvatar RemotePlayer(string id, Vector3 at)
-    {
-        var go = new GameObject("Remote Avatar");
-        go.SetActive(false);
-        go.transform.position = at;
-        var avatar = go.AddComponent<PlayerAvatar>();
-        avatar.steamID = id;
-        avatar.playerHealth = go.AddComponent<PlayerHealth>();
-        var visuals = new GameObject("Player Visuals");
-        visuals.transform.SetParent(go.transform, false);
-        avatar.playerAvatarVisuals = visuals.AddComponent<PlayerAvatarVisuals>();
-        avatar.playerAvatarVisuals.playerAvatar = avatar;
-        GameObject.CreatePrimitive(PrimitiveType.Capsule).transform.SetParent(visuals.transform, false);
-        var voice = new GameObject("Voice");
-        voice.transform.SetParent(go.transform, false);
-        avatar.voiceChat = voice.AddComponent<PlayerVoiceChat>();
-        AudioClip line = AudioClip.Create("line", 16000, 1, 16000, false);
-        line.SetData(Enumerable.Range(0, 16000).Select(i => i / 16000f - 0.5f).ToArray(), 0);
-        avatar.voiceChat.audioSource = voice.AddComponent<AudioSource>();
-        avatar.voiceChat.audioSource.clip = line;
-        avatar.voiceChat.audioSource.loop = true;
-        avatar.voiceChatFetched = true;
-        go.SetActive(true);
-        avatar.voiceChat.audioSource.Play();
-        return avatar;
-    }
-
     [Fact]
     public void MemoryKeepsAnotherPlayersWalkAndVoiceForReplaysAndGivesTheirLastWordsBackReversed()
     {
         LevelWithGuest();
         PhotonNetwork.OfflineMode = false;
-        PlayerAvatar other = RemotePlayer("76561190000000002", new Vector3(3f, 0f, -4f));
+        PlayerAvatar other = World.OtherPlayer("76561190000000002", new Vector3(3f, 0f, -4f));
         Run(20f, f => other.clientPositionCurrent = new Vector3(3f, 0f, -4f + f / 200f));
         Assert.True(Memory.Instance.Recall(5f, out Memory.Track track, out List<Memory.Frame> frames, out AudioClip voice));
         Assert.Same(other, track.Player);
@@ -289,6 +284,37 @@ public class GuestTests
         back.GetData(data, 0);
         Assert.Equal(24000, data.Length);
         Assert.True(Enumerable.Range(1, data.Length - 1).Count(i => data[i] < data[i - 1]) > data.Length * 0.9f);
+    }
+
+    [Fact]
+    public void WhileHighAnotherPlayerIsReplayedSeenWhereTheyAreNotSwappedForAWrongCopyAndHeardBackwards()
+    {
+        LevelWithGuest();
+        PhotonNetwork.OfflineMode = false;
+        PlayerAvatar other = World.OtherPlayer("76561190000000002", new Vector3(-3f, 0f, 3f));
+        Transform drawn = other.playerAvatarVisuals.transform;
+        Renderer body = drawn.GetComponentInChildren<Renderer>();
+        bool past = false, teammate = false, wrong = false, backwards = false;
+        int f = 0;
+        SmokeUntil(() =>
+        {
+            // They pace up and down the first room.
+            other.clientPositionCurrent = new Vector3(-3f, 0f, 3f - Mathf.Abs(++f / 120f % 8f - 4f));
+            foreach (AudioSource source in Object.FindObjectsOfType<AudioSource>())
+            {
+                GameObject g = source.gameObject;
+                past |= g.name == "sch_k" && source.clip != null && source.clip.name == "sch_p" && source.isPlaying;
+                backwards |= g.name == "sch_rv" && g.transform.IsChildOf(drawn) && source.isPlaying;
+            }
+            teammate |= !body.forceRenderingOff && Object.FindObjectsOfType<Puppet>().Length == 0 && Object.FindObjectsOfType<Transform>()
+                .Any(t => t.name == "sch_k" && t.parent == null && t.GetComponent<AudioSource>() == null && Vector3.Distance(t.position, drawn.position) > 3f);
+            wrong |= body.forceRenderingOff;
+            return past && teammate && wrong && backwards;
+        }, 400f);
+        Assert.True(past, "a replay of their walk, with their voice");
+        Assert.True(teammate, "a copy where they are not");
+        Assert.True(wrong, "the real one hidden behind a copy");
+        Assert.True(backwards, "their last words reversed");
     }
 
     /// <summary>The level's stock enemy, spawned, and its place among the spawned enemies.</summary>
@@ -340,7 +366,7 @@ public class GuestTests
     {
         LevelWithGuest();
         PlayerAvatar me = SemiFunc.PlayerAvatarLocal();
-        PlayerAvatar other = RemotePlayer("76561190000000002", new Vector3(3f, 0f, -4f));
+        PlayerAvatar other = World.OtherPlayer("76561190000000002", new Vector3(3f, 0f, -4f));
         EnemyParent stock = Stock(out _);
         Enemy enemy = stock.Enemy;
         Phantom.Mark(stock.gameObject, other.steamID, true);
