@@ -92,11 +92,12 @@ internal static class Program
     }
 
     private static readonly Dictionary<Transform, Vector3> Was = new();
+    private static readonly Dictionary<Transform, (float Full, float Shown)> Sizes = new();
 
     /// <summary>
     /// Prints the plug-in's objects (named sch_..., but not each cloud of smoke) that came or went, the local
-    /// player, enemies and valuables that jumped more than 5 m (through a portal or teleported), and the events
-    /// sent this frame.
+    /// player, enemies and valuables that jumped more than 5 m (through a portal or teleported) or changed size by a
+    /// fifth, and the events sent this frame.
     /// </summary>
     private static void Report(int frame, HashSet<GameObject> shown, int sent)
     {
@@ -112,6 +113,13 @@ internal static class Program
             if (Was.TryGetValue(t, out Vector3 was) && Vector3.Distance(was, t.position) > 5f)
                 Console.WriteLine($"[{frame}] {t.root.name} jumps to {t.position}");
             Was[t] = t.position;
+            float scale = t.localScale.x;
+            if (!Sizes.TryGetValue(t, out var size)) size = Sizes[t] = (scale, scale);
+            if (Mathf.Abs(scale - size.Shown) >= size.Full * 0.2f || scale == size.Full && size.Shown != size.Full)
+            {
+                Console.WriteLine($"[{frame}] {t.root.name} is at size {scale / size.Full:0.00}");
+                Sizes[t] = (size.Full, scale);
+            }
         }
         foreach (var (code, content, receivers) in PhotonNetwork.Sent.Skip(sent))
             Console.WriteLine($"[{frame}] event {code} to {receivers}: {Show(content)}");

@@ -219,7 +219,16 @@ internal static class World
         controller.CollisionController = collision.AddComponent<PlayerCollisionController>();
         var ground = new GameObject("Collision Grounded");
         ground.transform.SetParent(body.transform, false);
+        ground.AddComponent<SphereCollider>().isTrigger = true;
         ground.AddComponent<PlayerCollisionGrounded>();
+        var stand = new GameObject("Collision Stand");
+        stand.transform.SetParent(body.transform, false);
+        var standShape = stand.AddComponent<CapsuleCollider>();
+        standShape.isTrigger = true;
+        standShape.center = capsule.center;
+        standShape.height = capsule.height;
+        standShape.radius = capsule.radius;
+        stand.AddComponent<PlayerCollisionStand>();
 
         var rig = new GameObject("Camera Rig");
         rig.SetActive(false);
