@@ -95,14 +95,15 @@ internal static class Program
     private static readonly Dictionary<Transform, (float Full, float Shown)> Sizes = new();
 
     /// <summary>
-    /// Prints the plug-in's objects (named sch_..., but not each cloud of smoke) that came or went, the local
-    /// player, enemies and valuables that jumped more than 5 m (through a portal or teleported) or changed size by a
-    /// fifth, and the events sent this frame.
+    /// Prints the plug-in's objects (named sch_..., but not each cloud of smoke nor the parts of the floating space)
+    /// that came or went, the local player, enemies and valuables that jumped more than 5 m (through a portal or
+    /// teleported) or changed size by a fifth, and the events sent this frame.
     /// </summary>
     private static void Report(int frame, HashSet<GameObject> shown, int sent)
     {
         var now = UnityEngine.Object.FindObjectsOfType<Transform>(true).Select(t => t.gameObject)
-            .Where(g => g.name.StartsWith("sch") && g.name != "sch_c" || g.name.StartsWith("Enemy - ") || g.name.StartsWith("Valuable Loop")).ToHashSet();
+            .Where(g => g.name.StartsWith("sch") && g.name != "sch_c" && (g.transform.parent == null || g.transform.root.name != "sch_n")
+                || g.name.StartsWith("Enemy - ") || g.name.StartsWith("Valuable Loop")).ToHashSet();
         foreach (GameObject g in now.Except(shown)) Console.WriteLine($"[{frame}] + {Path(g)} at {g.transform.position}");
         foreach (GameObject g in shown.Except(now)) Console.WriteLine($"[{frame}] - {g.name}");
         shown.Clear();

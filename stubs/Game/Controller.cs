@@ -16,7 +16,7 @@ public class PlayerController : MonoBehaviour
     public float CrouchSpeed = 1.5f;
     /// <summary>Velocity change per second toward the wanted walk.</summary>
     public float Acceleration = 20f;
-    public float JumpForce = 5f;
+    public float JumpForce = 8f;
     /// <summary>The walk velocity in the controller's own space, and the one input asks for.</summary>
     public Vector3 VelocityRelative, VelocityRelativeNew;
     /// <summary>True while there is no walk input and the walk has come to rest.</summary>
@@ -161,8 +161,10 @@ public class PlayerCollisionGrounded : MonoBehaviour
     {
         PlayerController pc = PlayerController.instance;
         if (pc == null || pc.CollisionController == null) return;
+        PlayerTumble tumble = pc.playerAvatarScript != null ? pc.playerAvatarScript.tumble : null;
         pc.CollisionController.Grounded = Physics.OverlapSphere(transform.position, ColliderRadiusDefault, ~(1 << 2), QueryTriggerInteraction.Ignore)
-            .Any(c => c != null && !c.transform.IsChildOf(pc.transform) && !c.transform.IsChildOf(transform));
+            .Any(c => c != null && !c.transform.IsChildOf(pc.transform) && !c.transform.IsChildOf(transform)
+                && (tumble == null || !c.transform.IsChildOf(tumble.transform)));
     }
 }
 
