@@ -42,7 +42,7 @@ internal static class Program
                     break;
                 case "--take":
                     string[] t = value.Split(':');
-                    takes.Add((int.Parse(t[0]), "7656119000000000" + t[1]));
+                    takes.Add((int.Parse(t[0]), World.PlayerId(int.Parse(t[1]))));
                     break;
                 default:
                     Console.WriteLine("usage: Host [--level N] [--frames N] [--seed N] [--players N] [--key FRAME:KEY[:FRAMES]]... [--aim FRAME:YAW:PITCH]... [--take FRAME:PLAYER]...  (keys: "
@@ -63,7 +63,7 @@ internal static class Program
         World.StartRun(level);
         // With others the room is online, this machine its host; the others stand in the first room.
         PhotonNetwork.OfflineMode = players < 2;
-        for (int p = 2; p <= players; p++) World.OtherPlayer("7656119000000000" + p, new Vector3(p - 5f, 0f, 3f));
+        for (int p = 2; p <= players; p++) World.OtherPlayer(World.PlayerId(p), new Vector3(p - 5f, 0f, 3f));
         Console.WriteLine($"run started at level {level} (seed {seed}); enemies picked: " +
             string.Join(", ", EnemyDirector.instance.enemyListCurrent.Select(s => s.name)));
 

@@ -187,7 +187,7 @@ internal static class World
         avatarGo.transform.position = feet;
         var avatar = avatarGo.AddComponent<PlayerAvatar>();
         avatar.isLocal = true;
-        avatar.steamID = "76561190000000001";
+        avatar.steamID = PlayerId(1);
         avatar.playerHealth = avatarGo.AddComponent<PlayerHealth>();
         var visuals = new GameObject("Player Visuals");
         visuals.transform.SetParent(avatarGo.transform, false);
@@ -249,6 +249,9 @@ internal static class World
         rig.SetActive(true);
         return camera;
     }
+
+    /// <summary>The Steam id of player n of the room, the local player being 1.</summary>
+    public static string PlayerId(int n) => "7656119000000000" + n;
 
     /// <summary>
     /// Another player in the room as this machine sees it: an avatar drawn where its owner last sent it,

@@ -15,9 +15,7 @@ public class EntityTests
     /// <summary>A level where AmountSetup picked the creature (seed 3 on the host's level).</summary>
     private static EntityDirector LevelWithCreature()
     {
-        Patched.Fresh();
-        Random.InitState(3);
-        World.StartRun(1);
+        StartLevel(3);
         Assert.True(SpawnPatch.Selected);
         return EntityDirector.Instance;
     }

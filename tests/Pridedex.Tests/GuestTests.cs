@@ -15,9 +15,7 @@ public class GuestTests
     /// <summary>A level where AmountSetup picked the guest (seed 4 on the host's level), run until it has spawned.</summary>
     private static GuestAI LevelWithGuest()
     {
-        Patched.Fresh();
-        Random.InitState(4);
-        World.StartRun(1);
+        StartLevel(4);
         Run(6.5f);
         // The stock enemies look elsewhere: none comes after the player or between it and the guest.
         foreach (EnemyParent stock in EnemyDirector.instance.enemiesSpawned.Where(p => p.enemyName.StartsWith("Enemy - Stock")))
@@ -315,15 +313,6 @@ public class GuestTests
         Assert.True(teammate, "a copy where they are not");
         Assert.True(wrong, "the real one hidden behind a copy");
         Assert.True(backwards, "their last words reversed");
-    }
-
-    /// <summary>The level's stock enemy, spawned, and its place among the spawned enemies.</summary>
-    private static EnemyParent Stock(out int index)
-    {
-        EnemyParent stock = EnemyDirector.instance.enemiesSpawned.First(p => p.enemyName.StartsWith("Enemy - Stock"));
-        if (!stock.Spawned) stock.Spawn();
-        index = EnemyDirector.instance.enemiesSpawned.IndexOf(stock);
-        return stock;
     }
 
     [Fact]

@@ -14,9 +14,7 @@ public class LoopTests
     /// <summary>A level where the host rolled the loop item (seed 4 on the host's level), run until it lies on the floor.</summary>
     private static LoopBody LevelWithLoop()
     {
-        Patched.Fresh();
-        Random.InitState(4);
-        World.StartRun(1);
+        StartLevel(4);
         Run(7f);
         foreach (EnemyParent stock in EnemyDirector.instance.enemiesSpawned)
             if (stock.Enemy.HasVision) stock.Enemy.Vision.DisableVision(300f);
@@ -29,7 +27,7 @@ public class LoopTests
         LoopBody loop = LevelWithLoop();
         PlayerController pc = PlayerController.instance;
         PhysGrabObject vase = Object.FindObjectsOfType<ValuableObject>().First(v => v.GetComponent<LoopBody>() == null).GetComponent<PhysGrabObject>();
-        Enemy enemy = EnemyDirector.instance.enemiesSpawned.First(p => p.enemyName.StartsWith("Enemy - Stock")).Enemy;
+        Enemy enemy = Stock(out _).Enemy;
         Transform enemyBody = enemy.GetComponentInParent<EnemyParent>().EnableObject.transform.GetChild(0);
         float vaseSize = vase.transform.localScale.x;
         void Near()
@@ -147,9 +145,7 @@ public class LoopTests
         Run(20f);
         Assert.Single(LoopBody.All);
 
-        Patched.Fresh();
-        Random.InitState(1);
-        World.StartRun(1);
+        StartLevel(1);
         Run(10f);
         Assert.Empty(LoopBody.All);
     }
@@ -168,7 +164,7 @@ public class LoopTests
 
         PlayerAvatar me = SemiFunc.PlayerAvatarLocal();
         PlayerController pc = PlayerController.instance;
-        Enemy enemy = EnemyDirector.instance.enemiesSpawned.First(p => p.enemyName.StartsWith("Enemy - Stock")).Enemy;
+        Enemy enemy = Stock(out _).Enemy;
         enemy.GetComponent<UnityEngine.AI.NavMeshAgent>().speed = 0f;
         Vector3 spot = loop.Center + new Vector3(0f, -loop.Center.y, 1.1f);
         enemy.NavMeshAgent.Warp(spot);

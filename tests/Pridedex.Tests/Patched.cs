@@ -31,6 +31,23 @@ internal static class Patched
         Photon.Pun.PhotonNetwork.OfflineMode = true;
     }
 
+    /// <summary>A new level of the host's world (World.StartRun), what it picks and places decided by the seed.</summary>
+    public static void StartLevel(int seed)
+    {
+        Fresh();
+        Random.InitState(seed);
+        World.StartRun(1);
+    }
+
+    /// <summary>The level's stock enemy, spawned, and its place among the spawned enemies.</summary>
+    public static EnemyParent Stock(out int index)
+    {
+        EnemyParent stock = EnemyDirector.instance.enemiesSpawned.First(p => p.enemyName.StartsWith("Enemy - Stock"));
+        if (!stock.Spawned) stock.Spawn();
+        index = EnemyDirector.instance.enemiesSpawned.IndexOf(stock);
+        return stock;
+    }
+
     /// <summary>Runs the engine for that many seconds at 60 frames a second, calling each with the frame number.</summary>
     public static void Run(float seconds, System.Action<int> each = null)
     {

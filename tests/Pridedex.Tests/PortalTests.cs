@@ -15,9 +15,7 @@ public class PortalTests
     /// <summary>The host's level with an open gate from room 0's west wall to room 2's east wall, both facing west.</summary>
     private static PortalGate LevelWithGate(int seed = 1)
     {
-        Patched.Fresh();
-        Random.InitState(seed);
-        World.StartRun(1);
+        StartLevel(seed);
         PortalGate.Create("test", new PortalPlan
         {
             A = new Vector3(-5.9f, 0f, 2f), Dir = Vector3.left, Width = 1f, Height = 1.8f,
