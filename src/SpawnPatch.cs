@@ -75,7 +75,6 @@ internal static class SpawnPatch
         if (run != null)
         {
             run.enemiesSpawned.Add(m);
-            run.enemiesSpawned.Add(m);
         }
         return true;
     }

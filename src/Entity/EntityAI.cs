@@ -181,6 +181,8 @@ internal class EntityAI : MonoBehaviour
         // Applies the state without checking Host, and DespawnAfterDeath calls it directly.
         // Besides clearing the flags, it records the entry position in _seqStart, which ClimbIn
         // builds its path from.
+        // A victim no longer carried across gets the painting wall back.
+        if (_wallIgnored && s != BState.Carry && s != BState.ClimbIn) { Dir?.HostIgnoreWall(Target, false); _wallIgnored = false; }
         State = s; TargetId = target;
         _stateStart = Time.time;
         _grabChecked = _thrown = _crossed = _victimCaptured = _victimCrossed = _slammed = false;
@@ -244,8 +246,8 @@ internal class EntityAI : MonoBehaviour
         // let the victim pass through the wall once it is near the painting
         if (Vector3.Distance(vp, site.A) < 3.5f && !_wallIgnored)
         {
-            // _wallIgnored is not reset by ApplyState. Only the hand-over below turns it off
-            // again.
+            // The hand-over below turns it off again, as do ReleaseVictim and ApplyState when
+            // the carry ends without one.
             _wallIgnored = true;
             Dir.HostIgnoreWall(p, true);
         }
@@ -327,7 +329,7 @@ internal class EntityAI : MonoBehaviour
             {
                 ReleaseVictim();
                 SetColliders(true);
-                SetState(BState.Stunned);
+                SetState(BState.Stunned, TargetId);
             }
             Enemy.NavMeshAgent.Disable(0.2f);
             return;
@@ -336,7 +338,7 @@ internal class EntityAI : MonoBehaviour
         // before.
         if (State == BState.Stunned)
         {
-            SetState(BState.GetUp);
+            SetState(BState.GetUp, TargetId);
             return;
         }
 
@@ -711,7 +713,9 @@ internal class EntityAI : MonoBehaviour
     /// </summary>
     private void ReleaseVictim()
     {
-        // Only a carried victim is dropped; other states keep their target.
+        // Only a carried victim is dropped, and given the painting wall back; other states keep
+        // their target.
+        if (_wallIgnored) { Dir.HostIgnoreWall(Target, false); _wallIgnored = false; }
         if (State == BState.Carry || State == BState.ClimbIn)
             TargetId = null;
     }

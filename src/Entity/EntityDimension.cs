@@ -224,6 +224,12 @@ internal class EntityDimension : MonoBehaviour
             _windowRt.Release();
             Destroy(_windowRt);
         }
+
+        // Every material here and the window's quad are made for this room alone.
+        foreach (Renderer r in GetComponentsInChildren<Renderer>(true))
+            foreach (Material m in r.sharedMaterials) Destroy(m);
+        Transform view = transform.Find("Window View");
+        if (view != null) Destroy(view.GetComponent<MeshFilter>().sharedMesh);
     }
 
     private void OnDestroy()

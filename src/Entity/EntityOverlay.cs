@@ -77,7 +77,7 @@ internal class EntityOverlay : MonoBehaviour
             // corners.
             float dx = (x + 0.5f) / 128f * 2f - 1f, dy = (y + 0.5f) / 128f * 2f - 1f;
             float r = Mathf.Sqrt(dx * dx + dy * dy);
-            t.SetPixel(x, y, new Color(0, 0, 0, Mathf.SmoothStep(0.35f, 1.15f, r)));
+            t.SetPixel(x, y, new Color(0, 0, 0, Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.35f, 1.15f, r))));
         }
         t.Apply();
         return t;

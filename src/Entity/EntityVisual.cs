@@ -211,7 +211,7 @@ internal class EntityVisual : MonoBehaviour
         Limb(_rLeg, _rKnee, _anim.GetBoneTransform(HumanBodyBones.RightFoot), hipsRb, 0.1f, 1.4f);
 
         // Stops the bone colliders from hitting the creature's own physics colliders, inactive
-        // ones included.
+        // ones included. SetRagdoll sets these pairs again when it turns the bone colliders on.
         if (_enemy != null && _enemy.HasRigidbody && _enemy.Rigidbody != null)
             foreach (var c in _enemy.Rigidbody.GetComponentsInChildren<Collider>(true))
                 foreach (var (_, _, bc) in _bones)
@@ -238,6 +238,11 @@ internal class EntityVisual : MonoBehaviour
                 if (c != null)
                 {
                     c.enabled = true;
+                    // The engine drops a collider's ignored pairs while it is disabled, so the
+                    // creature's own colliders are ignored again once the bone's is on.
+                    if (_enemy != null && _enemy.HasRigidbody && _enemy.Rigidbody != null)
+                        foreach (var ec in _enemy.Rigidbody.GetComponentsInChildren<Collider>(true))
+                            Physics.IgnoreCollision(ec, c, true);
                     if (victim != null)
                         foreach (var vc in victim.GetComponentsInChildren<Collider>())
                             Physics.IgnoreCollision(vc, c, true);

@@ -128,7 +128,7 @@ internal class Fog : MonoBehaviour
 	}
 
 	/// <summary>
-	/// Destroys everything at once and restores saved settings through Apply(0); it does nothing if
+	/// Destroys everything at once, the clouds' own materials included, and restores saved settings through Apply(0); it does nothing if
 	/// no instance exists yet.
 	/// </summary>
 	public static void Clear()
@@ -141,6 +141,10 @@ internal class Fog : MonoBehaviour
 				{
 					Object.Destroy(zone.Root);
 				}
+				foreach (Cloud cloud in zone.Clouds)
+				{
+					Object.Destroy(cloud.M);
+				}
 			}
 			foreach (Cloud puff in _instance._puffs)
 			{
@@ -148,6 +152,7 @@ internal class Fog : MonoBehaviour
 				{
 					Object.Destroy(puff.T.gameObject);
 				}
+				Object.Destroy(puff.M);
 			}
 			_instance._zones.Clear();
 			_instance._puffs.Clear();
@@ -309,6 +314,10 @@ internal class Fog : MonoBehaviour
 			if (zone.Shown <= 0.001f && zone.Density <= 0f)
 			{
 				Object.Destroy(zone.Root);
+				foreach (Cloud cloud in zone.Clouds)
+				{
+					Object.Destroy(cloud.M);
+				}
 				_zones.RemoveAt(num2);
 				continue;
 			}
@@ -342,6 +351,7 @@ internal class Fog : MonoBehaviour
 				{
 					Object.Destroy(cloud2.T.gameObject);
 				}
+				Object.Destroy(cloud2.M);
 				_puffs.RemoveAt(num6);
 				continue;
 			}

@@ -546,6 +546,8 @@ namespace Pridedex.Guest
                 if (_player.voiceChat.audioSource != null) _player.voiceChat.audioSource.mute = false;
                 if (_player.voiceChat.ttsAudioSource != null) _player.voiceChat.ttsAudioSource.mute = false;
             }
+            // The local player stops passing through enemies.
+            if (_player != null && _player.isLocal) PassThrough(false);
             // The id is removed only if this instance added it.
             if (_addedNoVision && EnemyDirector.instance != null) EnemyDirector.instance.debugNoVision.Remove(_id);
             // The puppet is a separate object, so it is destroyed together with this one.
@@ -557,8 +559,8 @@ namespace Pridedex.Guest
         private bool _addedNoVision;
         private bool _muted;
 
-        /// <summary>The local player walks through every enemy body.</summary>
-        private static void PassThrough()
+        /// <summary>The local player walks through every enemy body, or with false no longer does.</summary>
+        private static void PassThrough(bool ignore = true)
         {
             // Every player collider is paired with every enemy collider, so the cost grows with
             // both counts. LateUpdate calls this once a second, so enemies that appear later are
@@ -567,9 +569,11 @@ namespace Pridedex.Guest
             if (pc == null) return;
             Collider[] mine = pc.GetComponentsInChildren<Collider>(true);
             foreach (EnemyRigidbody rb in FindObjectsOfType<EnemyRigidbody>())
-                foreach (Collider g in rb.GetComponentsInChildren<Collider>(true))
-                    foreach (Collider m in mine)
-                        if (m != null && g != null) Physics.IgnoreCollision(m, g);
+                // Another player's phantom keeps the pass-through that Phantom gives it.
+                if (ignore || !Phantom.NotFor(rb, pc.playerAvatarScript))
+                    foreach (Collider g in rb.GetComponentsInChildren<Collider>(true))
+                        foreach (Collider m in mine)
+                            if (m != null && g != null) Physics.IgnoreCollision(m, g, ignore);
         }
 
         private void LateUpdate()

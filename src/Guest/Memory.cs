@@ -343,6 +343,8 @@ namespace Pridedex.Guest
                 best = score;
                 track = t;
                 frames = cut;
+                // The clip of a lower-scoring attempt is not handed out, so it goes.
+                if (voice != null) UnityEngine.Object.Destroy(voice);
                 voice = null;
                 // Quiet spans return their frames with no voice clip.
                 if (loud > 0.002f)

@@ -65,7 +65,7 @@ internal class Rewind : MonoBehaviour
         r._lost = 0;
         r._anchor = -1;
         r._lastHit = -10f;
-        r._autoEnd = 0;
+        r._autoEnd = r._dismissAt = 0;
         r._started = Time.time;
         r._path.Clear();
     }

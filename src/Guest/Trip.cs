@@ -181,9 +181,9 @@ internal class Trip : MonoBehaviour
     bool Past(float length)
     {
         if (Memory.Instance == null || !Memory.Instance.Recall(length, out var track, out var frames, out var voice)) return false;
-        if (!Spot(2.5f, 8f, 70f, out var point)) return false;
+        if (!Spot(2.5f, 8f, 70f, out var point)) { if (voice != null) Destroy(voice); return false; }
         var ghost = Own(Clone.Visual(track.Player.playerAvatarVisuals.gameObject));
-        if (ghost == null) return false;
+        if (ghost == null) { if (voice != null) Destroy(voice); return false; }
         // The shift moves the recording so that its first frame lands on the chosen spot.
         StartCoroutine(Replay(ghost, frames, voice, point - frames[0].Pos));
         return true;
@@ -199,7 +199,8 @@ internal class Trip : MonoBehaviour
         // Capped at 220 transforms. Index 0 is the root, which is placed on its own, so the pose
         // loop starts at 1.
         var parts = ghost.GetComponentsInChildren<Transform>(true).Take(220).ToArray();
-        if (voice != null) { var s = EntityBody.MakeSource(ghost, 25f); s.clip = voice; s.Play(); }
+        // The clip goes 1 s after the recording's end, even when sobering stops the replay early.
+        if (voice != null) { var s = EntityBody.MakeSource(ghost, 25f); s.clip = voice; s.Play(); Destroy(voice, frames[frames.Count - 1].Time - frames[0].Time + 1f); }
         float t0 = Time.time;
         float start = frames[0].Time;
         int i = 0;
@@ -224,7 +225,6 @@ internal class Trip : MonoBehaviour
             yield return null;
         }
         Vanish(ghost);
-        if (voice != null) Destroy(voice, 1f);
     }
 
     bool Phantom(float length)

@@ -115,7 +115,10 @@ internal class Drunk : MonoBehaviour {
     {
         Camera.onPreCull -= this.Sway;
         Camera.onPostRender -= this.Unsway;
-        this.Unmute();
+        // Sources go back to their own pitch, and Heard leaves new sounds alone.
+        this._k = 0f;
+        this._ears = 1f;
+        this.Pitch();
     }
 
     private void LateUpdate()

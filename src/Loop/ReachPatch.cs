@@ -38,6 +38,7 @@ internal static class ReachPatch
                 failed++;
             }
         }
+        if (failed > 0) Debug.LogWarning($"[pelraria] {failed} of {ok + failed} enemy methods keep their own distance checks: patching them failed");
     }
 
     static IEnumerable<MethodBase> Targets()

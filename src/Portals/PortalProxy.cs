@@ -44,9 +44,15 @@ namespace Pridedex.Portals
                         entries.Add(new Entry {Renderer = smr, Mesh = new Mesh(), Skinned = true});
                     }
                 }
-                // Cleared before adding, so the cache holds at most 201 roots.
+                // Cleared before adding, so the cache holds at most 201 roots. The skinned
+                // entries' own meshes go with it.
                 if (Cache.Count > 200)
+                {
+                    foreach (List<Entry> old in Cache.Values)
+                        foreach (Entry o in old)
+                            if (o.Skinned) Object.Destroy(o.Mesh);
                     Cache.Clear();
+                }
                 Cache[root] = entries;
             }
 

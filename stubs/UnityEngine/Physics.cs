@@ -331,6 +331,8 @@ namespace UnityEngine
             else { Ignored.Remove((a, b)); Ignored.Remove((b, a)); }
         }
 
+        public static bool GetIgnoreCollision(Collider a, Collider b) => Ignored.Contains((a, b));
+
         /// <summary>Enabled colliders on active objects, in the mask; triggers unless told to ignore them
         /// (UseGlobal hits them, the engine's default).</summary>
         private static IEnumerable<Collider> Candidates(int mask, QueryTriggerInteraction q) =>

@@ -124,6 +124,10 @@ public class EntityTests
         Assert.Equal(BState.Guard, RunUntil(BState.Guard, 1f)[^1]);
         int sent = PhotonNetwork.Sent.Count;
         Assert.Equal(BState.Punish, RunUntil(BState.Punish, 62f)[^1]);
+        // The full doom bar darkens the corners of the screen, not its middle.
+        Texture2D vignette = EntityOverlay.Get().GetComponentInChildren<UnityEngine.UI.Image>().sprite.texture;
+        Assert.Equal(0f, vignette.GetPixel(64, 64).a);
+        Assert.Equal(1f, vignette.GetPixel(0, 0).a);
         Assert.Equal(new[] { BState.Punish, BState.Slam }, RunUntil(BState.Slam, 10f));
         Run(1.6f);
         Assert.Equal(65, me.playerHealth.health);
@@ -140,10 +144,17 @@ public class EntityTests
         Run(4f);
         StandAtPainting(director);
         RunUntil(BState.Carry);
+        // Carried near the painting, the victim passes through its wall; dropped, they no longer do.
+        var ignoring = (System.Collections.IDictionary)HarmonyLib.AccessTools.Field(typeof(Pridedex.Portals.PortalGate), "_ignoring")
+            .GetValue(Object.FindObjectsOfType<Pridedex.Portals.PortalGate>().Single());
+        PlayerTumble victim = SemiFunc.PlayerAvatarLocal().tumble;
+        for (int f = 0; f < 10 && !ignoring.Contains(victim); f++) Engine.Tick(1f / 60f);
+        Assert.True(ignoring.Contains(victim));
         EntityAI.Current.Enemy.StateStunned.stunTimer = 1f;
-        Assert.Equal(new[] { BState.Carry, BState.Stunned, BState.GetUp, BState.Return, BState.ClimbIn, BState.Lurk }, RunUntil(BState.Lurk));
+        Assert.Equal(new[] { BState.ClimbIn, BState.Stunned, BState.GetUp, BState.Return, BState.ClimbIn, BState.Lurk }, RunUntil(BState.Lurk));
         Assert.Null(EntityAI.Current.Target);
         Assert.False(director.AnyPlayerInDimension);
+        Assert.False(ignoring.Contains(victim));
     }
 
     [Fact]

@@ -91,8 +91,12 @@ public class GuestTests
         Assert.True(AudioListener.volume < 1f);
         Assert.True(Trip.Instance.Level > 0f);
 
+        List<Material> clouds = Object.FindObjectsOfType<MeshRenderer>().Where(r => r.name == "sch_c").Select(r => r.sharedMaterial).ToList();
+        Assert.NotEmpty(clouds);
+
         RunManager.instance.levelCurrent.kind = Level.Kind.Shop;
         Run(0.2f);
+        Assert.All(clouds, m => Assert.True(m == null));
         Assert.Equal(0f, Fog.Exposure);
         Assert.False(RenderSettings.fog);
         Assert.Equal(1f, AudioListener.volume);
@@ -186,6 +190,13 @@ public class GuestTests
         name.playerAvatar = me;
         name.Show();
         Assert.Equal(0f, name.showTimer);
+
+        // The player passes through the enemy's body until the disguise ends.
+        Collider mine = PlayerController.instance.GetComponent<Collider>(), body = stock.Rigidbody.GetComponent<Collider>();
+        Run(0.1f);
+        Assert.True(Physics.GetIgnoreCollision(mine, body));
+        Disguise.ClearAll();
+        Assert.False(Physics.GetIgnoreCollision(mine, body));
     }
 
     private static readonly List<GState> Shown = new();

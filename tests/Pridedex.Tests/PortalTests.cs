@@ -138,4 +138,22 @@ public class PortalTests
         Assert.False(PortalGrab.Has(me));
         Assert.InRange(pc.transform.position.x, -5.9f, -5f);
     }
+
+    [Fact]
+    public void CopiesDrawnAcrossAGateLetGoOfTheirBakedMeshesWhenTheirCacheEmpties()
+    {
+        static GameObject Skinned()
+        {
+            var body = new GameObject("Skinned");
+            body.AddComponent<SkinnedMeshRenderer>().sharedMesh = new Mesh();
+            return body;
+        }
+        GameObject first = Skinned();
+        PortalProxy.Draw(first, Offset);
+        var cache = (System.Collections.IDictionary)HarmonyLib.AccessTools.Field(typeof(PortalProxy), "Cache").GetValue(null);
+        Mesh baked = HarmonyLib.Traverse.Create(((System.Collections.IList)cache[first])[0]).Field<Mesh>("Mesh").Value;
+        for (int i = 0; i < 201; i++) PortalProxy.Draw(Skinned(), Offset);
+        Run(0.1f);
+        Assert.True(baked == null);
+    }
 }
