@@ -128,8 +128,8 @@ internal class Fog : MonoBehaviour
 	}
 
 	/// <summary>
-	/// Destroys everything at once, the clouds' own materials included, and restores saved settings through Apply(0); it does nothing if
-	/// no instance exists yet.
+	/// Destroys everything at once, the clouds' own materials included, and restores saved settings
+	/// through Apply(0); it does nothing if no instance exists yet.
 	/// </summary>
 	public static void Clear()
 	{

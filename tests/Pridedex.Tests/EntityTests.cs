@@ -1,8 +1,11 @@
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using HarmonyLib;
 using Photon.Pun;
 using Pridedex.Entity;
+using Pridedex.Portals;
 using UnityEngine;
 using Xunit;
 using static Pridedex.Tests.Patched;
@@ -145,8 +148,7 @@ public class EntityTests
         StandAtPainting(director);
         RunUntil(BState.Carry);
         // Carried near the painting, the victim passes through its wall; dropped, they no longer do.
-        var ignoring = (System.Collections.IDictionary)HarmonyLib.AccessTools.Field(typeof(Pridedex.Portals.PortalGate), "_ignoring")
-            .GetValue(Object.FindObjectsOfType<Pridedex.Portals.PortalGate>().Single());
+        var ignoring = (IDictionary)AccessTools.Field(typeof(PortalGate), "_ignoring").GetValue(Object.FindObjectsOfType<PortalGate>().Single());
         PlayerTumble victim = SemiFunc.PlayerAvatarLocal().tumble;
         for (int f = 0; f < 10 && !ignoring.Contains(victim); f++) Engine.Tick(1f / 60f);
         Assert.True(ignoring.Contains(victim));

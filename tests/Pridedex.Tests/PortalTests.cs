@@ -1,4 +1,6 @@
+using System.Collections;
 using System.Linq;
+using HarmonyLib;
 using Photon.Pun;
 using Pridedex.Portals;
 using UnityEngine;
@@ -150,8 +152,8 @@ public class PortalTests
         }
         GameObject first = Skinned();
         PortalProxy.Draw(first, Offset);
-        var cache = (System.Collections.IDictionary)HarmonyLib.AccessTools.Field(typeof(PortalProxy), "Cache").GetValue(null);
-        Mesh baked = HarmonyLib.Traverse.Create(((System.Collections.IList)cache[first])[0]).Field<Mesh>("Mesh").Value;
+        var cache = (IDictionary)AccessTools.Field(typeof(PortalProxy), "Cache").GetValue(null);
+        Mesh baked = Traverse.Create(((IList)cache[first])[0]).Field<Mesh>("Mesh").Value;
         for (int i = 0; i < 201; i++) PortalProxy.Draw(Skinned(), Offset);
         Run(0.1f);
         Assert.True(baked == null);
