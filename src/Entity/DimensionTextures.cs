@@ -36,7 +36,7 @@ internal static class DimensionTextures
         var t = New();
         var a = new Color(0.25f, 0.20f, 0.12f);   // dark nicotine wallpaper
         var b = new Color(0.19f, 0.15f, 0.09f);
-        var rib = new Color(0.36f, 0.33f, 0.27f); // yellowed plaster behind/under peeling bits
+        var plaster = new Color(0.36f, 0.33f, 0.27f); // yellowed plaster behind/under peeling bits
         for (int y = 0; y < 256; y++)
         for (int x = 0; x < 256; x++)
         {
@@ -56,7 +56,7 @@ internal static class DimensionTextures
             float peel = N(x + 300, y + 100, 0.025f);
             // Order matters: above 0.68 the pixel becomes plaster, and the band from 0.645 to 0.68
             // darkens into a torn edge around it.
-            if (peel > 0.68f) c = rib * (0.9f + N(x, y, 0.3f) * 0.2f);
+            if (peel > 0.68f) c = plaster * (0.9f + N(x, y, 0.3f) * 0.2f);
             else if (peel > 0.645f) c = Color.Lerp(c, Color.black, 0.6f);
             // pinholes pepper the wallpaper
             if ((x * 7 + y * 3) % 97 == 0 && N(x, y, 0.05f) > 0.5f) c *= 0.4f;

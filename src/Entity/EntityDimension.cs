@@ -331,13 +331,13 @@ internal class EntityDimension : MonoBehaviour
             bool left = i % 2 == 0;
             float z = wall + (float)r.NextDouble() * (d - 3f);
             float y = 1.2f + (float)r.NextDouble() * (h - 1.6f);
-            Transform d0 = Deco(PrimitiveType.Quad,
+            Transform strip = Deco(PrimitiveType.Quad,
                 new Vector3(left ? -w / 2f + 0.03f : w / 2f - 0.03f, y, z),
                 new Vector3(0.25f + (float)r.NextDouble() * 0.35f, 0.4f + (float)r.NextDouble() * 0.6f, 1f),
                 peeling,
                 new Vector3((float)r.NextDouble() * 25f, left ? -90f + (float)r.NextDouble() * 35f : 90f - (float)r.NextDouble() * 35f, (float)r.NextDouble() * 20f - 10f)
             );
-            d0.name = "Peeling";
+            strip.name = "Peeling";
         }
 
         // Twelve paintings, each from a fixed seed: the same twelve in every

@@ -205,8 +205,7 @@ namespace Pridedex.Entity
             bool here = InDimension(cam.transform.position);
 
             // Only while somebody is inside the dimension.
-            bool anyIn = AnyPlayerInDimension;
-            if (!anyIn) return;
+            if (!AnyPlayerInDimension) return;
 
             if (Time.time >= _nextVoiceAll && PlayerVoiceChat.instance != null)
             {
@@ -408,10 +407,10 @@ namespace Pridedex.Entity
             const int everything = ~(1 << 2);
             int layer = defaultLayerOnly ? LayerMask.GetMask("Default") : everything;
 
-            float width = 1f;
-            float height = 1.7f;
-            float lift = 0.3f;
-            float physOut = 0.13f;
+            float width = EntityPainting.CanvasW;
+            float height = EntityPainting.CanvasH;
+            float lift = EntityPainting.Bottom;
+            float physOut = EntityPainting.FrameW;
             // Keep-out boxes around hinged props and doors.
             var solids = new List<Bounds>();
             foreach (PhysGrabHinge h in UnityEngine.Object.FindObjectsByType<PhysGrabHinge>(FindObjectsSortMode.None))
@@ -757,7 +756,7 @@ namespace Pridedex.Entity
             EntityDimension d = EntityDimension.Instance;
             if (d == null) return Vector3.forward;
             Vector3 l = d.transform.InverseTransformPoint(p);
-            float hw = 4f, back = 15f;
+            float hw = EntityDimension.Width / 2f, back = EntityDimension.Depth;
             // Smallest distance wins, measured against the shape:
             // 8 wide (-4..+4) and 15 long (0..back).
             float dx = l.x + hw, dxr = hw - l.x, dz = back - l.z;
@@ -926,10 +925,10 @@ namespace Pridedex.Entity
 
             var plan = new PortalPlan
             {
-                A = info.A, Dir = toward, Width = 1f, Height = 1.7f, Roll = 0f,
+                A = info.A, Dir = toward, Width = EntityPainting.CanvasW, Height = EntityPainting.CanvasH, Roll = 0f,
                 Pocket = false, B = info.B, FloorA = info.FloorA, FloorB = info.FloorB,
                 Layer = LayerMask.NameToLayer("Default"), Painting = true, TubeDepth = 0.6f, OpenSpeed = 0.9f,
-                Canvas = EntityPainting.CanvasMaterial(PaintingArt.Get(_seeds[index], true), 1f, 1.7f)
+                Canvas = EntityPainting.CanvasMaterial(PaintingArt.Get(_seeds[index], true), EntityPainting.CanvasW, EntityPainting.CanvasH)
             };
             PortalGate.Create(PortalOwner, plan);
             PortalGate.TryGet(PortalOwner, out _portal);
@@ -997,7 +996,7 @@ namespace Pridedex.Entity
                     Vector3 to = ai.transform.position + Vector3.up * 2.1f - cam.transform.position;
                     looking = Vector3.Angle(cam.transform.forward, to) < 32f
                         && !Physics.Raycast(cam.transform.position, to.normalized, to.magnitude - 0.8f,
-                            (int)SemiFunc.LayerMaskGetVisionObstruct(), QueryTriggerInteraction.Ignore);
+                            SemiFunc.LayerMaskGetVisionObstruct(), QueryTriggerInteraction.Ignore);
                 }
                 float rate = (looking ? 2f : 1f) / 120f; // doubled rate fills in 60 s total
                 _progress = Mathf.Min(1f, _progress + rate * Time.deltaTime);

@@ -124,8 +124,8 @@ internal class EntityVisual : MonoBehaviour
             // The radius is given in world units and divided by the bone's lossy scale to get
             // local units, e.g. 0.07 at scale 1.4 gives 0.05. The clamp avoids dividing by zero.
             // Height adds both end caps to the bone length.
-            float axis = Mathf.Max(0.0001f, t.lossyScale.x);
-            capsule.radius = radius / axis;
+            float scale = Mathf.Max(0.0001f, t.lossyScale.x);
+            capsule.radius = radius / scale;
             capsule.height = length + capsule.radius * 2f;
             capsule.enabled = false;
             capsule.gameObject.layer = layer;
@@ -136,8 +136,8 @@ internal class EntityVisual : MonoBehaviour
         {
             if (t == null) return null;
             var s = t.gameObject.AddComponent<SphereCollider>();
-            float axis = Mathf.Max(0.0001f, t.lossyScale.x);
-            s.radius = radius / axis;
+            float scale = Mathf.Max(0.0001f, t.lossyScale.x);
+            s.radius = radius / scale;
             // The offset is a world-space vector, converted so it also scales with the bone.
             s.center = t.InverseTransformVector(offset);
             s.enabled = false;
@@ -159,7 +159,7 @@ internal class EntityVisual : MonoBehaviour
         }
 
         // Records only bones that actually got a body, which keeps _bones free of null bodies.
-        void T(Transform t, Rigidbody rb, Collider c)
+        void Record(Transform t, Rigidbody rb, Collider c)
         {
             if (t != null && rb != null) _bones.Add((t, rb, c));
         }
@@ -167,7 +167,7 @@ internal class EntityVisual : MonoBehaviour
         var hipsRb = Add(_hips, 3f);
         // The hips capsule aims at the spine, or at the chest when the spine is missing or is the
         // hips itself.
-        T(_hips, hipsRb, Cap(_hips, _spine != null && _spine != _hips ? _spine : _chest, 0.17f));
+        Record(_hips, hipsRb, Cap(_hips, _spine != null && _spine != _hips ? _spine : _chest, 0.17f));
         Rigidbody rootRb = null;
 
         // The torso body sits on the chest, which FindBones already falls back to the spine for.
@@ -176,7 +176,7 @@ internal class EntityVisual : MonoBehaviour
         if (rootBone != null && rootBone != _hips)
         {
             rootRb = Add(rootBone, 2.5f);
-            T(rootBone, rootRb, Cap(rootBone, _neck != null ? _neck : _head, 0.2f));
+            Record(rootBone, rootRb, Cap(rootBone, _neck != null ? _neck : _head, 0.2f));
             Joint(rootRb, hipsRb, -20f, 20f, 15f);
         }
         // The head and arms hang off the torso body when one exists, otherwise off the hips.
@@ -185,7 +185,7 @@ internal class EntityVisual : MonoBehaviour
         if (_head != null)
         {
             var headRb = Add(_head, 1f);
-            T(_head, headRb, Sphere(_head, 0.17f, Vector3.up * 0.1f));
+            Record(_head, headRb, Sphere(_head, 0.17f, Vector3.up * 0.1f));
             Joint(headRb, chain, -40f, 25f, 30f);
         }
 
@@ -195,12 +195,12 @@ internal class EntityVisual : MonoBehaviour
         {
             if (upper == null) return;
             var a = Add(upper, m);
-            T(upper, a, Cap(upper, lower, r));
+            Record(upper, a, Cap(upper, lower, r));
             Joint(a, root, -70f, 30f, 60f);
 
             if (lower == null) return;
             var b = Add(lower, m * 0.75f);
-            T(lower, b, Cap(lower, end, r * 0.85f));
+            Record(lower, b, Cap(lower, end, r * 0.85f));
             Joint(b, a, -90f, 5f, 15f);
         }
 
@@ -448,7 +448,7 @@ internal class EntityVisual : MonoBehaviour
         switch (s)
         {
             case BState.ClimbOut:
-                PlayBase("human_000036", 0.05f, 0f);
+                PlayBase(EntityAssets.AnimCrawl, 0.05f, 0f);
                 _stateSpeed = 1.15f;
                 Say(EntityAssets.Laugh(), 0.9f);
                 break;
@@ -663,7 +663,7 @@ internal class EntityVisual : MonoBehaviour
     private float CrawlPitch()
     {
         if (_ai == null || _ai.State != BState.ClimbOut) return 0f;
-        float p = _ai.StateTime / 3.6f;
+        float p = _ai.StateTime / EntityAI.ClimbOutTime;
         if (p < 0.5f) return 0f;
         if (p < 0.66f) return Mathf.SmoothStep(0f, 40f, (p - 0.5f) / 0.16f);
         if (p < 0.8f) return Mathf.SmoothStep(40f, 0f, (p - 0.66f) / 0.14f);
@@ -682,8 +682,8 @@ internal class EntityVisual : MonoBehaviour
         // These chain a follow-up clip once. The _base check stops them from restarting every
         // frame: ClimbOut moves on after 2.88 s, and Slam switches from PickUp to Throw after 0.95
         // s.
-        if (s == BState.ClimbOut && _ai.StateTime > 3.6f * 0.8f && _base == "human_000036")
-        { PlayBase("human_000012", 0.7f, 0f); _stateSpeed = 1f; }
+        if (s == BState.ClimbOut && _ai.StateTime > EntityAI.ClimbOutTime * 0.8f && _base == EntityAssets.AnimCrawl)
+        { PlayBase(EntityAssets.AnimIdle, 0.7f, 0f); _stateSpeed = 1f; }
 
         if (s == BState.Slam && _ai.StateTime > 0.95f && _base == "PickUp")
         { PlayBase("Throw", 0.15f, 0.1f); _stateSpeed = 1.4f; }
@@ -696,8 +696,8 @@ internal class EntityVisual : MonoBehaviour
         // 0.35 and holds down to 0.18. Run pace goes through MoveSpeed while animator speed stays
         // 1. Walk pace goes through animator speed, e.g. 0.85 / 1.7 = 0.5.
         if (_speed > (_base == "Run" ? 2.3f : 2.7f)) { want = "Run"; _anim.SetFloat("MoveSpeed", Mathf.Clamp(_speed / RunClipSpeed, 0.6f, 1.5f)); }
-        else if (_speed > (_base == "human_000004" ? 0.18f : 0.35f)) { want = "human_000004"; normal = Mathf.Clamp(_speed / WalkClipSpeed, 0.35f, 1.6f); }
-        else want = s == default ? "human_000085" : "human_000012";
+        else if (_speed > (_base == EntityAssets.AnimWalk ? 0.18f : 0.35f)) { want = EntityAssets.AnimWalk; normal = Mathf.Clamp(_speed / WalkClipSpeed, 0.35f, 1.6f); }
+        else want = s == default ? EntityAssets.AnimStare : EntityAssets.AnimIdle;
 
         // Fades that involve the run clip are shorter. Each new clip starts at a random offset of
         // up to 0.5 s.
