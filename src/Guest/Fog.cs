@@ -112,9 +112,9 @@ internal class Fog : MonoBehaviour
 	public static void Set(Vector3[] keys, float[] densities)
 	{
 		Fog fog = Get();
-		foreach (Zone zone2 in fog._zones)
+		foreach (Zone zone in fog._zones)
 		{
-			zone2.Density = 0f;
+			zone.Density = 0f;
 		}
 		for (int i = 0; i < keys.Length; i++)
 		{
@@ -194,30 +194,29 @@ internal class Fog : MonoBehaviour
 		Texture2D texture2D = new Texture2D(64, 64, TextureFormat.RGBA32, mipChain: false);
 		texture2D.wrapMode = TextureWrapMode.Clamp;
 		texture2D.name = "sch_tx";
-		Texture2D texture2D2 = texture2D;
 		for (int i = 0; i < 64; i++)
 		{
 			for (int j = 0; j < 64; j++)
 			{
-				float num = ((float)j + 0.5f) / 64f * 2f - 1f;
-				float num2 = ((float)i + 0.5f) / 64f * 2f - 1f;
+				float x = (j + 0.5f) / 64f * 2f - 1f;
+				float y = (i + 0.5f) / 64f * 2f - 1f;
 				// Radial falloff: 1 at the texture centre and 0 at the edge circle and beyond, so
 				// the corners are transparent.
-				float num3 = Mathf.Clamp01(1f - Mathf.Sqrt(num * num + num2 * num2));
+				float falloff = Mathf.Clamp01(1f - Mathf.Sqrt(x * x + y * y));
 				// The two Perlin layers give a factor from 0.55 up to about 1.72, breaking up the
 				// edge.
-				float num4 = 0.55f + 0.65f * Mathf.PerlinNoise((float)j * 0.11f + 7f, (float)i * 0.11f + 3f) * Mathf.PerlinNoise((float)j * 0.05f, (float)i * 0.05f) * 1.8f;
+				float noise = 0.55f + 0.65f * Mathf.PerlinNoise(j * 0.11f + 7f, i * 0.11f + 3f) * Mathf.PerlinNoise(j * 0.05f, i * 0.05f) * 1.8f;
 				// The smoothstep of the falloff times the noise, clamped, becomes alpha. The
 				// colour stays white so the material colour tints it.
-				texture2D2.SetPixel(j, i, new Color(1f, 1f, 1f, Mathf.Clamp01(num3 * num3 * (3f - 2f * num3) * num4)));
+				texture2D.SetPixel(j, i, new Color(1f, 1f, 1f, Mathf.Clamp01(falloff * falloff * (3f - 2f * falloff) * noise)));
 			}
 		}
-		texture2D2.Apply();
+		texture2D.Apply();
 		// Render queue 3150 sits in Unity's transparent range, which starts at 3000.
 		// Sprites/Default is tried first, with UI/Default as the fallback.
 		_base = new Material((Shader.Find("Sprites/Default") ?? Shader.Find("UI/Default")))
 		{
-			mainTexture = texture2D2,
+			mainTexture = texture2D,
 			renderQueue = 3150
 		};
 		_quad = new Mesh();
@@ -284,8 +283,8 @@ internal class Fog : MonoBehaviour
 		Bounds bounds = zone.Bounds;
 		// The cloud count follows floor area: a 10 by 12 m room gives 54 clouds, small rooms get
 		// at least 40, and anything above about 244 m² is capped at 110.
-		int num = Mathf.Clamp(Mathf.RoundToInt(bounds.size.x * bounds.size.z * 0.45f), 40, 110);
-		for (int i = 0; i < num; i++)
+		int count = Mathf.Clamp(Mathf.RoundToInt(bounds.size.x * bounds.size.z * 0.45f), 40, 110);
+		for (int i = 0; i < count; i++)
 		{
 			// Raising a random value to the power 1.6 crowds clouds toward the floor, within the
 			// lowest 3.2 m.
@@ -304,10 +303,10 @@ internal class Fog : MonoBehaviour
 		}
 		Vector3 position = main.transform.position;
 		Quaternion rotation = main.transform.rotation;
-		float num = 0f;
-		for (int num2 = _zones.Count - 1; num2 >= 0; num2--)
+		float exposure = 0f;
+		for (int i = _zones.Count - 1; i >= 0; i--)
 		{
-			Zone zone = _zones[num2];
+			Zone zone = _zones[i];
 			// Shown changes by 0.15 per second, so a full fade in or out takes about 6.7 s.
 			zone.Shown = Mathf.MoveTowards(zone.Shown, zone.Density, Time.deltaTime * 0.15f);
 			// A zone is removed only once it is both targeted at zero and fully faded.
@@ -318,55 +317,55 @@ internal class Fog : MonoBehaviour
 				{
 					Object.Destroy(cloud.M);
 				}
-				_zones.RemoveAt(num2);
+				_zones.RemoveAt(i);
 				continue;
 			}
 			// The distance to the room bounds is 0 inside the room, and this zone's contribution
 			// falls to zero 2 m outside. For example, standing 1 m outside a fully shown zone
 			// gives 0.5. The strongest zone wins.
-			float num3 = Mathf.Sqrt(zone.Bounds.SqrDistance(position));
-			num = Mathf.Max(num, zone.Shown * Mathf.Clamp01(1f - num3 / 2f));
+			float distance = Mathf.Sqrt(zone.Bounds.SqrDistance(position));
+			exposure = Mathf.Max(exposure, zone.Shown * Mathf.Clamp01(1f - distance / 2f));
 			foreach (Cloud cloud in zone.Clouds)
 			{
-				float num4 = Time.time * 0.12f + cloud.Phase;
+				float angle = Time.time * 0.12f + cloud.Phase;
 				// Each cloud drifts around its anchor, up to 0.6 m sideways and 0.12 m vertically.
-				Vector3 vector = cloud.Home + new Vector3(Mathf.Sin(num4), Mathf.Sin(num4 * 0.7f) * 0.2f, Mathf.Cos(num4 * 0.8f)) * 0.6f;
+				Vector3 pos = cloud.Home + new Vector3(Mathf.Sin(angle), Mathf.Sin(angle * 0.7f) * 0.2f, Mathf.Cos(angle * 0.8f)) * 0.6f;
 				// Clouds close to the camera fade out: invisible within 0.4 m and at full strength
 				// from 2 m.
-				float num5 = Mathf.Clamp01((Vector3.Distance(vector, position) - 0.4f) / 1.6f);
+				float fade = Mathf.Clamp01((Vector3.Distance(pos, position) - 0.4f) / 1.6f);
 				// Copies the camera's rotation so the quad faces the view, with a slow spin added.
-				cloud.T.SetPositionAndRotation(vector, rotation * Quaternion.Euler(0f, 0f, cloud.Phase * 20f + Time.time * 3f));
+				cloud.T.SetPositionAndRotation(pos, rotation * Quaternion.Euler(0f, 0f, cloud.Phase * 20f + Time.time * 3f));
 				cloud.T.localScale = Vector3.one * cloud.Size * (0.6f + 0.4f * zone.Shown);
-				cloud.M.color = new Color(0.6f, 0.62f, 0.66f, 0.26f * zone.Shown * num5);
+				cloud.M.color = new Color(0.6f, 0.62f, 0.66f, 0.26f * zone.Shown * fade);
 			}
 		}
-		for (int num6 = _puffs.Count - 1; num6 >= 0; num6--)
+		for (int i = _puffs.Count - 1; i >= 0; i--)
 		{
-			Cloud cloud2 = _puffs[num6];
+			Cloud puff = _puffs[i];
 			// Puff age as a fraction of its life. A missing transform also removes the entry.
-			float num7 = (Time.time - cloud2.Born) / cloud2.Life;
-			if (num7 >= 1f || cloud2.T == null)
+			float age = (Time.time - puff.Born) / puff.Life;
+			if (age >= 1f || puff.T == null)
 			{
-				if (cloud2.T != null)
+				if (puff.T != null)
 				{
-					Object.Destroy(cloud2.T.gameObject);
+					Object.Destroy(puff.T.gameObject);
 				}
-				Object.Destroy(cloud2.M);
-				_puffs.RemoveAt(num6);
+				Object.Destroy(puff.M);
+				_puffs.RemoveAt(i);
 				continue;
 			}
 			// Velocity loses about 80% per second (e^-1.6 is about 0.2), while the puff rises at
 			// 0.12 m/s.
-			cloud2.Velocity *= Mathf.Exp(-1.6f * Time.deltaTime);
-			cloud2.Home += (cloud2.Velocity + Vector3.up * 0.12f) * Time.deltaTime;
-			cloud2.T.SetPositionAndRotation(cloud2.Home, rotation * Quaternion.Euler(0f, 0f, cloud2.Phase * 30f));
-			cloud2.T.localScale = Vector3.one * cloud2.Size * (1f + 3f * num7);
+			puff.Velocity *= Mathf.Exp(-1.6f * Time.deltaTime);
+			puff.Home += (puff.Velocity + Vector3.up * 0.12f) * Time.deltaTime;
+			puff.T.SetPositionAndRotation(puff.Home, rotation * Quaternion.Euler(0f, 0f, puff.Phase * 30f));
+			puff.T.localScale = Vector3.one * puff.Size * (1f + 3f * age);
 			// Alpha ramps up over the first eighth of the puff's life, peaking near 0.44, then
 			// fades linearly. Meanwhile the size grows to four times its start.
-			cloud2.M.color = new Color(0.85f, 0.87f, 0.9f, 0.5f * Mathf.Min(1f, num7 * 8f) * (1f - num7));
+			puff.M.color = new Color(0.85f, 0.87f, 0.9f, 0.5f * Mathf.Min(1f, age * 8f) * (1f - age));
 		}
-		Exposure = num;
-		Apply(num);
+		Exposure = exposure;
+		Apply(exposure);
 	}
 
 	private void Apply(float d)
@@ -392,23 +391,23 @@ internal class Fog : MonoBehaviour
 		// 5.1 kHz. At d = 1, fog ends at 5 m, volume is 55% and the cutoff is 650 Hz.
 		if (d > 0.02f)
 		{
-			float num = Mathf.SmoothStep(0f, 1f, d);
+			float eased = Mathf.SmoothStep(0f, 1f, d);
 			// Fog end starts from the scene's own end distance if the scene already used linear
 			// fog, otherwise from 30 m.
-			float b = ((_oldFog && _oldMode == FogMode.Linear) ? _oldEnd : 30f);
+			float baseEnd = ((_oldFog && _oldMode == FogMode.Linear) ? _oldEnd : 30f);
 			RenderSettings.fog = true;
 			RenderSettings.fogMode = FogMode.Linear;
 			RenderSettings.fogColor = Color.Lerp(_oldColor, new Color(0.28f, 0.29f, 0.31f), Mathf.Clamp01(d * 2f));
-			RenderSettings.fogStartDistance = Mathf.Lerp(_oldStart, 0f, num);
-			RenderSettings.fogEndDistance = Mathf.Lerp(b, 5f, Mathf.Sqrt(num));
-			AudioListener.volume = _oldVolume * (1f - 0.45f * num);
+			RenderSettings.fogStartDistance = Mathf.Lerp(_oldStart, 0f, eased);
+			RenderSettings.fogEndDistance = Mathf.Lerp(baseEnd, 5f, Mathf.Sqrt(eased));
+			AudioListener.volume = _oldVolume * (1f - 0.45f * eased);
 			AudioLowPassFilter audioLowPassFilter = LowPass();
 			if (audioLowPassFilter != null)
 			{
 				audioLowPassFilter.enabled = true;
-				audioLowPassFilter.cutoffFrequency = Mathf.Lerp(16000f, 650f, Mathf.Sqrt(num));
+				audioLowPassFilter.cutoffFrequency = Mathf.Lerp(16000f, 650f, Mathf.Sqrt(eased));
 			}
-			Veil((0.2f + 0.04f * Mathf.Sin(Time.time * 0.8f)) * num);
+			Veil((0.2f + 0.04f * Mathf.Sin(Time.time * 0.8f)) * eased);
 			return;
 		}
 		// Below the threshold every saved value is restored and the filter disabled, but the
@@ -467,9 +466,9 @@ internal class Fog : MonoBehaviour
 			Canvas canvas = obj.AddComponent<Canvas>();
 			canvas.renderMode = RenderMode.ScreenSpaceOverlay;
 			canvas.sortingOrder = -5;
-			GameObject obj2 = new GameObject("v");
-			obj2.transform.SetParent(obj.transform, worldPositionStays: false);
-			_veil = obj2.AddComponent<UnityEngine.UI.Image>();
+			GameObject veilObject = new GameObject("v");
+			veilObject.transform.SetParent(obj.transform, worldPositionStays: false);
+			_veil = veilObject.AddComponent<UnityEngine.UI.Image>();
 			_veil.raycastTarget = false;
 			RectTransform rectTransform = _veil.rectTransform;
 			rectTransform.anchorMin = Vector2.zero;

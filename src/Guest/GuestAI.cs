@@ -267,7 +267,7 @@ internal class GuestAI : MonoBehaviour
 			break;
 		case GState.GetUp:
 			Stand();
-			if (StateTime > 3.2f)
+			if (StateTime > GetUpTime)
 			{
 				_nextSmoke = Time.time + 10f;
 				SetState(GState.Wander);
@@ -343,7 +343,7 @@ internal class GuestAI : MonoBehaviour
 		// at this spot; the 120 s session is centred here.
 		if (Time.time >= _nextSmoke && GuestDirector.RoomFound(base.transform.position))
 		{
-			_sessionUntil = Time.time + 120f;
+			_sessionUntil = Time.time + SessionLength;
 			_sessionCenter = base.transform.position;
 			SetState(GState.Puff);
 		}
@@ -356,7 +356,7 @@ internal class GuestAI : MonoBehaviour
 	private void Puff()
 	{
 		Stand();
-		if (!(StateTime < 4.4f))
+		if (!(StateTime < PuffTime))
 		{
 			Stroll(UnityEngine.Random.Range(5f, 9f));
 		}
@@ -373,8 +373,8 @@ internal class GuestAI : MonoBehaviour
 		_dest = base.transform.position;
 		for (int i = 0; i < 8; i++)
 		{
-			Vector2 vector = UnityEngine.Random.insideUnitCircle * 3.5f;
-			if (NavMesh.SamplePosition(_sessionCenter + new Vector3(vector.x, 0f, vector.y), out var hit, 1f, -1) && !(Mathf.Abs(hit.position.y - _sessionCenter.y) > 1f) && !(Vector3.Distance(hit.position, base.transform.position) < 1.5f))
+			Vector2 offset = UnityEngine.Random.insideUnitCircle * 3.5f;
+			if (NavMesh.SamplePosition(_sessionCenter + new Vector3(offset.x, 0f, offset.y), out var hit, 1f, -1) && !(Mathf.Abs(hit.position.y - _sessionCenter.y) > 1f) && !(Vector3.Distance(hit.position, base.transform.position) < 1.5f))
 			{
 				_dest = hit.position;
 				break;
@@ -425,11 +425,11 @@ internal class GuestAI : MonoBehaviour
 				continue;
 			}
 			string sid = SemiFunc.PlayerGetSteamID(pa);
-			_near.TryGetValue(sid, out var value);
+			_near.TryGetValue(sid, out var score);
 			// A player counts as watched only if enabled, not disguised, within 8 m and in line of
 			// sight.
-			bool flag = !pa.isDisabled && !Disguise.Is(pa) && Vector3.Distance(pa.transform.position, base.transform.position) < 8f && CanSee(pa);
-			_near[sid] = (flag ? (value + 0.5f) : Mathf.Max(0f, value - 0.15f));
+			bool watched = !pa.isDisabled && !Disguise.Is(pa) && Vector3.Distance(pa.transform.position, base.transform.position) < 8f && CanSee(pa);
+			_near[sid] = (watched ? (score + 0.5f) : Mathf.Max(0f, score - 0.15f));
 			// A threshold is drawn once for each newly seen player.
 			if (!_needed.ContainsKey(sid))
 			{
@@ -450,21 +450,21 @@ internal class GuestAI : MonoBehaviour
 			return;
 		}
 		_nextOfferScan = Time.time + 0.5f;
-		foreach (PlayerAvatar item in SemiFunc.PlayerGetAll())
+		foreach (PlayerAvatar pa in SemiFunc.PlayerGetAll())
 		{
-			if (item == null || item.isDisabled || item.isTumbling || Disguise.Is(item))
+			if (pa == null || pa.isDisabled || pa.isTumbling || Disguise.Is(pa))
 			{
 				continue;
 			}
-			string sid = SemiFunc.PlayerGetSteamID(item);
-			if (_offerCooldown.TryGetValue(sid, out var value) && Time.time < value)
+			string sid = SemiFunc.PlayerGetSteamID(pa);
+			if (_offerCooldown.TryGetValue(sid, out var until) && Time.time < until)
 			{
 				continue;
 			}
 			// Chooses the first eligible player whose score has reached their threshold. It then
 			// resets that score, draws a new threshold and starts a cooldown. Example: a threshold
 			// of 30 takes about 30 s of being watched, which is 60 checks of +0.5.
-			if (_near.TryGetValue(sid, out var value2) && _needed.TryGetValue(sid, out var value3) && !(value2 < value3) && !(Vector3.Distance(item.transform.position, base.transform.position) > 8f) && CanSee(item))
+			if (_near.TryGetValue(sid, out var score) && _needed.TryGetValue(sid, out var needed) && !(score < needed) && !(Vector3.Distance(pa.transform.position, base.transform.position) > 8f) && CanSee(pa))
 			{
 				_offerCooldown[sid] = Time.time + Test.Or(60f, UnityEngine.Random.Range(180f, 300f));
 				_near[sid] = 0f;
@@ -481,9 +481,9 @@ internal class GuestAI : MonoBehaviour
 	/// </summary>
 	private bool CanSee(PlayerAvatar pa)
 	{
-		Vector3 vector = base.transform.position + Vector3.up * 1.2f;
-		Vector3 vector2 = pa.transform.position + Vector3.up * 1f - vector;
-		return !Physics.RaycastAll(vector, vector2.normalized, vector2.magnitude, SemiFunc.LayerMaskGetVisionObstruct(), QueryTriggerInteraction.Ignore).Any((RaycastHit h) => h.transform.GetComponentInParent<EnemyParent>() != Parent && !(h.transform.GetComponentInParent<PlayerAvatar>() != null) && !(h.transform.GetComponentInParent<PlayerController>() != null) && !(h.transform.GetComponentInParent<PlayerTumble>() != null));
+		Vector3 eye = base.transform.position + Vector3.up * 1.2f;
+		Vector3 toTarget = pa.transform.position + Vector3.up * 1f - eye;
+		return !Physics.RaycastAll(eye, toTarget.normalized, toTarget.magnitude, SemiFunc.LayerMaskGetVisionObstruct(), QueryTriggerInteraction.Ignore).Any((RaycastHit h) => h.transform.GetComponentInParent<EnemyParent>() != Parent && !(h.transform.GetComponentInParent<PlayerAvatar>() != null) && !(h.transform.GetComponentInParent<PlayerController>() != null) && !(h.transform.GetComponentInParent<PlayerTumble>() != null));
 	}
 
 	private void Approach()
@@ -495,10 +495,10 @@ internal class GuestAI : MonoBehaviour
 			Resume();
 			return;
 		}
-		Vector3 vector = target.transform.position - base.transform.position;
-		vector.y = 0f;
+		Vector3 offset = target.transform.position - base.transform.position;
+		offset.y = 0f;
 		// Uses horizontal distance only; within 1.6 m the offer begins.
-		if (vector.magnitude < 1.6f)
+		if (offset.magnitude < 1.6f)
 		{
 			SetState(GState.Offer, TargetId);
 		}
@@ -517,7 +517,7 @@ internal class GuestAI : MonoBehaviour
 			Face(target.transform.position - base.transform.position, 6f);
 		}
 		// The offer lasts at most 9 s and ends early if the target moves more than 5 m away.
-		if (target == null || target.isDisabled || StateTime > 9f || Vector3.Distance(target.transform.position, base.transform.position) > 5f)
+		if (target == null || target.isDisabled || StateTime > OfferTime || Vector3.Distance(target.transform.position, base.transform.position) > 5f)
 		{
 			Resume();
 		}

@@ -208,9 +208,9 @@ internal class GuestDirector : MonoBehaviour
     {
         var ai = GuestAI.Current;
         if (ai == null || ai.State != GState.Offer || ai.Visual == null || ai.Parent == null || !ai.Parent.Spawned) return;
-        var tp = SemiFunc.PlayerAvatarLocal();
+        var me = SemiFunc.PlayerAvatarLocal();
         var cam = Camera.main;
-        if (tp == null || cam == null || tp.isDisabled || Disguise.Is(tp)) return;
+        if (me == null || cam == null || me.isDisabled || Disguise.Is(me)) return;
         var to = ai.Visual.VapePoint - cam.transform.position;
         if (to.magnitude > 3.6f) return;
         var dot = Vector3.Dot(cam.transform.forward, to);
@@ -230,8 +230,8 @@ internal class GuestDirector : MonoBehaviour
         if (who == null || ai == null || !ai.HostTryTake(who)) return;
         var reveal = Clone.RandomWalker();
         // Lands at least 12 m away if such a point exists.
-        var pp = SemiFunc.LevelPointGet(who.transform.position, 12f, 999f) ?? SemiFunc.LevelPointGet(who.transform.position, 0f, 999f);
-        var at = pp != null ? pp.transform.position : who.transform.position;
+        var point = SemiFunc.LevelPointGet(who.transform.position, 12f, 999f) ?? SemiFunc.LevelPointGet(who.transform.position, 0f, 999f);
+        var at = point != null ? point.transform.position : who.transform.position;
         Send([Morph, id, reveal, at], ToAll);
     }
 

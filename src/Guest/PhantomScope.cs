@@ -212,10 +212,10 @@ internal static class ScopeColliderPatch
     /// </summary>
     private static void Postfix(HurtCollider __instance)
     {
-        Phantom era = PhantomScope.Current;
-        if (era == null || Phantom.Of(__instance) != null) return;
+        Phantom current = PhantomScope.Current;
+        if (current == null || Phantom.Of(__instance) != null) return;
         if (__instance.GetComponentInParent<PlayerAvatar>() != null || __instance.GetComponentInParent<PlayerTumble>() != null || __instance.GetComponentInParent<EnemyParent>() != null) return;
-        Phantom.Attach(__instance.gameObject, era.Owner);
+        Phantom.Attach(__instance.gameObject, current.Owner);
     }
 }
 

@@ -100,8 +100,7 @@ internal class Trip : MonoBehaviour
         if (Time.time < _nextSober) return;             // the next one takes a second
         // Runs on every sober frame and dismisses at most one of our own active phantoms per
         // second until none is left.
-        var p = Pridedex.Guest.Phantom.All.Any(x => x != null && x.Mine && x.Active);
-        if (!p) return;
+        if (!Pridedex.Guest.Phantom.All.Any(x => x != null && x.Mine && x.Active)) return;
         _nextSober = Time.time + 1f;
         GuestDirector.Instance?.DismissPhantom(true);
     }
