@@ -482,9 +482,9 @@ internal class Atoms : MonoBehaviour
     // towards the place once it strays too far.
     public static void Drift(PlayerController pc)
     {
-        var at = _instance;
+        var atoms = _instance;
         // Acts only while inside and with a non-kinematic body.
-        if (at == null || !Inside || pc.rb == null || pc.rb.isKinematic) return;
+        if (atoms == null || !Inside || pc.rb == null || pc.rb.isKinematic) return;
         float t = Time.time;
         // Three Perlin samples at different rates and offsets give a slow wander of -0.5 to 0.5
         // per axis.
@@ -493,12 +493,12 @@ internal class Atoms : MonoBehaviour
             Mathf.PerlinNoise(t * 0.13f, 7f) - 0.5f,
             Mathf.PerlinNoise(t * 0.09f, 13f) - 0.5f);
         var home = Place - pc.rb.position;
-        at._drift += wander * Time.fixedDeltaTime * 0.35f;
-        if (home.magnitude > 6f) at._drift += home.normalized * Time.fixedDeltaTime * 0.2f;
+        atoms._drift += wander * Time.fixedDeltaTime * 0.35f;
+        if (home.magnitude > 6f) atoms._drift += home.normalized * Time.fixedDeltaTime * 0.2f;
         // Drift speed is capped at 0.55 units per second.
-        at._drift = Vector3.ClampMagnitude(at._drift, 0.55f);
+        atoms._drift = Vector3.ClampMagnitude(atoms._drift, 0.55f);
         pc.rb.useGravity = false;
-        pc.rb.linearVelocity = at._drift;
+        pc.rb.linearVelocity = atoms._drift;
         // Zeroing these each step keeps movement input, tumbling and fall distance from building
         // up while floating.
         pc.VelocityRelative = Vector3.zero;

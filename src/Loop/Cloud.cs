@@ -100,7 +100,7 @@ internal class Cloud : MonoBehaviour
                 Move = Random.insideUnitSphere * 0.05f,
             };
             // Motes have no nucleus or shells, so Update only drifts and wraps them.
-            mote.Root.localPosition = new Vector3(Random.Range(-24f, Half), Random.Range(-24f, Half), Random.Range(-24f, Half));
+            mote.Root.localPosition = new Vector3(Random.Range(-Half, Half), Random.Range(-Half, Half), Random.Range(-Half, Half));
             mote.Root.localRotation = Random.rotation;
             _atoms.Add(mote);
         }
@@ -230,12 +230,12 @@ internal class Cloud : MonoBehaviour
         // plane, and it reaches farther with more shells.
         var lobes = shells > 2 ? 4 : 2;
         var reach = 1.1f + shells * 0.32f;
-        var i2 = 0;
+        var counter = 0;
         kit.Cloud = Scatter(dot, 520, () =>
         {
             // The counter hands points to lobes in turn, so each lobe gets an equal share of the
             // 520 dots.
-            var k = i2++;
+            var k = counter++;
             var a = k % lobes * Mathf.PI * 2f / lobes;
             var axis = new Vector3(Mathf.Cos(a), Mathf.Sin(a), 0f);
             // The square root of a uniform value biases points toward the far end of the lobe, and

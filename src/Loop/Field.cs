@@ -16,8 +16,8 @@ internal static class Field
     public const float BodyMin = 0.002f;
 
     // Distances from the body and the player size at each; sizes between are interpolated in log space.
-    static readonly float[] At_ = { 0.1f, 0.18f, 0.28f, 0.45f, 0.7f, 1f, 1.4f, 2f };
-    static readonly float[] Size_ = { 0.0001f, 0.0008f, 0.007f, 0.06f, 0.28f, 0.6f, 0.88f, 1f };
+    static readonly float[] Distances = { 0.1f, 0.18f, 0.28f, 0.45f, 0.7f, 1f, 1.4f, 2f };
+    static readonly float[] Sizes = { 0.0001f, 0.0008f, 0.007f, 0.06f, 0.28f, 0.6f, 0.88f, 1f };
 
     public static bool Active => LoopBody.All.Count > 0;
 
@@ -39,12 +39,12 @@ internal static class Field
         if (!Active) return 1f;
         float d = Distance(feet, 1.2f);
         if (d >= Radius) return 1f;
-        if (d <= At_[0]) return PlayerMin;
+        if (d <= Distances[0]) return PlayerMin;
         int i = 1;
-        while (d > At_[i]) i++;
+        while (d > Distances[i]) i++;
         // Example d = 0.5: i = 4, t = 0.2, and the size is 0.06 × (0.28/0.06)^0.2 ≈ 0.082.
-        float t = Mathf.InverseLerp(At_[i - 1], At_[i], d);
-        return Mathf.Exp(Mathf.Lerp(Mathf.Log(Size_[i - 1]), Mathf.Log(Size_[i]), t));
+        float t = Mathf.InverseLerp(Distances[i - 1], Distances[i], d);
+        return Mathf.Exp(Mathf.Lerp(Mathf.Log(Sizes[i - 1]), Mathf.Log(Sizes[i]), t));
     }
 
     public static float Toward(Vector3 feet, out Vector3 direction)

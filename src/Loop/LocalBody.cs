@@ -71,7 +71,7 @@ internal static class LocalBody
             // Example: at Size 0.1, a transform already at 0.1 of its captured width gives corr 1,
             // and an unscaled transform gives corr 0.1. Full size restores the captured
             // dimensions.
-            var corr = Size >= 0.999f ? 1f : Mathf.Max(Size, 0.002f) / Mathf.Max(1e-5f, cur);
+            var corr = Size >= 0.999f ? 1f : Mathf.Max(Size, Field.BodyMin) / Mathf.Max(1e-5f, cur);
             b.Capsule.radius = b.Radius * corr;
             b.Capsule.height = b.Height * corr;
             b.Capsule.center = b.Center * corr;
@@ -132,9 +132,9 @@ internal static class LocalBody
     public static void Roots(Shrunk s)
     {
         if (!Capture()) return;
-        s.Add(_pc.transform, 0.002f);
-        s.Add(_pc.CollisionController.transform, 0.002f);
-        if (_pc.col != null) s.Add(_pc.col.transform, 0.002f);
+        s.Add(_pc.transform, Field.BodyMin);
+        s.Add(_pc.CollisionController.transform, Field.BodyMin);
+        if (_pc.col != null) s.Add(_pc.col.transform, Field.BodyMin);
         s.Add(CameraPosition.instance.transform);
     }
 
@@ -178,18 +178,18 @@ internal static class LocalBody
         if (st != null)
         {
             // The factor is floored at 0.002, so offsets and collider sizes never reach zero.
-            st.Offset = _standOffset * Mathf.Max(s, 0.002f);
+            st.Offset = _standOffset * Mathf.Max(s, Field.BodyMin);
             var sc = st.GetComponent<CapsuleCollider>();
-            sc.radius = _standRadius * Mathf.Max(s, 0.002f);
-            sc.height = _standHeight * Mathf.Max(s, 0.002f);
+            sc.radius = _standRadius * Mathf.Max(s, Field.BodyMin);
+            sc.height = _standHeight * Mathf.Max(s, Field.BodyMin);
         }
         var gr = PlayerCollisionGrounded.instance;
         if (gr != null)
         {
-            gr.ColliderRadiusDefault = Mathf.Max(0.002f, _groundRadius * Mathf.Max(s, 0.002f));
+            gr.ColliderRadiusDefault = Mathf.Max(0.002f, _groundRadius * Mathf.Max(s, Field.BodyMin));
             gr.GetComponent<SphereCollider>().radius = gr.ColliderRadiusDefault;
         }
-        _pc.CollisionController.Offset = _collisionOffset * Mathf.Max(s, 0.002f);
+        _pc.CollisionController.Offset = _collisionOffset * Mathf.Max(s, Field.BodyMin);
     }
 
     public static void Guard()
@@ -222,7 +222,7 @@ internal static class LocalBody
         var a = pc.playerAvatarScript;
         if (Size >= 0.999f || a == null || !a.isTumbling || a.tumble == null) return;
         // Example: at size 0.1 the body sits 0.03 below the ragdoll.
-        pc.transform.position = a.tumble.transform.position + Vector3.down * 0.3f * Mathf.Max(Size, 0.002f);
+        pc.transform.position = a.tumble.transform.position + Vector3.down * 0.3f * Mathf.Max(Size, Field.BodyMin);
     }
 
     static bool _wasTumbling;
@@ -340,7 +340,7 @@ internal static class CollisionPatch
         var c = pc != null && pc.Crouching && CameraCrouchPosition.instance != null &&
                 CameraCrouchPosition.instance.Lerp > 0.5f
                 ? __instance.CrouchCollision : __instance.StandCollision;
-        t.localScale = c.localScale * Mathf.Max(s, 0.002f);
+        t.localScale = c.localScale * Mathf.Max(s, Field.BodyMin);
     }
 }
 

@@ -143,8 +143,8 @@ namespace Pridedex.Loop
         {
             // Example: loop at y = 1.0, feet at 0, height 1.8 samples y = 1.0; a loop at y = 2.5
             // samples the head at y = 1.8.
-            float x = Mathf.Clamp(transform.position.y, feet.y, feet.y + height);
-            return Distance(new Vector3(feet.x, x, feet.z));
+            float y = Mathf.Clamp(transform.position.y, feet.y, feet.y + height);
+            return Distance(new Vector3(feet.x, y, feet.z));
         }
 
         public Vector3 Center => transform.position;

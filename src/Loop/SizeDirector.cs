@@ -240,7 +240,7 @@ namespace Pridedex.Loop
             // and by a factor of exp(7·dt) per frame: at 60 fps that factor is about 1.124, so a
             // size of 0.5 reaches at most about 0.56 on the next frame.
             if (local && Atoms.Diving)
-                s.Size = Mathf.MoveTowards(s.Size, 0.0001f, Time.deltaTime * 1.4f);
+                s.Size = Mathf.MoveTowards(s.Size, Field.PlayerMin, Time.deltaTime * 1.4f);
             else if (pa.isDisabled || (local && Atoms.Inside))
                 s.Size = 1f;
             else if (target <= s.Size)
@@ -255,7 +255,7 @@ namespace Pridedex.Loop
                 if (pa.playerAvatarVisuals != null)
                     s.Add(pa.playerAvatarVisuals.transform);
                 if (tumble != null)
-                    s.Add(tumble.transform, 0.002f);
+                    s.Add(tumble.transform, Field.BodyMin);
                 if (pa.flashlightController != null)
                     s.Add(pa.flashlightController.transform);
                 if (local)
@@ -399,10 +399,10 @@ namespace Pridedex.Loop
                 bool host = SemiFunc.IsMasterClientOrSingleplayer();
                 // The object is only moved when the host owns a rigidbody, nobody is grabbing it
                 // and it is not held.
-                bool float_ = host && _rb != null && _p.playerGrabbing.Count == 0 && !held;
+                bool movable = host && _rb != null && _p.playerGrabbing.Count == 0 && !held;
                 // The bottom distance is measured before Apply, so it reflects the size before
                 // growth.
-                float lift = float_ && _s.Size > was ? Bottom(_p.transform, _rb.position) : 0f;
+                float lift = movable && _s.Size > was ? Bottom(_p.transform, _rb.position) : 0f;
                 _s.Apply();
                 // Back at full size with a full-size target: the physics values are restored if
                 // the object had been shrunk, and false tells the director to stop tracking it.
@@ -423,10 +423,10 @@ namespace Pridedex.Loop
                 }
                 if (host)
                 {
-                    if (float_ && !Mathf.Approximately(was, _s.Size)) _p.OverrideIndestructible(0.3f);
+                    if (movable && !Mathf.Approximately(was, _s.Size)) _p.OverrideIndestructible(0.3f);
                     // Low means smaller than 0.06, no resize this frame, and either kinematic or
                     // moving slower than 0.1 (a squared speed below 0.01).
-                    bool low = float_ && _s.Size < 0.06f && Mathf.Approximately(was, _s.Size) &&
+                    bool low = movable && _s.Size < 0.06f && Mathf.Approximately(was, _s.Size) &&
                         (_rb.isKinematic || _rb.linearVelocity.sqrMagnitude < 0.01f);
                     _still = low ? _still + Time.deltaTime : 0f;
                     // After more than 0.5 s in that state, OverrideKinematic is called again on
@@ -502,7 +502,7 @@ namespace Pridedex.Loop
                 Vector3 center = enemy.CenterTransform != null ? enemy.CenterTransform.position : enemy.transform.position + Vector3.up;
                 // The sampled region starts 0.8 × size below the center and spans 1.6 × size, so
                 // it shrinks along with the enemy.
-                float target = Field.At(center + Vector3.down * 0.8f * _s.Size, 1.6f * _s.Size, 0.02f);
+                float target = Field.At(center + Vector3.down * 0.8f * _s.Size, 1.6f * _s.Size, Field.Min);
                 float was = _s.Size;
                 _s.Size = Field.Step(was, target);
                 if (_s.Size >= 0.999f)
@@ -560,24 +560,24 @@ namespace Pridedex.Loop
                 if (!Physics.Raycast(at + Vector3.up * 0.1f, Vector3.down, out RaycastHit h, 4f,
                     LayerMask.GetMask("Default"), QueryTriggerInteraction.Ignore) || h.normal.y < 0.7f)
                     return;
-                foreach (Transform bulb in _s.Roots)
+                foreach (Transform part in _s.Roots)
                 {
-                    if (bulb == null)
+                    if (part == null)
                         continue;
                     // Roots holding the enemy's logic, rigidbody or agent are skipped, so only
                     // loose visual parts are raised.
-                    if (bulb.GetComponentInChildren<Enemy>(true) != null || bulb.GetComponentInChildren<EnemyRigidbody>(true) != null ||
-                        bulb.GetComponentInChildren<NavMeshAgent>(true) != null)
+                    if (part.GetComponentInChildren<Enemy>(true) != null || part.GetComponentInChildren<EnemyRigidbody>(true) != null ||
+                        part.GetComponentInChildren<NavMeshAgent>(true) != null)
                         continue;
-                    float mesh = float.MaxValue;
-                    foreach (Renderer r in bulb.GetComponentsInChildren<Renderer>())
+                    float low = float.MaxValue;
+                    foreach (Renderer r in part.GetComponentsInChildren<Renderer>())
                         if (r.enabled && (r is MeshRenderer || r is SkinnedMeshRenderer))
-                            mesh = Mathf.Min(mesh, r.bounds.min.y);
-                    float up = mesh == float.MaxValue ? 0f : h.point.y - mesh;
+                            low = Mathf.Min(low, r.bounds.min.y);
+                    float up = low == float.MaxValue ? 0f : h.point.y - low;
                     // Gaps of 0.002 m or less, or of 2 m or more, are ignored; the raise is undone
                     // by Lifts at the start of the next frame.
                     if (up > 0.002f && up < 2f)
-                        Lifts.Add(bulb, up);
+                        Lifts.Add(part, up);
                 }
             }
 
