@@ -99,8 +99,7 @@ internal static class Mats
         Set(m, FresnelBias, 0f);
         // Alpha is stored both in the albedo colour and in a white _Color, and SetAlpha later
         // keeps the two in step.
-        Color sch = new Color(albedo.r, albedo.g, albedo.b, alpha);
-        Set(m, AlbedoColor, sch);
+        Set(m, AlbedoColor, new Color(albedo.r, albedo.g, albedo.b, alpha));
         Set(m, ColorProp, new Color(1f, 1f, 1f, alpha));
         m.EnableKeyword("_EMISSION");
         // Emission is the albedo scaled by glow. The default 0.05 barely lights the body, while

@@ -16,8 +16,8 @@ internal static class SpawnPatch
 {
     internal static bool Selected;
     internal static bool GuestSelected;
-    private static EnemySetup _first;
-    private static EnemySetup _second;
+    private static EnemySetup _entityMarker;
+    private static EnemySetup _guestMarker;
 
     /// <summary>
     /// Each marker is created once and reused through the ref field. A minLevels of 1 sets a
@@ -48,17 +48,17 @@ internal static class SpawnPatch
     private static void Prefix(EnemyDirector __instance)
     {
         Selected = GuestSelected = false;
-        Add(__instance.enemiesDifficulty3, Marker(ref _first, "Enemy - Visitor", 1));
-        Add(__instance.enemiesDifficulty1, Marker(ref _second, "Enemy - Vaper", 0));
+        Add(__instance.enemiesDifficulty3, Marker(ref _entityMarker, "Enemy - Visitor", 1));
+        Add(__instance.enemiesDifficulty1, Marker(ref _guestMarker, "Enemy - Vaper", 0));
     }
 
     [HarmonyPostfix]
     private static void Postfix(EnemyDirector __instance)
     {
-        __instance.enemiesDifficulty3?.Remove(_first);
-        __instance.enemiesDifficulty1?.Remove(_second);
-        Selected = Take(__instance, _first);
-        GuestSelected = Take(__instance, _second);
+        __instance.enemiesDifficulty3?.Remove(_entityMarker);
+        __instance.enemiesDifficulty1?.Remove(_guestMarker);
+        Selected = Take(__instance, _entityMarker);
+        GuestSelected = Take(__instance, _guestMarker);
     }
 
     private static bool Take(EnemyDirector director, EnemySetup m)
@@ -84,8 +84,8 @@ internal static class SpawnPatch
     {
         if (__instance != null)
         {
-            if (_first != null) __instance.enemiesDifficulty3?.Remove(_first);
-            if (_second != null) __instance.enemiesDifficulty1?.Remove(_second);
+            if (_entityMarker != null) __instance.enemiesDifficulty3?.Remove(_entityMarker);
+            if (_guestMarker != null) __instance.enemiesDifficulty1?.Remove(_guestMarker);
         }
         // Returning the exception unchanged lets it propagate.
         return __exception;

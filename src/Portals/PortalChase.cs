@@ -57,12 +57,12 @@ internal static class PortalChase
     /// <summary>He follows to the window and waits there.</summary>
     public const float WaitTime = 10f;
 
-    public static void OnPlayerCrossed(PortalGate z, PlayerAvatar player, bool fromA)
+    public static void OnPlayerCrossed(PortalGate gate, PlayerAvatar player, bool fromA)
     {
         if (!SemiFunc.IsMasterClientOrSingleplayer()) return;
         if (EnemyDirector.instance == null || player == null) return;
 
-        Vector3 center = z.Center(fromA);
+        Vector3 center = gate.Center(fromA);
         foreach (EnemyParent ep in EnemyDirector.instance.enemiesSpawned)
         {
             Enemy en = ep != null ? ep.Enemy : null;
@@ -74,7 +74,7 @@ internal static class PortalChase
 
             Redirect r = new Redirect
             {
-                Enemy = en, Portal = z, FromA = fromA,
+                Enemy = en, Portal = gate, FromA = fromA,
                 GiveUpAt = Time.time + 30f,
             };
             // A later crossing overwrites an earlier redirect for the same agent.
@@ -93,25 +93,25 @@ internal static class PortalChase
         if (agent != null) Active.Remove(agent);
     }
 
-    public static void ClearPortal(PortalGate z)
+    public static void ClearPortal(PortalGate gate)
     {
         // Keys are copied to a list first, because the dictionary cannot be changed while it is
         // being enumerated.
         foreach (EnemyNavMeshAgent k in System.Linq.Enumerable.ToList(
             System.Linq.Enumerable.Select(
-            System.Linq.Enumerable.Where(Active, kv => kv.Value.Portal == z), kv => kv.Key)))
+            System.Linq.Enumerable.Where(Active, kv => kv.Value.Portal == gate), kv => kv.Key)))
             Active.Remove(k);
     }
 
     /// <summary>Decides whether a redirected entity follows this portal, by where it is.</summary>
     /// <param name="minHeight">The smallest opening it needs before it will follow.</param>
-    public static void Tick(PortalGate z, float minHeight)
+    public static void Tick(PortalGate gate, float minHeight)
     {
         // Iterates over a copy so entries can be removed inside the loop.
         foreach (KeyValuePair<EnemyNavMeshAgent, Redirect> kv in System.Linq.Enumerable.ToList(Active))
         {
             Redirect r = kv.Value;
-            if (r.Portal != z) continue;
+            if (r.Portal != gate) continue;
 
             Enemy en = r.Enemy;
             if (en == null || kv.Key == null || Time.time > r.GiveUpAt)
@@ -126,18 +126,18 @@ internal static class PortalChase
 
             if (!atDoor) r.WaitStart = -1f;
 
-            if (atDoor && z.OpenHeight >= minHeight)
+            if (atDoor && gate.OpenHeight >= minHeight)
             {
                 // Carry him over, then hand the chase back. Him alone: the others are
                 // still where they were when he went through the hole.
-                Vector3 away = r.FromA ? z.Offset : -z.Offset;
-                Vector3 fwd  = r.FromA ? z.Dir : -z.Dir;
+                Vector3 away = r.FromA ? gate.Offset : -gate.Offset;
+                Vector3 fwd  = r.FromA ? gate.Dir : -gate.Dir;
                 // From A, the exit is the entrance moved by Offset and then 1.1 m along Dir,
                 // placed on floor B. From B, both vectors are negated and the enemy lands on floor
                 // A.
-                Vector3 h = entrance + away + fwd * 1.1f;
-                h.y = r.FromA ? z.FloorB : z.FloorA;
-                en.EnemyTeleported(h);
+                Vector3 exit = entrance + away + fwd * 1.1f;
+                exit.y = r.FromA ? gate.FloorB : gate.FloorA;
+                en.EnemyTeleported(exit);
                 Active.Remove(kv.Key);
             }
             else if (atDoor)

@@ -78,7 +78,7 @@ class PortalGate : MonoBehaviour
     /// </summary>
     public void IgnoreWallFor(UnityEngine.Object key, Collider[] cols, bool on) => SetIgnoring(key, cols, on);
 
-    public static bool TryGet(string owner, out PortalGate z) { z = null; return owner != null && All.TryGetValue(owner, out z) && z != null; }
+    public static bool TryGet(string owner, out PortalGate gate) { gate = null; return owner != null && All.TryGetValue(owner, out gate) && gate != null; }
 
     /// <summary>
     /// Remove runs first, so a gate that already exists for this owner gets its collisions restored
@@ -301,7 +301,7 @@ class PortalGate : MonoBehaviour
         _visualB?.SetOpen(Open);
         // While a painting gate is open, frame A gets the same extra 0.3 it was lowered by in
         // Init.
-        _frameA?.SetOpenHeight(OpenHeight + (Plan.Painting && Open > 0.01f ? 0.3f : 0f));
+        _frameA?.SetOpenHeight(OpenHeight + (Plan.Painting && Open > 0.01f ? PaintingStep : 0f));
         _frameB?.SetOpenHeight(OpenHeight);
 
         // Squeeze check when closing
@@ -361,12 +361,11 @@ class PortalGate : MonoBehaviour
         // A closed gate has no zone, so every collision it switched off is restored on the next
         // update.
         if (Open <= 0.01f) return false;
-        float depthA = _tubeDepthA;
         var la = Local(p, true);
         float fa = FrontA(p);
         // Near A, the zone spans the full Height (not OpenHeight) plus 0.3 above. Along the face
         // direction it runs from 0.9 in front of the face to 0.9 past the tube.
-        bool onA = Mathf.Abs(la.x) <= Width * 0.5f + 0.2f && la.y > -0.6f && la.y < Height + PaintingStep && fa < 0.9f && fa > -depthA - 0.9f;
+        bool onA = Mathf.Abs(la.x) <= Width * 0.5f + 0.2f && la.y > -0.6f && la.y < Height + PaintingStep && fa < 0.9f && fa > -_tubeDepthA - 0.9f;
         if (onA) return true;
         var lb = Local(p, false);
         float fb = FrontB(p);

@@ -40,7 +40,7 @@ namespace Pridedex.Portals
         /// </summary>
         private const float MaxDistance = 30f;
 
-        private PortalGate _z;
+        private PortalGate _gate;
         private Camera _cam;
         private RenderTexture _rt;
         private Material _mat;
@@ -64,12 +64,12 @@ namespace Pridedex.Portals
         }
 
         /// <summary>
-        /// Index 0 is built at _z.A and index 1 at _z.B; the side value in RenderFor and Show
+        /// Index 0 is built at _gate.A and index 1 at _gate.B; the side value in RenderFor and Show
         /// indexes this array.
         /// </summary>
         private readonly Surface[] _surfaces = new Surface[2];
 
-        public static PortalView Create(PortalGate z)
+        public static PortalView Create(PortalGate gate)
         {
             // Returns null when neither shader is found, so callers must check the result.
             Shader shader = Shader.Find("UI/Default") ?? Shader.Find("Sprites/Default");
@@ -79,18 +79,18 @@ namespace Pridedex.Portals
             }
 
             var root = new GameObject("PortalView");
-            root.transform.SetParent(z.transform, false);
+            root.transform.SetParent(gate.transform, false);
 
             PortalView v = root.AddComponent<PortalView>();
-            v._z = z;
+            v._gate = gate;
             // Both surfaces share this material, so its texture and ZTest are set per render; only
             // one surface is shown at a time.
             v._mat = new Material(shader) { renderQueue = 2460 };
 
-            v._surfaces[0] = v.MakeSurface("Portal A", z.A, z.Dir, z.V);
+            v._surfaces[0] = v.MakeSurface("Portal A", gate.A, gate.Dir, gate.V);
             // Faces -Dir, opposite to surface A, so each surface's local +z runs away from its own
             // viewer into the tube.
-            v._surfaces[1] = v.MakeSurface("Portal B", z.B, -z.Dir, z.V);
+            v._surfaces[1] = v.MakeSurface("Portal B", gate.B, -gate.Dir, gate.V);
 
             var camGo = new GameObject("Portal Camera");
             camGo.transform.SetParent(root.transform, false);
@@ -223,7 +223,7 @@ namespace Pridedex.Portals
         // ------------------------------------------------------------------
         public void RenderFor(Camera main)
         {
-            float oh = _z.OpenHeight;
+            float oh = _gate.OpenHeight;
             // An opening under 0.03 high, or no camera, hides both surfaces.
             if (_cam == null || oh < 0.03f)
             {
@@ -236,20 +236,20 @@ namespace Pridedex.Portals
             if (Mathf.Abs(oh - _builtHeight) > 0.004f)
             {
                 _builtHeight = oh;
-                Rebuild(_surfaces[0], _z.Width, oh);
-                Rebuild(_surfaces[1], _z.Width, oh);
+                Rebuild(_surfaces[0], _gate.Width, oh);
+                Rebuild(_surfaces[1], _gate.Width, oh);
             }
 
             // Which gate the eye is in front of comes from the signed
             // distance to each gate plane.
             Vector3 eye = main.transform.position;
-            float da = Vector3.Dot(eye - _z.A, -_z.Dir);  // >0 -> in front of A
-            float db = Vector3.Dot(eye - _z.B, _z.Dir);   // >0 -> in front of B
-            float la = Vector3.Distance(eye, _z.A + _z.V * oh * 0.5f);
-            float lb = Vector3.Distance(eye, _z.B + _z.V * oh * 0.5f);
+            float da = Vector3.Dot(eye - _gate.A, -_gate.Dir);  // >0 -> in front of A
+            float db = Vector3.Dot(eye - _gate.B, _gate.Dir);   // >0 -> in front of B
+            float la = Vector3.Distance(eye, _gate.A + _gate.V * oh * 0.5f);
+            float lb = Vector3.Distance(eye, _gate.B + _gate.V * oh * 0.5f);
 
             int side;
-            if (_z.IsPocket)
+            if (_gate.IsPocket)
             {
                 // A pocket only checks the nearer gate. With la=2 and lb=5 the side is 0 if da>0,
                 // else none. Otherwise A is tested first.
@@ -275,7 +275,7 @@ namespace Pridedex.Portals
             // mesh bounds. For width 2 and height 3 the edge is 3.85.
             var bounds = new Bounds(
                 beyond.Renderer.transform.TransformPoint(beyond.Mesh.bounds.center),
-                Vector3.one * (Mathf.Max(_z.Width, oh) + TubeDepth + 0.5f));
+                Vector3.one * (Mathf.Max(_gate.Width, oh) + TubeDepth + 0.5f));
             if (!GeometryUtility.TestPlanesAABB(planes, bounds))
             {
                 Show(-1);
@@ -291,7 +291,7 @@ namespace Pridedex.Portals
             _mat.SetInt("unity_GUIZTestMode", depth < NearModeDistance ? (int)CompareFunction.Always : (int)CompareFunction.LessEqual);
 
             // Offset the main camera by the vector from this gate to the other.
-            Vector3 mirror = side == 0 ? _z.B - _z.A : _z.A - _z.B;
+            Vector3 mirror = side == 0 ? _gate.B - _gate.A : _gate.A - _gate.B;
 
             _cam.CopyFrom(main);
             // CopyFrom also copies the main camera's enabled flag, so it is turned off again here.
@@ -307,8 +307,8 @@ namespace Pridedex.Portals
 
             // Cutout: everything nearer than the destination gate plane is culled.
             // The oblique matrix works in the destination camera's own frame.
-            Vector3 signPos = side == 0 ? _z.B : _z.A;
-            Vector3 signNormal = side == 0 ? _z.Dir : -_z.Dir;
+            Vector3 signPos = side == 0 ? _gate.B : _gate.A;
+            Vector3 signNormal = side == 0 ? _gate.Dir : -_gate.Dir;
             // The clip plane is moved 0.005 against signNormal, so geometry at the far gate itself
             // is not cut.
             _cam.projectionMatrix = _cam.CalculateObliqueMatrix(
