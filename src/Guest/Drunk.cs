@@ -70,7 +70,7 @@ static class NoChasePatch {
 internal class Drunk : MonoBehaviour {
     /// <summary>
     /// At full _k this gives a 0.2 chance on each reversal roll, for sounds and voice replays
-    /// alike; it is also passed to every post-processing override.
+    /// alike.
     /// </summary>
     private const float Backwards = 0.2f;
     /// <summary>
@@ -167,9 +167,9 @@ internal class Drunk : MonoBehaviour {
 
         // A lens distortion breathing back and forth, colour washing in and out,
         // a violet vignette darkening the edges.
-        post.LensDistortionOverride((Mathf.Sin(this._time * 0.85f) * 30f - 8f) * this._k, 4f, 2f, Backwards, this.gameObject);
-        post.SaturationOverride((30f + 20f * Mathf.Sin(this._time * 0.5f)) * this._k, 3f, 2f, Backwards, this.gameObject, 900);
-        post.VignetteOverride(new Color(0.18f, 0.02f, 0.28f), (0.4f + 0.08f * Mathf.Sin(this._time * 1.1f)) * this._k, 0.9f, 3f, 2f, Backwards, this.gameObject, 900);
+        post.LensDistortionOverride((Mathf.Sin(this._time * 0.85f) * 30f - 8f) * this._k, 4f, 2f, 0.2f, this.gameObject);
+        post.SaturationOverride((30f + 20f * Mathf.Sin(this._time * 0.5f)) * this._k, 3f, 2f, 0.2f, this.gameObject, 900);
+        post.VignetteOverride(new Color(0.18f, 0.02f, 0.28f), (0.4f + 0.08f * Mathf.Sin(this._time * 1.1f)) * this._k, 0.9f, 3f, 2f, 0.2f, this.gameObject, 900);
     }
 
     // The swimming is put on the camera itself just before it renders,
