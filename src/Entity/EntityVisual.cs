@@ -233,16 +233,16 @@ internal class EntityVisual : MonoBehaviour
             // collapse carries on the creature's motion.
             Vector3 vel = _enemy != null && _enemy.HasRigidbody ? _enemy.Rigidbody.velocity : Vector3.zero;
             var victim = PlayerController.instance;
+            // The engine drops a collider's ignored pairs while it is disabled, so the creature's
+            // own colliders are ignored again once a bone's is on.
+            Collider[] own = _enemy != null && _enemy.HasRigidbody && _enemy.Rigidbody != null
+                ? _enemy.Rigidbody.GetComponentsInChildren<Collider>(true) : new Collider[0];
             foreach (var (_, rb, c) in _bones)
             {
                 if (c != null)
                 {
                     c.enabled = true;
-                    // The engine drops a collider's ignored pairs while it is disabled, so the
-                    // creature's own colliders are ignored again once the bone's is on.
-                    if (_enemy != null && _enemy.HasRigidbody && _enemy.Rigidbody != null)
-                        foreach (var ec in _enemy.Rigidbody.GetComponentsInChildren<Collider>(true))
-                            Physics.IgnoreCollision(ec, c, true);
+                    foreach (var ec in own) Physics.IgnoreCollision(ec, c, true);
                     if (victim != null)
                         foreach (var vc in victim.GetComponentsInChildren<Collider>())
                             Physics.IgnoreCollision(vc, c, true);
